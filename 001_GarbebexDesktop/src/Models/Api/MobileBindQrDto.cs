@@ -1,0 +1,11 @@
+namespace Garbebex.Desktop.Models.Api;
+
+/// <summary>
+/// Both fields default to empty, so an absent value reads as empty, never null.
+/// </summary>
+public sealed record MobileBindQrDto
+{
+    public string ServerUrl { get; init; } = string.Empty;
+
+    public string Token { get; init; } = string.Empty;
+}

@@ -1,0 +1,21 @@
+using System.Text.Json.Serialization;
+
+namespace Garbebex.Desktop.Models.Api;
+
+public sealed record SireListResponseDto
+{
+    [JsonPropertyName("total")]
+    public int? Total { get; init; }
+
+    [JsonPropertyName("page")]
+    public int? Page { get; init; }
+
+    [JsonPropertyName("page_size")]
+    public int? PageSize { get; init; }
+
+    /// <summary>
+    /// No initializer, so if "items" is absent this stays null despite the non-nullable type.
+    /// </summary>
+    [JsonPropertyName("items")]
+    public SireListItemDto[] Items { get; init; }
+}

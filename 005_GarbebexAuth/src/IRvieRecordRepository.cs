@@ -1,0 +1,25 @@
+using Garbebex.Domain.Entities;
+
+namespace Garbebex.Auth;
+
+public interface IRvieRecordRepository
+{
+    /// <summary>
+    /// Pages the records of one company and tax period; limit caps the page and offset skips rows
+    /// already read.
+    /// </summary>
+    Task<IReadOnlyList<RvieRecord>> GetByPeriodoAsync(
+        Guid empresaId,
+        string perTributario,
+        int limit,
+        int offset,
+        CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Total for the same company and period, so a caller can size pages for GetByPeriodoAsync.
+    /// </summary>
+    Task<int> CountByPeriodoAsync(
+        Guid empresaId,
+        string perTributario,
+        CancellationToken cancellationToken);
+}
