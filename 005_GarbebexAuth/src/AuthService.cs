@@ -184,7 +184,7 @@ public sealed class AuthService : IAuthService
             sessionId: persisted.Id,
             expiresAt: persisted.ExpiresAt,
             user: summary,
-            max: false);
+            requires2Fa: false);
     }
 
     /// <summary>
@@ -421,7 +421,7 @@ public sealed class AuthService : IAuthService
 
         var summary = new UserSummary(user.Id, user.Email, user.Nombre, user.Role, user.CreatedAt);
         // Unlike password login, this path writes no LOGIN_SUCCESS audit event.
-        return new LoginSuccess(jwt, persisted.Id, persisted.ExpiresAt, summary, Max: false);
+        return new LoginSuccess(jwt, persisted.Id, persisted.ExpiresAt, summary, Requires2Fa: false);
     }
 
     /// <summary>

@@ -42,7 +42,7 @@ public sealed class CceLoginRunner : ICceLoginRunner
         // usuarioSol, so callers see it as a login outcome.
         if (string.IsNullOrEmpty(claveSol))
         {
-            return new CceLoginResult(CceLoginExitCode.Usage, null, "claveSol empty");
+            return new CceLoginResult(CceLoginExitCode.ArgsMissing, null, "claveSol empty");
         }
 
         var psi = new ProcessStartInfo
@@ -86,7 +86,7 @@ public sealed class CceLoginRunner : ICceLoginRunner
         {
             _logger.LogWarning(ex, "CceLoginRunner: error escribiendo al stdin del subproceso");
             TryKillTree(process);
-            return new CceLoginResult(CceLoginExitCode.InfraUnknown, null, $"stdin write failed: {ex.Message}");
+            return new CceLoginResult(CceLoginExitCode.Other, null, $"stdin write failed: {ex.Message}");
         }
 
         // 2. Lee stdout/stderr EN PARALELO. stdout = JSON; stderr = log.
@@ -103,7 +103,7 @@ public sealed class CceLoginRunner : ICceLoginRunner
             // The whole process tree is killed because the child may have started its own
             // processes that would otherwise outlive it.
             TryKillTree(process);
-            return new CceLoginResult(CceLoginExitCode.InfraUnknown, null, "timeout or cancelled");
+            return new CceLoginResult(CceLoginExitCode.Other, null, "timeout or cancelled");
         }
 
         // These reads share the linked token, so after a normal exit they complete with the data
@@ -117,7 +117,7 @@ public sealed class CceLoginRunner : ICceLoginRunner
             "CceLoginRunner: subproceso terminó exit={Exit} stdout_len={Out} stderr_len={Err}",
             exitCode, stdout.Length, stderr.Length);
 
-        if (exitCode != CceLoginExitCode.Ok)
+        if (exitCode != CceLoginExitCode.OK)
         {
             // Only stderr is returned on failure, capped at 2048 characters; stdout is dropped.
             return new CceLoginResult(exitCode, null, Truncate(stderr, 2048));
@@ -129,13 +129,13 @@ public sealed class CceLoginRunner : ICceLoginRunner
             // KeyNotFoundException and a wrong value kind throws InvalidOperationException, so
             // both propagate to the caller.
             var session = ParseSession(stdout);
-            return new CceLoginResult(CceLoginExitCode.Ok, session, null);
+            return new CceLoginResult(CceLoginExitCode.OK, session, null);
         }
         catch (JsonException ex)
         {
             _logger.LogError(ex,
                 "CceLoginRunner: subproceso exitOK pero stdout no parsea como JSON");
-            return new CceLoginResult(CceLoginExitCode.InfraUnknown, null,
+            return new CceLoginResult(CceLoginExitCode.Other, null,
                 $"json parse failed: {ex.Message}. stderr={Truncate(stderr, 1024)}");
         }
     }

@@ -46,7 +46,7 @@ public sealed class CceSyncRunner : ICceSyncRunner
         // An empty key is reported as a result instead of thrown, unlike the other arguments, so
         // the caller sees InvalidInput.
         if (string.IsNullOrEmpty(claveSol))
-            return new CceSyncResult(CceLoginExitCode.InvalidInput, 0, 0, null, "claveSol empty");
+            return new CceSyncResult(CceLoginExitCode.ArgsMissing, 0, 0, null, "claveSol empty");
 
         var psi = new ProcessStartInfo
         {
@@ -91,7 +91,7 @@ public sealed class CceSyncRunner : ICceSyncRunner
         {
             _logger.LogWarning(ex, "CceSyncRunner: error escribiendo al stdin");
             TryKillTree(process);
-            return new CceSyncResult(CceLoginExitCode.InvalidOutput, 0, 0, null, "stdin write failed: " + ex.Message);
+            return new CceSyncResult(CceLoginExitCode.Other, 0, 0, null, "stdin write failed: " + ex.Message);
         }
 
         // Both streams are drained concurrently before waiting for exit, otherwise a full pipe
@@ -107,7 +107,7 @@ public sealed class CceSyncRunner : ICceSyncRunner
         {
             _logger.LogWarning("CceSyncRunner: timeout/cancel — matando subproceso");
             TryKillTree(process);
-            return new CceSyncResult(CceLoginExitCode.InvalidOutput, 0, 0, null, "timeout or cancelled");
+            return new CceSyncResult(CceLoginExitCode.Other, 0, 0, null, "timeout or cancelled");
         }
 
         var stdout = await stdoutTask.ConfigureAwait(false);
@@ -120,7 +120,7 @@ public sealed class CceSyncRunner : ICceSyncRunner
             "CceSyncRunner: subproceso terminó exit={Exit} stdout_len={Out} stderr_len={Err}",
             exitCode, stdout.Length, stderr.Length);
 
-        if (exitCode != CceLoginExitCode.Success)
+        if (exitCode != CceLoginExitCode.OK)
         {
             // On failure only the first 2048 characters of stderr are kept, plus the truncation
             // marker.
@@ -130,12 +130,12 @@ public sealed class CceSyncRunner : ICceSyncRunner
         try
         {
             var (totalFound, totalDownloaded, dir) = ParseManifest(stdout);
-            return new CceSyncResult(CceLoginExitCode.Success, totalFound, totalDownloaded, dir, null);
+            return new CceSyncResult(CceLoginExitCode.OK, totalFound, totalDownloaded, dir, null);
         }
         catch (JsonException jex)
         {
             _logger.LogError(jex, "CceSyncRunner: stdout no parsea como manifest JSON");
-            return new CceSyncResult(CceLoginExitCode.InvalidOutput, 0, 0, null,
+            return new CceSyncResult(CceLoginExitCode.Other, 0, 0, null,
                 "manifest parse failed: " + jex.Message + ". stderr=" + Truncate(stderr, 1024));
         }
     }

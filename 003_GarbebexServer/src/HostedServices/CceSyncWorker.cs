@@ -176,10 +176,10 @@ public sealed class CceSyncWorker : BackgroundService
     private static (string estado, string? failReason) MapExit(Garbebex.Domain.Services.CceSyncResult r) =>
         r.ExitCode switch
         {
-            CceLoginExitCode.Success             => ("COMPLETED",                      null),
+            CceLoginExitCode.OK             => ("COMPLETED",                      null),
             CceLoginExitCode.InvalidClaveSol     => ("FAILED",                         "invalid_clave_sol"),
             CceLoginExitCode.Captcha             => ("FAILED_CAPTCHA",                 "captcha_detected"),
-            CceLoginExitCode.MfaDetected         => ("FAILED",                         "mfa_detected"),
+            CceLoginExitCode.MFA         => ("FAILED",                         "mfa_detected"),
             CceLoginExitCode.DataUpdateRequired  => ("FAILED_DATA_UPDATE_REQUIRED",   "data_update_required"),
             _                                    => ("FAILED",                         $"scraper_error: {r.StderrLog ?? "unknown"}"),
         };

@@ -14,11 +14,11 @@ public sealed record PreliquidacionData(
     /// Null and any unlisted value map to "SIRE", so the label alone does not prove the data came
     /// from SIRE.
     /// </summary>
-    public static string FuenteToString(Fuente? fuente) => fuente switch
+    public static string FuenteToString(DataSource.Fuente? fuente) => fuente switch
     {
-        Fuente.SunatSire => "SIRE",
-        Fuente.SunatCce => "CCE",
-        Fuente.XmlCache => "XML_CACHE",
+        DataSource.Fuente.SunatSire => "SIRE",
+        DataSource.Fuente.SunatCce => "CCE",
+        DataSource.Fuente.XmlCache => "XML_CACHE",
         _ => "SIRE",
     };
 }

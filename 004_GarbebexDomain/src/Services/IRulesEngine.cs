@@ -1,3 +1,5 @@
+using Garbebex.Domain.Services.Rules;
+
 namespace Garbebex.Domain.Services;
 
 /// <summary>

@@ -188,7 +188,7 @@ public static class AuditEndpoints
             return Results.Json(new { error = "forbidden", required = "OWNER" }, statusCode: 403);
         }
 
-        var verification = await audit.VerifyChainAsync(cancellationToken: cancellationToken)
+        var verification = await audit.VerifyChainAsync(maxEvents: null, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
         return Results.Json(new

@@ -68,7 +68,7 @@ public static class CceInternalEndpoints
             {
                 // Success with a null Session does not match this case and falls through to the
                 // 502 branch.
-                case CceLoginExitCode.Success when result.Session is not null:
+                case CceLoginExitCode.OK when result.Session is not null:
                     return Results.Json(new
                     {
                         jwtToken = result.Session.JwtToken,
@@ -81,7 +81,7 @@ public static class CceInternalEndpoints
 
                 // Wrong portal credentials return 422 with a no-retry hint, since repeating the
                 // login can lock the account.
-                case CceLoginExitCode.ClaveMalDetectada:
+                case CceLoginExitCode.InvalidClaveSol:
                     return Results.Json(new
                     {
                         error = "invalid_clave_sol",
@@ -89,21 +89,21 @@ public static class CceInternalEndpoints
                         scraperStatus = "FAILED",
                     }, statusCode: 422);
 
-                case CceLoginExitCode.CaptchaDetectado:
+                case CceLoginExitCode.Captcha:
                     return Results.Json(new
                     {
                         error = "captcha_detected",
                         scraperStatus = "FAILED_CAPTCHA",
                     }, statusCode: 422);
 
-                case CceLoginExitCode.MfaDetectado:
+                case CceLoginExitCode.MFA:
                     return Results.Json(new
                     {
                         error = "mfa_detected",
                         scraperStatus = "FAILED",
                     }, statusCode: 422);
 
-                case CceLoginExitCode.DataUpdateRequerido:
+                case CceLoginExitCode.DataUpdateRequired:
                     // Interstitial de actualización de datos que el scraper no
                     // puede descartar: se reporta como fallo definitivo.
                     return Results.Json(new
@@ -115,7 +115,7 @@ public static class CceInternalEndpoints
 
                 // Unknown exit codes share the 502 branch with subprocess errors, and the captured
                 // stderr goes back to the caller.
-                case CceLoginExitCode.ScraperSubprocessError:
+                case CceLoginExitCode.Other:
                 default:
                     return Results.Json(new
                     {

@@ -303,12 +303,12 @@ public static class EmpresasEndpoints
 
         try
         {
-            // The SOL password is only visible inside useFn, so the stored username is read and
+            // The SOL password is only visible inside action, so the stored username is read and
             // provisioning runs within that scope.
             var bootstrapResult = await solVault.UseAsync(
                 empresa.Id,
-                operationLabel: "BOOTSTRAP_CLIENTE_API",
-                useFn: async (claveSol, ct) =>
+                operationName: "BOOTSTRAP_CLIENTE_API",
+                action: async (claveSol, ct) =>
                 {
                     // A vault entry with no active credential record aborts here; the exception
                     // surfaces below as sol_credential_not_found.

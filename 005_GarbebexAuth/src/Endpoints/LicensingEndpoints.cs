@@ -47,7 +47,7 @@ public static class LicensingEndpoints
         var user = await userRepo.FindByIdAsync(session.UserId, cancellationToken).ConfigureAwait(false);
         // A session whose user no longer exists is treated as forbidden, not unauthorized, because
         // the session itself is valid.
-        if (user is null || user.Role != UserRole.Owner)
+        if (user is null || user.Role != UserRole.OWNER)
             return TypedResults.Json(new { error = "forbidden", required_role = "OWNER" }, statusCode: StatusCodes.Status403Forbidden);
 
         // A missing machine-id provider is a host setup error and throws, so it ends as a server
@@ -86,7 +86,7 @@ public static class LicensingEndpoints
 
         var userRepo = services.GetRequiredService<IUserRepository>();
         var user = await userRepo.FindByIdAsync(session.UserId, cancellationToken).ConfigureAwait(false);
-        if (user is null || user.Role != UserRole.Owner)
+        if (user is null || user.Role != UserRole.OWNER)
             return Results.Json(new { error = "forbidden", required_role = "OWNER" }, statusCode: StatusCodes.Status403Forbidden);
 
         // State is read once from a snapshot, so all fields in the response come from the same

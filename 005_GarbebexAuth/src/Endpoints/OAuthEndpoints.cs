@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using Garbebex.Auth.OAuth;
-using Garbebex.Auth.Security;
 using Garbebex.Domain;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.Options;

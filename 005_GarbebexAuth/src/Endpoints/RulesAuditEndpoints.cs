@@ -33,7 +33,7 @@ public static class RulesAuditEndpoints
         var user = await users.FindByIdAsync(session.UserId, cancellationToken).ConfigureAwait(false);
         // The role is read from the stored user rather than the session, so a missing user or any
         // non-owner role gets 403.
-        if (user is null || user.Role != UserRole.Owner)
+        if (user is null || user.Role != UserRole.OWNER)
             return TypedResults.Json(new { error = "forbidden", expected = "OWNER" }, statusCode: 403);
 
         // Missing limit means 50, clamped to 1..500.
@@ -77,7 +77,7 @@ public static class RulesAuditEndpoints
             return Unauthorized();
 
         var user = await users.FindByIdAsync(session.UserId, cancellationToken).ConfigureAwait(false);
-        if (user is null || user.Role != UserRole.Owner)
+        if (user is null || user.Role != UserRole.OWNER)
             return TypedResults.Json(new { error = "forbidden", expected = "OWNER" }, statusCode: 403);
 
         var sw = System.Diagnostics.Stopwatch.StartNew();

@@ -17,9 +17,3 @@ public interface IOAuthStateStore
     Task<OAuthStateRecord?> ConsumeAsync(string state, CancellationToken cancellationToken);
 }
 
-/// <summary>
-/// Lo que se guarda y consume por <c>state</c>: machineId + code_verifier PKCE.
-/// </summary>
-public sealed record OAuthStateRecord(
-    string MachineId,
-    string CodeVerifier);
