@@ -80,11 +80,11 @@ public class App : Application
             // Blocks the UI thread until the server and stored session decide the first step,
             // because the main window must be chosen before this method returns.
             var step = resolver.ResolveAsync().GetAwaiter().GetResult();
-            if (step != WizardStep.Done)
+            if (step != WizardStep.None)
             {
                 // The callback may run off the UI thread, so window changes are posted to the
                 // dispatcher.
-                var wizardVm = new WizardHostViewModel(production, sessionStore, step, onCompleted: () =>
+                var wizardVm = new WizardHostViewModel(production, sessionStore, step, onWizardFinished: () =>
                 {
                     Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                     {

@@ -1,40 +1,5 @@
 namespace Garbebex.Desktop.Services;
 
-/// <summary>Outcome of one API call.</summary>
-public enum GarbebexApiOutcome
-{
-    /// <summary>2xx, decoded body present.</summary>
-    Ok,
-
-    TwoFactorRequired,
-
-    Unauthorized,
-
-    NotImplemented,
-
-    InvalidRequest,
-
-    Conflict,
-
-    RateLimited,
-
-    ServerError,
-
-    ChallengeAlreadyActive,
-
-    DeliveryNotAvailable,
-
-    PhaseChallengeRequired,
-
-    ChallengeVerified,
-
-    ChallengeIncorrect,
-
-    ChallengeRejected,
-
-    PhaseChallengeUnavailable,
-}
-
 /// <summary>
 /// Value is set only for Ok; error results carry ErrorCode and ErrorMessage instead, and either of
 /// these may be null.

@@ -147,7 +147,7 @@ public sealed partial class EmpresaAddViewModel : ObservableObject
                 new EmpresaCreateRequestDto(
                     Ruc.Trim(),
                     RazonSocial.Trim(),
-                    DomicilioFiscal: null),
+                    RegimenTributario: null),
                 ct).ConfigureAwait(true);
 
             // Any failed step returns early, leaving what earlier steps stored on the server;

@@ -235,7 +235,7 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
                     BuildFilter(),
                     WithSnippet,
                     Page,
-                    PageSize);
+                    PageSize, CancellationToken.None);
             }
             else
             {
@@ -243,10 +243,10 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
                     EmpresaSeleccionada.Id,
                     BuildFilter(),
                     Page,
-                    PageSize);
+                    PageSize, CancellationToken.None);
             }
 
-            if (result.Outcome == GarbebexApiOutcome.Success && result.Value is not null)
+            if (result.Outcome == GarbebexApiOutcome.Ok && result.Value is not null)
             {
                 Items = new ObservableCollection<XmlDocumentDto>(result.Value.Items);
                 Total = result.Value.Total;
@@ -308,7 +308,7 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
                 FechaHasta,
                 cts.Token);
 
-            if (result.Outcome != GarbebexApiOutcome.Success || result.Value is null)
+            if (result.Outcome != GarbebexApiOutcome.Ok || result.Value is null)
             {
                 // Conflict means a sync for this company and period is already queued. It gets its
                 // own message so the user waits instead of retrying straight away.
@@ -324,13 +324,13 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
             ActiveJob = new CceJobProgress(
                 JobId: result.Value.JobId,
                 EmpresaId: EmpresaSeleccionada.Id,
-                FechaDesde: FechaDesde.ToString("yyyy-MM-dd"),
-                FechaHasta: FechaHasta.ToString("yyyy-MM-dd"),
+                PeriodoInicio: FechaDesde.ToString("yyyy-MM-dd"),
+                PeriodoFin: FechaHasta.ToString("yyyy-MM-dd"),
                 Estado: result.Value.Estado,
                 ComprobantesDescargados: 0,
-                MensajeResultado: null,
-                IntentosSunat: 0,
-                UltimoErrorSunat: null,
+                TicketId: null,
+                FailCount: 0,
+                LastError: null,
                 CreatedAt: DateTimeOffset.UtcNow,
                 UpdatedAt: DateTimeOffset.UtcNow);
 
@@ -360,8 +360,8 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
         StatusMessage = "Generando ZIP...";
         try
         {
-            var result = await _archivoApi.ExportZipAsync(EmpresaSeleccionada.Id, BuildFilter(), targetPath);
-            StatusMessage = result.Outcome == GarbebexApiOutcome.Success
+            var result = await _archivoApi.ExportZipAsync(EmpresaSeleccionada.Id, BuildFilter(), targetPath, CancellationToken.None);
+            StatusMessage = result.Outcome == GarbebexApiOutcome.Ok
                 ? $"ZIP guardado en {targetPath} ({result.Value:N0} bytes)."
                 : HumanizeArchivoError.Map(result);
         }
@@ -379,8 +379,8 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
         StatusMessage = "Descargando XML...";
         try
         {
-            var result = await _archivoApi.DownloadXmlAsync(EmpresaSeleccionada.Id, ItemSeleccionado.Id, targetPath);
-            if (result.Outcome == GarbebexApiOutcome.Success)
+            var result = await _archivoApi.DownloadXmlAsync(EmpresaSeleccionada.Id, ItemSeleccionado.Id, targetPath, CancellationToken.None);
+            if (result.Outcome == GarbebexApiOutcome.Ok)
             {
                 StatusMessage = $"XML guardado en {targetPath} ({result.Value:N0} bytes).";
                 _toast?.Show(ToastSeverity.Success, "XML descargado");
@@ -422,8 +422,8 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
         IsLoading = true;
         try
         {
-            var result = await _api.ListEmpresasAsync();
-            if (result.Outcome == GarbebexApiOutcome.Success && result.Value is not null)
+            var result = await _api.ListEmpresasAsync(CancellationToken.None);
+            if (result.Outcome == GarbebexApiOutcome.Ok && result.Value is not null)
             {
                 Empresas = new ObservableCollection<EmpresaCreateResponseDto>(result.Value);
                 StatusMessage = $"{Empresas.Count} empresa(s) accesibles.";
@@ -508,7 +508,7 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
                     // overwritten by the older loop.
                     if (token.IsCancellationRequested) break;
 
-                    if (poll.Outcome == GarbebexApiOutcome.Success && poll.Value is not null)
+                    if (poll.Outcome == GarbebexApiOutcome.Ok && poll.Value is not null)
                     {
                         var snapshot = poll.Value;
                         var terminal = !snapshot.IsActive;

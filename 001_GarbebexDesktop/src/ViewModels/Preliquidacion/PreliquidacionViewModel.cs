@@ -245,7 +245,7 @@ public sealed partial class PreliquidacionViewModel : ObservableObject
     public async Task LoadEmpresasAsync(CancellationToken ct)
     {
         var r = await _garbebex.ListEmpresasAsync(ct).ConfigureAwait(true);
-        if (r.Outcome == GarbebexApiOutcome.Success && r.Value is not null)
+        if (r.Outcome == GarbebexApiOutcome.Ok && r.Value is not null)
         {
             Empresas = new ObservableCollection<EmpresaCreateResponseDto>(r.Value);
             StatusMessage = $"{Empresas.Count} empresa(s) cargada(s).";
@@ -269,13 +269,13 @@ public sealed partial class PreliquidacionViewModel : ObservableObject
         StatusMessage = "Calculando " + PeriodoTexto + "...";
         try
         {
-            // refrescar is always false here; the snapshot comes back from the server, and this
+            // force is always false here; the snapshot comes back from the server, and this
             // class never calculates the tax itself.
             var result = await _api.CalcularAsync(
-                EmpresaSeleccionada.Id, PeriodoTexto, refrescar: false, CancellationToken.None)
+                EmpresaSeleccionada.Id, PeriodoTexto, force: false, CancellationToken.None)
                 .ConfigureAwait(true);
 
-            if (result.Outcome == GarbebexApiOutcome.Success && result.Value is not null)
+            if (result.Outcome == GarbebexApiOutcome.Ok && result.Value is not null)
             {
                 ApplySnapshot(result.Value);
                 StatusMessage = $"Cálculo {result.Value.EventType ?? "OK"} — {PeriodoTexto}.";
@@ -310,7 +310,7 @@ public sealed partial class PreliquidacionViewModel : ObservableObject
         var result = await _api.ObtenerAsync(EmpresaSeleccionada.Id, PeriodoTexto, CancellationToken.None)
             .ConfigureAwait(true);
 
-        if (result.Outcome == GarbebexApiOutcome.Success && result.Value is not null)
+        if (result.Outcome == GarbebexApiOutcome.Ok && result.Value is not null)
         {
             ApplySnapshot(result.Value);
             StatusMessage = $"Snapshot de {PeriodoTexto} (calculado {result.Value.CalculadaAt:yyyy-MM-dd HH:mm}).";
@@ -340,7 +340,7 @@ public sealed partial class PreliquidacionViewModel : ObservableObject
         StatusMessage = "Guardando régimen " + elegido + "...";
         var result = await _garbebex.SetEmpresaRegimenAsync(
             EmpresaSeleccionada.Id, RegimenTributarioSeleccionado, CancellationToken.None).ConfigureAwait(true);
-        if (result.Outcome == GarbebexApiOutcome.Success)
+        if (result.Outcome == GarbebexApiOutcome.Ok)
         {
             _toast?.Show(ToastSeverity.Info, "Régimen actualizado a " + elegido + ". Recalculando...");
             // Recalcular el período visible para que el IGV refleje el régimen al toque.
@@ -365,7 +365,7 @@ public sealed partial class PreliquidacionViewModel : ObservableObject
         StatusMessage = "Guardando clasificación fiscal...";
         var result = await _garbebex.SetEmpresaClasificacionAsync(
             EmpresaSeleccionada.Id, rubro, region, CancellationToken.None).ConfigureAwait(true);
-        if (result.Outcome == GarbebexApiOutcome.Success)
+        if (result.Outcome == GarbebexApiOutcome.Ok)
         {
             _toast?.Show(ToastSeverity.Info, $"Clasificación actualizada (rubro {rubro ?? "—"}, región {region}). Recalculando...");
             if (CanCalcular()) await CalcularAsync().ConfigureAwait(true);
@@ -388,7 +388,7 @@ public sealed partial class PreliquidacionViewModel : ObservableObject
         StatusMessage = "Cargando compras del período " + periodo + "...";
         var result = await _garbebex.ListSireAsync(
             EmpresaSeleccionada.Id, periodo, "RCE", CancellationToken.None).ConfigureAwait(true);
-        if (result.Outcome == GarbebexApiOutcome.Success && result.Value is not null)
+        if (result.Outcome == GarbebexApiOutcome.Ok && result.Value is not null)
         {
             Compras = new ObservableCollection<CompraExclusionRow>(
                 result.Value.Select(r => new CompraExclusionRow
@@ -433,7 +433,7 @@ public sealed partial class PreliquidacionViewModel : ObservableObject
             var r = await _garbebex.PatchSireRecordAsync(
                 EmpresaSeleccionada.Id, compra.Id, "excluido_credito",
                 compra.Excluido ? "true" : "false", CancellationToken.None).ConfigureAwait(true);
-            if (r.Outcome != GarbebexApiOutcome.Success)
+            if (r.Outcome != GarbebexApiOutcome.Ok)
             {
                 SetError(HumanizePreliquidacionError.Map(r));
                 return;
@@ -458,7 +458,7 @@ public sealed partial class PreliquidacionViewModel : ObservableObject
         if (EmpresaSeleccionada is null) return;
         var result = await _api.ObtenerEventosAsync(
             EmpresaSeleccionada.Id, PeriodoTexto, CancellationToken.None).ConfigureAwait(true);
-        if (result.Outcome == GarbebexApiOutcome.Success && result.Value is not null)
+        if (result.Outcome == GarbebexApiOutcome.Ok && result.Value is not null)
         {
             Eventos = new ObservableCollection<PreliquidacionEventDto>(result.Value.Events);
         }

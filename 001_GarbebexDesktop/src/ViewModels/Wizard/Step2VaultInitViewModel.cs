@@ -52,7 +52,7 @@ public sealed partial class Step2VaultInitViewModel : ObservableObject
 
             // A Conflict with "already_initialized" is treated as success so a retry after init
             // succeeded but unlock failed can still proceed to unlock instead of stopping.
-            if (initResult.Outcome != GarbebexApiOutcome.Success
+            if (initResult.Outcome != GarbebexApiOutcome.Ok
                 && !(initResult.Outcome == GarbebexApiOutcome.Conflict && initResult.ErrorCode == "already_initialized"))
             {
                 ErrorMessage = MapInitError(initResult);
@@ -64,7 +64,7 @@ public sealed partial class Step2VaultInitViewModel : ObservableObject
             var unlockResult = await _api
                 .VaultUnlockPassphraseAsync(new VaultUnlockPassphraseRequestDto(RecoveryPassphrase), ct)
                 .ConfigureAwait(true);
-            if (unlockResult.Outcome != GarbebexApiOutcome.Success)
+            if (unlockResult.Outcome != GarbebexApiOutcome.Ok)
             {
                 ErrorMessage = MapUnlockError(unlockResult);
                 return;

@@ -60,7 +60,7 @@ public sealed partial class Step3PlanLicenciaViewModel : ObservableObject
 
             // A Success with no body is treated as an error, so the status check below never sees
             // a null Value.
-            if (result.Outcome != GarbebexApiOutcome.Success || result.Value is null)
+            if (result.Outcome != GarbebexApiOutcome.Ok || result.Value is null)
             {
                 ErrorMessage = MapIssueError(result);
                 return;

@@ -6,7 +6,7 @@ namespace Garbebex.Desktop.Views.Wizard;
 public partial class Step2VaultInitView : UserControl
 {
     /// <summary>
-    /// Form state, validation and submit come from bound WizardViewModel; no code-behind logic.
+    /// Form state, validation and submit come from bound Step2VaultInitViewModel; no code-behind logic.
     /// </summary>
     public Step2VaultInitView()
     {

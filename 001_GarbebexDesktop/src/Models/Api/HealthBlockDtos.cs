@@ -1,0 +1,19 @@
+using System.Text.Json.Serialization;
+
+namespace Garbebex.Desktop.Models.Api;
+
+/// <summary>
+/// Bloque <c>vault</c> de /health: "uninitialized", "sealed", "open" o "unknown".
+/// </summary>
+public sealed record VaultHealthDto
+{
+    [JsonPropertyName("status")] public string? Status { get; init; }
+}
+
+/// <summary>
+/// Bloque <c>registry</c> de /health: "ok", "never_registered", "degraded" o "disabled".
+/// </summary>
+public sealed record RegistryHealthDto
+{
+    [JsonPropertyName("status")] public string? Status { get; init; }
+}
