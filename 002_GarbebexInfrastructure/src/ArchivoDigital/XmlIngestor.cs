@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Garbebex.Domain.Entities;
-using Garbebex.Infrastructure.Pipeline;
 using Garbebex.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -153,10 +152,10 @@ public sealed class XmlIngestor : IXmlIngestor
 
             // ── 3. Verificación XMLDSig ──────────────────────────────────────
             var sigResult = _verifier.Verify(xmlBytes);
-            if (sigResult.Status != SignatureStatus.Ok)
+            if (sigResult.Status != SignatureStatus.Valid)
             {
                 // Malformed signatures are logged as invalid UBL, not as signature failures; any
-                // other non-Ok status becomes REJECT_INVALID_SIGNATURE.
+                // other non-Valid status becomes REJECT_INVALID_SIGNATURE.
                 var evType = sigResult.Status switch
                 {
                     SignatureStatus.CertUntrusted => "REJECT_CERT_UNTRUSTED",
@@ -344,7 +343,7 @@ public sealed class XmlIngestor : IXmlIngestor
 
         var sigResult = _verifier.Verify(xmlBytes);
 
-        if (sigResult.Status != SignatureStatus.Ok)
+        if (sigResult.Status != SignatureStatus.Valid)
         {
             var evType = sigResult.Status switch
             {

@@ -306,18 +306,18 @@ public sealed class PostgresAuthAuditLog :
             checked_++;
             var canonical = CanonicalPayloadFormatter.Canonicalize(ev);
             var expectedHash = ComputeSha256Hex(expectedPrev + canonical);
-            // Stops at the first row whose link or own hash does not match; CheckedCount then
+            // Stops at the first row whose link or own hash does not match; TotalChecked then
             // includes that row.
             if (ev.PrevHash != expectedPrev || ev.Hash != expectedHash)
             {
                 sw.Stop();
                 return new HashChainVerification(
                     Valid: false,
-                    CheckedCount: checked_,
-                    BrokenAtEventId: ev.Id,
+                    TotalChecked: checked_,
+                    BrokenAt: ev.Id,
                     ExpectedHash: expectedHash,
                     ActualHash: ev.Hash,
-                    DurationMs: sw.ElapsedMilliseconds);
+                    ElapsedMs: sw.ElapsedMilliseconds);
             }
             // The next row is checked against the stored hash, which at this point equals the
             // recomputed one.
@@ -326,11 +326,11 @@ public sealed class PostgresAuthAuditLog :
         sw.Stop();
         return new HashChainVerification(
             Valid: true,
-            CheckedCount: checked_,
-            BrokenAtEventId: null,
+            TotalChecked: checked_,
+            BrokenAt: null,
             ExpectedHash: null,
             ActualHash: null,
-            DurationMs: sw.ElapsedMilliseconds);
+            ElapsedMs: sw.ElapsedMilliseconds);
     }
 
     public Task<long> CountTotalAsync(CancellationToken cancellationToken)

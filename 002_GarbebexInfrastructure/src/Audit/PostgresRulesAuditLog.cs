@@ -328,12 +328,12 @@ SELECT id, event_type, payload::text, created_at, prev_hash, hash
             {
                 sw.Stop();
                 return new HashChainVerification(
-                    IsValid: false,
-                    CheckedCount: checkedCount,
-                    FirstBrokenId: ev.Id,
+                    Valid: false,
+                    TotalChecked: checkedCount,
+                    BrokenAt: ev.Id,
                     ExpectedHash: computed,
                     ActualHash: ev.Hash,
-                    DurationMs: sw.ElapsedMilliseconds);
+                    ElapsedMs: sw.ElapsedMilliseconds);
             }
             // After a valid row, its Hash becomes the link expected by the next row.
             expectedPrev = ev.Hash;
@@ -342,12 +342,12 @@ SELECT id, event_type, payload::text, created_at, prev_hash, hash
         // For an empty table, the count is 0 and ActualHash is null. Otherwise ActualHash is the
         // tail hash.
         return new HashChainVerification(
-            IsValid: true,
-            CheckedCount: checkedCount,
-            FirstBrokenId: null,
+            Valid: true,
+            TotalChecked: checkedCount,
+            BrokenAt: null,
             ExpectedHash: null,
             ActualHash: expectedPrev == GenesisPrevHash ? null : expectedPrev,
-            DurationMs: sw.ElapsedMilliseconds);
+            ElapsedMs: sw.ElapsedMilliseconds);
     }
 
     public async Task<long> CountTotalAsync(CancellationToken cancellationToken)
@@ -423,23 +423,23 @@ SELECT id, event_type, payload::text, created_at, prev_hash, hash
             {
                 sw.Stop();
                 return new HashChainVerification(
-                    IsValid: false,
-                    CheckedCount: count,
-                    FirstBrokenId: ev.Id,
+                    Valid: false,
+                    TotalChecked: count,
+                    BrokenAt: ev.Id,
                     ExpectedHash: computed,
                     ActualHash: ev.Hash,
-                    DurationMs: sw.ElapsedMilliseconds);
+                    ElapsedMs: sw.ElapsedMilliseconds);
             }
             expectedPrev = ev.Hash;
         }
         sw.Stop();
         return new HashChainVerification(
-            IsValid: true,
-            CheckedCount: count,
-            FirstBrokenId: null,
+            Valid: true,
+            TotalChecked: count,
+            BrokenAt: null,
             ExpectedHash: null,
             ActualHash: expectedPrev == GenesisPrevHash ? null : expectedPrev,
-            DurationMs: sw.ElapsedMilliseconds);
+            ElapsedMs: sw.ElapsedMilliseconds);
     }
 
     /// <summary>

@@ -321,15 +321,15 @@ public sealed class PostgresSolAuditLog : ISolAuditLog, IHashChainAuditLog<SolEv
             var canonical = Canonicalize(ev);
             var expectedHash = ComputeSha256Hex(expectedPrev + canonical);
             // The check fails on either a prev_hash that does not link to the prior row or a hash
-            // that does not match the row's own content. EventsVerified then counts the broken row
+            // that does not match the row's own content. TotalChecked then counts the broken row
             // too.
             if (ev.PrevHash != expectedPrev || ev.Hash != expectedHash)
             {
                 sw.Stop();
                 return new HashChainVerification(
-                    IsValid: false,
-                    EventsVerified: verified,
-                    FirstBrokenId: ev.Id,
+                    Valid: false,
+                    TotalChecked: verified,
+                    BrokenAt: ev.Id,
                     ExpectedHash: expectedHash,
                     ActualHash: ev.Hash,
                     ElapsedMs: sw.ElapsedMilliseconds);
@@ -342,9 +342,9 @@ public sealed class PostgresSolAuditLog : ISolAuditLog, IHashChainAuditLog<SolEv
 
         sw.Stop();
         return new HashChainVerification(
-            IsValid: true,
-            EventsVerified: verified,
-            FirstBrokenId: null,
+            Valid: true,
+            TotalChecked: verified,
+            BrokenAt: null,
             ExpectedHash: null,
             ActualHash: null,
             ElapsedMs: sw.ElapsedMilliseconds);

@@ -38,8 +38,8 @@ public sealed class OrchestratorPreliquidacionReader : IPreliquidacionDataReader
         var compras = res.Comprobantes.Where(c => c.TipoOperacion == TipoOperacion.Compra).ToList();
 
         return new PreliquidacionData(
-            ventas,
             compras,
+            ventas,
             PreliquidacionData.FuenteToString(res.Fuente),
             res.DesdeFallback);
     }

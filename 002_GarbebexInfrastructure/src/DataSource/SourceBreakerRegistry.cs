@@ -53,7 +53,7 @@ public sealed class SourceBreakerRegistry
     /// </summary>
     public IReadOnlyDictionary<string, string> HealthSnapshot() => new Dictionary<string, string>
     {
-        ["sire"] = For(Fuente.Sire).StatusLabel(),
-        ["cce"] = For(Fuente.Cce).StatusLabel(),
+        ["sire"] = For(Fuente.SunatSire).StatusLabel(),
+        ["cce"] = For(Fuente.SunatCce).StatusLabel(),
     };
 }

@@ -25,7 +25,7 @@ public sealed class SunatDirectaDataSource : IDataSource
         _db = db ?? throw new ArgumentNullException(nameof(db));
 
     /// <inheritdoc />
-    public Fuente Fuente => Fuente.SunatDirecta;
+    public Fuente Fuente => Fuente.SunatSire;
 
     /// <inheritdoc />
     public int Prioridad => PrioridadPrimaria;
@@ -77,7 +77,7 @@ public sealed class SunatDirectaDataSource : IDataSource
         var resultado = new List<ComprobanteEstandar>(compras.Count + ventas.Count);
 
         // A missing Total becomes 0, while Igv and the bases keep their nulls. Every record is
-        // marked Sana without any check here.
+        // marked ValidadoSunat without any check here.
         resultado.AddRange(compras.Select(r => new ComprobanteEstandar
         {
             TipoComprobante = r.TipoComprobante,
@@ -93,8 +93,8 @@ public sealed class SunatDirectaDataSource : IDataSource
             IgvDgng = r.IgvDgng,
             IgvDng = r.IgvDng,
             ExcluidoCredito = r.ExcluidoCredito,
-            Fuente = Fuente.SunatDirecta,
-            ValidationStatus = ValidationStatus.Sana
+            Fuente = Fuente.SunatSire,
+            ValidationStatus = ValidationStatus.ValidadoSunat
         }));
 
         // Sales fill RucReceptor and the exonerated and unaffected bases. They carry no issuer
@@ -112,8 +112,8 @@ public sealed class SunatDirectaDataSource : IDataSource
             BaseGravada = r.BaseImponibleGravada,
             BaseExonerada = r.BaseImponibleExonerada,
             BaseInafecta = r.BaseImponibleInafecta,
-            Fuente = Fuente.SunatDirecta,
-            ValidationStatus = ValidationStatus.Sana
+            Fuente = Fuente.SunatSire,
+            ValidationStatus = ValidationStatus.ValidadoSunat
         }));
 
         return resultado;

@@ -6,8 +6,8 @@ namespace Garbebex.Infrastructure.DataSource;
 /// <summary>
 /// Implementación de <see cref="IPreliquidacionDataReader"/>: lee los comprobantes
 /// SUNAT del período vía <see cref="SunatDirectaDataSource"/> y devuelve por separado
-/// las compras directas (<see cref="TipoOperacion.Gravada"/>) y los RxH
-/// (<see cref="TipoOperacion.CuartaCategoriaIgv"/>).
+/// las compras (<see cref="TipoOperacion.Compra"/>) y las ventas
+/// (<see cref="TipoOperacion.Venta"/>).
 /// </summary>
 public sealed class TablasDirectoPreliquidacionReader : IPreliquidacionDataReader
 {
@@ -31,12 +31,12 @@ public sealed class TablasDirectoPreliquidacionReader : IPreliquidacionDataReade
 
         // Receipts with any other TipoOperacion are left out of both lists.
         var directa = todos
-            .Where(c => c.TipoOperacion == TipoOperacion.Gravada)
+            .Where(c => c.TipoOperacion == TipoOperacion.Compra)
             .ToList();
         var rxH = todos
-            .Where(c => c.TipoOperacion == TipoOperacion.CuartaCategoriaIgv)
+            .Where(c => c.TipoOperacion == TipoOperacion.Venta)
             .ToList();
 
-        return new PreliquidacionData(directa, rxH, Fuente: "SIRE");
+        return new PreliquidacionData(directa, rxH, Fuente: "SIRE", DesdeFallback: false);
     }
 }

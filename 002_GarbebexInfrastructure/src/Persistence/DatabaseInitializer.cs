@@ -4,7 +4,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Garbebex.Infrastructure.Persistence.DependencyInjection;
+using static Garbebex.Infrastructure.DependencyInjection;
 
 namespace Garbebex.Infrastructure.Persistence;
 

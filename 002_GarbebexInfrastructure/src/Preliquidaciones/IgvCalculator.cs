@@ -73,11 +73,11 @@ public sealed class IgvCalculator : IIgvCalculator
         if (regimen == "NRUS")
         {
             return new IgvCalculationResult(
-                CreditoFiscalDelMes: 0m, IgvVentas: 0m, IgvAPagar: 0m, SaldoAFavor: 0m,
+                IgvCompras: 0m, IgvVentas: 0m, IgvAPagar: 0m, CreditoFiscal: 0m,
                 Observaciones: [new Observacion("IGV_NO_APLICA_NRUS",
                     "Nuevo RUS: no declara IGV mensual — su cuota fija es consolidada (sin crédito fiscal ni IGV a pagar).",
                     "INFO")],
-                ReglaNegocioVersionApplied: _rules.CurrentVersion, Fuente: "SIRE", DesdeFallback: false);
+                RulesVersionUsed: _rules.CurrentVersion, Fuente: "SIRE", DesdeFallback: false);
         }
 
         // Sales + purchases del período: FUENTE CONFIGURABLE
@@ -151,12 +151,12 @@ public sealed class IgvCalculator : IIgvCalculator
         var credDeducible = Math.Max(totalIgvCompras - tipoOp - credProporcionado, 0m);
 
         var periodoAnterior = periodo.AddMonths(-1);
-        // A missing prior row or a null CreditoFiscal counts as no carry-over. SingleOrDefault
+        // A missing prior row counts as no carry-over (SingleOrDefault gives 0). SingleOrDefault
         // throws if two rows share the company and period.
         var priorCredit = await _db.Preliquidaciones.AsNoTracking()
             .Where(p => p.EmpresaId == empresaId && p.Periodo == periodoAnterior)
             .Select(p => p.CreditoFiscal)
-            .SingleOrDefaultAsync(ct).ConfigureAwait(false) ?? 0m;
+            .SingleOrDefaultAsync(ct).ConfigureAwait(false);
 
         // Example: a credit of 50 this month plus 30 carried over, against IGV on sales of 100,
         // gives 80 available and 20 payable. At most one of payable or in favour is non-zero, and
@@ -211,12 +211,12 @@ public sealed class IgvCalculator : IIgvCalculator
         AgregarContextoFiscal(raRow?.Rubro, raRow?.RegionTributaria, observaciones);
 
         return new IgvCalculationResult(
-            CreditoFiscalDelMes: credDeducible,
+            IgvCompras: credDeducible,
             IgvVentas: igvVentas,
             IgvAPagar: igvAPagar,
-            SaldoAFavor: saldoAFavor,
+            CreditoFiscal: saldoAFavor,
             Observaciones: observaciones,
-            ReglaNegocioVersionApplied: _rules.CurrentVersion,
+            RulesVersionUsed: _rules.CurrentVersion,
             Fuente: fuente.Fuente,
             DesdeFallback: fuente.DesdeFallback);
     }

@@ -134,7 +134,7 @@ public sealed class PreliquidacionService : IPreliquidacionService
         if (key is null) return null;
 
         var rule = _rules.GetRule(key);
-        if (rule is null || rule.Kind != RuleValueKind.Date) return null;
+        if (rule is null || rule.Kind != RuleValueKind.Text) return null;
 
         return new Observacion(
             "VENCIMIENTO_DECLARACION",
@@ -187,8 +187,8 @@ public sealed class PreliquidacionService : IPreliquidacionService
             .ConfigureAwait(false);
 
         return CasillasComparador.Comparar(
-            igvVentas: igv.IgvVentas,
-            igvCompras: igv.IgvCompras,
+            calculadoIgvVentas: igv.IgvVentas,
+            calculadoIgvCompras: igv.IgvCompras,
             casillas: snapshot);
     }
 
@@ -285,8 +285,8 @@ public sealed class PreliquidacionService : IPreliquidacionService
             .ConfigureAwait(false);
 
         return CasillasComparador.Comparar(
-            igvVentas: igv.IgvVentas,
-            igvCompras: igv.IgvCompras,
+            calculadoIgvVentas: igv.IgvVentas,
+            calculadoIgvCompras: igv.IgvCompras,
             casillas: casillas);
     }
 

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using Garbebex.Auth.Rules.Exceptions;
 using Garbebex.Domain.Services;
+using Garbebex.Domain.Services.Rules;
 using Microsoft.Extensions.Logging;
 
 namespace Garbebex.Infrastructure.Rules;
@@ -477,7 +478,7 @@ public sealed class RulesEngineService : IRulesEngine, IDisposable
             ?? throw new RulesValidationException(
                 $"falta la regla core '{IgvGeneralRateKey}'");
 
-        if (igvRate.Kind != RuleValueKind.Decimal ||
+        if (igvRate.Kind != RuleValueKind.Number ||
             igvRate.AsDecimal < 0m || igvRate.AsDecimal > 100m)
         {
             throw new RulesValidationException(
@@ -492,7 +493,7 @@ public sealed class RulesEngineService : IRulesEngine, IDisposable
             }
 
             var retentionRate = ruleSet.Get(key)!;
-            if (retentionRate.Kind != RuleValueKind.Decimal ||
+            if (retentionRate.Kind != RuleValueKind.Number ||
                 retentionRate.AsDecimal < 0m || retentionRate.AsDecimal > 100m)
             {
                 throw new RulesValidationException(
@@ -517,7 +518,7 @@ public sealed class RulesEngineService : IRulesEngine, IDisposable
     private static bool IsIgvRateValid(RuleSet snapshot)
     {
         var igvRate = snapshot.Get(IgvGeneralRateKey);
-        if (igvRate is null || igvRate.Kind != RuleValueKind.Decimal)
+        if (igvRate is null || igvRate.Kind != RuleValueKind.Number)
         {
             return false;
         }
@@ -540,7 +541,7 @@ public sealed class RulesEngineService : IRulesEngine, IDisposable
             }
 
             var retentionRate = snapshot.Get(key)!;
-            if (retentionRate.Kind != RuleValueKind.Decimal ||
+            if (retentionRate.Kind != RuleValueKind.Number ||
                 retentionRate.AsDecimal < 0m || retentionRate.AsDecimal > 100m)
             {
                 return false;
@@ -650,7 +651,7 @@ public sealed class RulesEngineService : IRulesEngine, IDisposable
 
     private static string DescribeValue(RuleValue value) => value.Kind switch
     {
-        RuleValueKind.Decimal => value.AsDecimal.ToString(CultureInfo.InvariantCulture),
+        RuleValueKind.Number => value.AsDecimal.ToString(CultureInfo.InvariantCulture),
         RuleValueKind.Text => value.AsString!,
         RuleValueKind.StringList => $"[{value.AsStringList!.Count} items]",
         _ => "(desconocido)",

@@ -224,3 +224,149 @@ public static class RceRecordMapper
         return decimal.Parse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture);
     }
 }
+
+/// <summary>Comprobante de venta RVIE (libro 140000); montos como string decimal con punto.</summary>
+public sealed class ComprobanteVentaDto
+{
+    [JsonPropertyName("periodo")]
+    public string Periodo { get; init; } = string.Empty;
+
+    [JsonPropertyName("fecha_emision")]
+    public DateTimeOffset FechaEmision { get; init; }
+
+    [JsonPropertyName("numero_comprobante")]
+    public string NumeroComprobante { get; init; } = string.Empty;
+
+    [JsonPropertyName("tipo_comprobante")]
+    public string TipoComprobante { get; init; } = string.Empty;
+
+    [JsonPropertyName("ruc_cliente")]
+    public string? RucCliente { get; init; }
+
+    [JsonPropertyName("razon_social_cliente")]
+    public string? RazonSocialCliente { get; init; }
+
+    [JsonPropertyName("moneda")]
+    public string Moneda { get; init; } = string.Empty;
+
+    [JsonPropertyName("tipo_cambio")]
+    public string? TipoCambio { get; init; }
+
+    [JsonPropertyName("base_imponible_gravada")]
+    public string? BaseImponibleGravada { get; init; }
+
+    [JsonPropertyName("base_imponible_exonerada")]
+    public string? BaseImponibleExonerada { get; init; }
+
+    [JsonPropertyName("base_imponible_inafecta")]
+    public string? BaseImponibleInafecta { get; init; }
+
+    [JsonPropertyName("igv")]
+    public string? Igv { get; init; }
+
+    [JsonPropertyName("total")]
+    public string? Total { get; init; }
+
+    [JsonPropertyName("raw_line")]
+    public string RawLine { get; init; } = string.Empty;
+}
+
+/// <summary>Reporte de casillas F621 que SUNAT preliquida para el período.</summary>
+public sealed class ReporteCasillasDto
+{
+    /// <summary>Número de la DDJJ ya presentada; null si aún no se declaró.</summary>
+    [JsonPropertyName("num_ddjj")]
+    public string? NumDdjj { get; init; }
+
+    [JsonPropertyName("casillas")]
+    public List<CasillaReporteDto> Casillas { get; init; } = new();
+}
+
+/// <summary>Una casilla del reporte; montos como string decimal con punto.</summary>
+public sealed class CasillaReporteDto
+{
+    [JsonPropertyName("seccion")]
+    public string Seccion { get; init; } = string.Empty;
+
+    [JsonPropertyName("casilla")]
+    public string Casilla { get; init; } = string.Empty;
+
+    [JsonPropertyName("etiqueta")]
+    public string Etiqueta { get; init; } = string.Empty;
+
+    [JsonPropertyName("registro")]
+    public string? Registro { get; init; }
+
+    [JsonPropertyName("propuesta")]
+    public string? Propuesta { get; init; }
+
+    [JsonPropertyName("declarado")]
+    public string? Declarado { get; init; }
+
+    [JsonPropertyName("diferencia")]
+    public string? Diferencia { get; init; }
+}
+
+/// <summary>Conversión DTO de venta → <see cref="Garbebex.Domain.Entities.RvieRecord"/>.</summary>
+public static class RvieRecordMapper
+{
+    public static Garbebex.Domain.Entities.RvieRecord ToEntity(
+        ComprobanteVentaDto c,
+        Guid empresaId,
+        Guid importId,
+        DateTimeOffset createdAt)
+    {
+        return new Garbebex.Domain.Entities.RvieRecord
+        {
+            Id = Guid.NewGuid(),
+            EmpresaId = empresaId,
+            ImportId = importId,
+            PerTributario = c.Periodo,
+            NumeroComprobante = c.NumeroComprobante,
+            FechaEmision = DateOnly.FromDateTime(c.FechaEmision.UtcDateTime),
+            TipoComprobante = c.TipoComprobante,
+            RucCliente = string.IsNullOrWhiteSpace(c.RucCliente) ? null : c.RucCliente,
+            RazonSocialCliente = string.IsNullOrWhiteSpace(c.RazonSocialCliente) ? null : c.RazonSocialCliente,
+            Moneda = c.Moneda,
+            TipoCambio = RceRecordMapper.ParseDecimal(c.TipoCambio),
+            BaseImponibleGravada = RceRecordMapper.ParseDecimal(c.BaseImponibleGravada),
+            BaseImponibleExonerada = RceRecordMapper.ParseDecimal(c.BaseImponibleExonerada),
+            BaseImponibleInafecta = RceRecordMapper.ParseDecimal(c.BaseImponibleInafecta),
+            Igv = RceRecordMapper.ParseDecimal(c.Igv),
+            Total = RceRecordMapper.ParseDecimal(c.Total),
+            RawLine = c.RawLine,
+            CreatedAt = createdAt,
+        };
+    }
+}
+
+/// <summary>
+/// Conversión del reporte de casillas → filas <see cref="Garbebex.Domain.Entities.PreliquidacionCasilla"/>
+/// del período (<paramref name="periodo"/> en yyyyMM → día 1 del mes). Monto ausente → 0.
+/// </summary>
+public static class PreliquidacionCasillaMapper
+{
+    public static List<Garbebex.Domain.Entities.PreliquidacionCasilla> ToEntities(
+        ReporteCasillasDto reporte,
+        Guid empresaId,
+        string periodo,
+        DateTimeOffset capturadaAt)
+    {
+        var mes = DateOnly.ParseExact(periodo + "01", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
+        return reporte.Casillas.Select(c => new Garbebex.Domain.Entities.PreliquidacionCasilla
+        {
+            Id = Guid.NewGuid(),
+            EmpresaId = empresaId,
+            Periodo = mes,
+            Seccion = c.Seccion,
+            Casilla = c.Casilla,
+            Etiqueta = c.Etiqueta,
+            Registro = RceRecordMapper.ParseDecimal(c.Registro) ?? 0m,
+            Propuesta = RceRecordMapper.ParseDecimal(c.Propuesta) ?? 0m,
+            Declarado = RceRecordMapper.ParseDecimal(c.Declarado) ?? 0m,
+            Diferencia = RceRecordMapper.ParseDecimal(c.Diferencia) ?? 0m,
+            NumDdjj = reporte.NumDdjj,
+            CapturadaAt = capturadaAt,
+        }).ToList();
+    }
+}

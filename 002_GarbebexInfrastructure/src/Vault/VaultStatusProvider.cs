@@ -66,15 +66,15 @@ public sealed class VaultStatusProvider : IVaultStatusProvider
         // Once a salt exists, the status comes only from the in-memory unlock flag and never from
         // the database.
         var status = _solVault.IsUnlocked
-            ? VaultStatus.Open
-            : VaultStatus.Sealed;
+            ? VaultStatus.Ok
+            : VaultStatus.Locked;
 
         // sealed_at: tomado de VaultConfig; null si nunca hubo seal persistido.
         var sealedAt = config.SealedAt;
 
         // unlock_via: leído del último sol_event de unlock. null si vault está sellado
         // o si la lectura falla.
-        string? unlockVia = status == VaultStatus.Open
+        string? unlockVia = status == VaultStatus.Ok
             ? await GetLastUnlockViaAsync(cancellationToken).ConfigureAwait(false)
             : null;
 
@@ -149,7 +149,7 @@ public sealed class VaultStatusProvider : IVaultStatusProvider
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Probe del TPM falló en /health — se reporta status unknown.");
-            return new VaultTpmInfo(false, "unknown");
+            return new VaultTpmInfo(false, "unknown", null);
         }
 
         var sealedAt = config?.SealedAt;
@@ -158,16 +158,16 @@ public sealed class VaultStatusProvider : IVaultStatusProvider
         switch (cap.Status)
         {
             case TpmCapabilityStatus.NotPresent:
-                return new VaultTpmInfo(false, "not_present");
+                return new VaultTpmInfo(false, "not_present", null);
 
-            case TpmCapabilityStatus.DisabledInFirmware:
-                return new VaultTpmInfo(false, "disabled");
+            case TpmCapabilityStatus.Disabled:
+                return new VaultTpmInfo(false, "disabled", null);
 
-            case TpmCapabilityStatus.Version10Unsupported:
-                return new VaultTpmInfo(false, "version_10");
+            case TpmCapabilityStatus.Version10:
+                return new VaultTpmInfo(false, "version_10", null);
 
-            case TpmCapabilityStatus.Err:
-                return new VaultTpmInfo(false, "provider_unavailable");
+            case TpmCapabilityStatus.ProviderUnavailable:
+                return new VaultTpmInfo(false, "provider_unavailable", null);
 
             case TpmCapabilityStatus.Available:
             // The default case shares the Available branch, so any capability status without its

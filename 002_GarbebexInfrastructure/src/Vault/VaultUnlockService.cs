@@ -279,14 +279,14 @@ public sealed class VaultUnlockService : IVaultUnlockService
             // This outcome is also returned when the vault was already unlocked before this
             // request.
             return new VaultUnlockVerifyResponse(
-                OutcomeCode: "unlocked", VaultUnlocked: true);
+                Status: "unlocked", TpmUsed: true);
         }
 
         _logger.LogInformation(
             "Vault-unlock verify OK pero sin TPM — requiere passphrase. challenge_id={ChallengeId}",
             challenge.Id);
         return new VaultUnlockVerifyResponse(
-            OutcomeCode: "requires_passphrase", VaultUnlocked: false);
+            Status: "requires_passphrase", TpmUsed: false);
     }
 
     /// <summary>

@@ -18,13 +18,12 @@ public sealed class WmiTpmAvailabilityProbe : ITpmAvailabilityProbe
 
     public VaultTpmInfo Probe()
     {
-        // Availability is never queried; every call returns the same result with no check time.
+        // Availability is never queried; every call returns the same result.
         _logger.LogDebug("TPM probe stub (STORY-0020). Real detection en STORY-0022.");
-        // Available is always false and Status is "not_probed", with no failure reason.
+        // Available is always false and Status is "not_probed", with no provider name.
         return new VaultTpmInfo(
             Available: false,
             Status: "not_probed",
-            FailureReason: null,
-            CheckedAt: null);
+            ProviderName: null);
     }
 }

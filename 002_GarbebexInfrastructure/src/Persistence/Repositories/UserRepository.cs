@@ -94,7 +94,7 @@ public sealed class UserRepository : IUserRepository
     /// </summary>
     public Task<bool> AnyOwnerExistsAsync(CancellationToken cancellationToken)
         => _db.Users.AnyAsync(
-            u => u.Role == Garbebex.Domain.UserRole.Owner && u.IsActive && u.Id != SystemUserId,
+            u => u.Role == Garbebex.Domain.UserRole.OWNER && u.IsActive && u.Id != SystemUserId,
             cancellationToken);
 
     private static bool IsUniqueViolation(DbUpdateException ex)

@@ -14,9 +14,9 @@ public sealed class UnavailableTpmSealProvider : ITpmSealProvider
     public Task<TpmCapability> ProbeAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        // The probe always reports NotSupported, which callers such as TryTpmUnsealAsync use to
+        // The probe always reports NotPresent, which callers such as TryTpmUnsealAsync use to
         // skip unseal.
-        return Task.FromResult(TpmCapability.Unavailable(TpmCapabilityStatus.NotSupported));
+        return Task.FromResult(TpmCapability.Unavailable(TpmCapabilityStatus.NotPresent));
     }
 
     public Task<byte[]> SealAsync(byte[] payload, IReadOnlyDictionary<int, byte[]> pcrPolicy, CancellationToken cancellationToken)

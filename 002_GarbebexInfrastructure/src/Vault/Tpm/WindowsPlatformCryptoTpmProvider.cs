@@ -93,7 +93,7 @@ public sealed class WindowsPlatformCryptoTpmProvider : ITpmSealProvider
         {
             _logger.LogWarning(
                 "TPM versión {Version} (< 2.0) — no usable para EPIC-003.", info.TpmVersion);
-            return TpmCapability.Unavailable(TpmCapabilityStatus.UnsupportedVersion);
+            return TpmCapability.Unavailable(TpmCapabilityStatus.Version10);
         }
 
         // 2) NCrypt open: if it fails, the driver exists but the Platform Crypto Provider
@@ -103,14 +103,14 @@ public sealed class WindowsPlatformCryptoTpmProvider : ITpmSealProvider
         {
             var status = NCryptInterop.NCryptOpenStorageProvider(
                 out provider,
-                NCryptInterop.MS_PLATFORM_CRYPTO_PROVIDER,
+                NCryptInterop.MicrosoftPlatformCryptoProvider,
                 0);
 
             if (status != NCryptInterop.ERROR_SUCCESS || provider == null || provider.IsInvalid)
             {
                 _logger.LogWarning(
                     "NCryptOpenStorageProvider('{Provider}') falló (0x{Status:X8}) — Platform Crypto Provider no disponible.",
-                    NCryptInterop.MS_PLATFORM_CRYPTO_PROVIDER,
+                    NCryptInterop.MicrosoftPlatformCryptoProvider,
                     status);
                 return TpmCapability.Unavailable(TpmCapabilityStatus.ProviderUnavailable);
             }
@@ -131,12 +131,12 @@ public sealed class WindowsPlatformCryptoTpmProvider : ITpmSealProvider
 
             _logger.LogInformation(
                 "TPM 2.0 disponible. Provider='{Provider}', PCRs leídos={Count}.",
-                NCryptInterop.MS_PLATFORM_CRYPTO_PROVIDER,
+                NCryptInterop.MicrosoftPlatformCryptoProvider,
                 pcrs.Count);
 
             return new TpmCapability(
                 TpmCapabilityStatus.Available,
-                NCryptInterop.MS_PLATFORM_CRYPTO_PROVIDER,
+                NCryptInterop.MicrosoftPlatformCryptoProvider,
                 "2.0",
                 pcrs);
         }
@@ -185,7 +185,7 @@ public sealed class WindowsPlatformCryptoTpmProvider : ITpmSealProvider
             CheckStatus(
                 NCryptInterop.NCryptOpenStorageProvider(
                     out provider,
-                    NCryptInterop.MS_PLATFORM_CRYPTO_PROVIDER,
+                    NCryptInterop.MicrosoftPlatformCryptoProvider,
                     0),
                 nameof(NCryptInterop.NCryptOpenStorageProvider));
 
@@ -194,7 +194,7 @@ public sealed class WindowsPlatformCryptoTpmProvider : ITpmSealProvider
                 NCryptInterop.NCryptCreatePersistedKey(
                     provider,
                     out key,
-                    NCryptInterop.NCRYPT_RSA_ALGORITHM,
+                    NCryptInterop.BCRYPT_RSA_ALGORITHM,
                     keyName,
                     0,
                     0x00000080), // NCRYPT_OVERWRITE_KEY_FLAG
@@ -257,7 +257,7 @@ public sealed class WindowsPlatformCryptoTpmProvider : ITpmSealProvider
             CheckStatus(
                 NCryptInterop.NCryptOpenStorageProvider(
                     out provider,
-                    NCryptInterop.MS_PLATFORM_CRYPTO_PROVIDER,
+                    NCryptInterop.MicrosoftPlatformCryptoProvider,
                     0),
                 nameof(NCryptInterop.NCryptOpenStorageProvider));
 
@@ -358,7 +358,7 @@ public sealed class WindowsPlatformCryptoTpmProvider : ITpmSealProvider
             CheckStatus(
                 NCryptInterop.NCryptOpenStorageProvider(
                     out provider,
-                    NCryptInterop.MS_PLATFORM_CRYPTO_PROVIDER,
+                    NCryptInterop.MicrosoftPlatformCryptoProvider,
                     0),
                 nameof(NCryptInterop.NCryptOpenStorageProvider));
 

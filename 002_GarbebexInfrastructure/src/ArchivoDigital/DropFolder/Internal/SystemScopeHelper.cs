@@ -3,6 +3,7 @@ using Garbebex.Infrastructure.Persistence;
 
 [assembly: InternalsVisibleTo("Garbebex.Worker")]
 [assembly: InternalsVisibleTo("Garbebex.Infrastructure.Tests")]
+[assembly: InternalsVisibleTo("Garbebex.Server")]
 
 namespace Garbebex.Infrastructure.ArchivoDigital.DropFolder.Internal;
 
