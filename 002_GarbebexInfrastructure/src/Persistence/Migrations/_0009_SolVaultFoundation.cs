@@ -57,7 +57,7 @@ namespace Garbebex.Infrastructure.Persistence.Migrations
                 {
                     user_id = table.Column<Guid>(type: "uuid", nullable: false),
                     empresa_id = table.Column<Guid>(type: "uuid", nullable: false),
-                    granted_by_user_id = table.Column<string>(type: "text", nullable: false),
+                    role = table.Column<string>(type: "text", nullable: false),
                     valid_from = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false, defaultValueSql: "now()"),
                     valid_until = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: true),
                     created_at = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false, defaultValueSql: "now()")
@@ -69,8 +69,8 @@ namespace Garbebex.Infrastructure.Persistence.Migrations
                     table.PrimaryKey("PK_user_empresa_access", x => new { x.user_id, x.empresa_id });
                 });
 
-            // Password material is stored only as ciphertext, IV and tag. dek_version starts at 1
-            // and marks which data key encrypted the blob.
+            // Password material is stored only as ciphertext, IV and tag. kek_version starts at 1
+            // and marks which key version encrypted the blob.
             migrationBuilder.CreateTable(
                 name: "sol_credentials",
                 schema: "garbebex_core",
@@ -79,11 +79,11 @@ namespace Garbebex.Infrastructure.Persistence.Migrations
                     id = table.Column<Guid>(type: "uuid", nullable: false, defaultValueSql: "gen_random_uuid()"),
                     empresa_id = table.Column<Guid>(type: "uuid", nullable: false),
                     ruc = table.Column<string>(type: "character varying(11)", maxLength: 11, nullable: false),
-                    sol_user = table.Column<string>(type: "text", nullable: false),
-                    encrypted_password_blob = table.Column<byte[]>(type: "bytea", nullable: true),
+                    usuario_sol = table.Column<string>(type: "text", nullable: false),
+                    clave_cifrada = table.Column<byte[]>(type: "bytea", nullable: true),
                     iv = table.Column<byte[]>(type: "bytea", nullable: true),
                     auth_tag = table.Column<byte[]>(type: "bytea", nullable: true),
-                    dek_version = table.Column<int>(type: "integer", nullable: false, defaultValue: 1),
+                    kek_version = table.Column<int>(type: "integer", nullable: false, defaultValue: 1),
                     created_at = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false, defaultValueSql: "now()"),
                     updated_at = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: true),
                     deleted_at = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: true)
@@ -123,16 +123,16 @@ namespace Garbebex.Infrastructure.Persistence.Migrations
                     event_type = table.Column<string>(type: "text", nullable: false),
                     empresa_id = table.Column<Guid>(type: "uuid", nullable: true),
                     user_id = table.Column<Guid>(type: "uuid", nullable: true),
-                    ip_address = table.Column<string>(type: "text", nullable: true),
+                    operation = table.Column<string>(type: "text", nullable: true),
                     payload = table.Column<string>(type: "jsonb", nullable: false),
                     created_at = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false, defaultValueSql: "now()"),
                     hash = table.Column<string>(type: "text", nullable: false),
-                    previous_hash = table.Column<string>(type: "text", nullable: false)
+                    prev_hash = table.Column<string>(type: "text", nullable: false)
                 },
                 constraints: table =>
                 {
                     // Rows are insert-only; a trigger further down rejects every UPDATE and
-                    // DELETE. hash and previous_hash link each row to the one before it, so
+                    // DELETE. hash and prev_hash link each row to the one before it, so
                     // changing or removing a row breaks the chain.
                     table.PrimaryKey("PK_sol_events", x => x.id);
                     // This list is the full set of event types. Inserting an event with a new type
@@ -157,8 +157,8 @@ namespace Garbebex.Infrastructure.Persistence.Migrations
                         onDelete: ReferentialAction.SetNull);
                 });
 
-            // This table holds the single vault settings row. verification_message defaults to a
-            // fixed text, and tpm_version and initialized_at get defaults, so a bare insert with
+            // This table holds the single vault settings row. hkdf_info defaults to a
+            // fixed text, and kek_version and created_at get defaults, so a bare insert with
             // only defaults succeeds.
             migrationBuilder.CreateTable(
                 name: "vault_config",
@@ -167,17 +167,17 @@ namespace Garbebex.Infrastructure.Persistence.Migrations
                 {
                     id = table.Column<Guid>(type: "uuid", nullable: false, defaultValueSql: "'00000000-0000-0000-0000-000000000000'::uuid"),
                     kek_salt = table.Column<byte[]>(type: "bytea", nullable: true),
-                    verification_message = table.Column<string>(type: "text", nullable: false, defaultValue: "garbebex-sol-vault-v1"),
-                    verification_blob = table.Column<byte[]>(type: "bytea", nullable: true),
-                    tpm_sealed_at = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: true),
-                    tpm_metadata = table.Column<string>(type: "jsonb", nullable: true),
+                    hkdf_info = table.Column<string>(type: "text", nullable: false, defaultValue: "garbebex-sol-vault-v1"),
+                    tpm_seal_blob = table.Column<byte[]>(type: "bytea", nullable: true),
+                    sealed_at = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: true),
+                    pcr_baseline = table.Column<string>(type: "jsonb", nullable: true),
                     recovery_passphrase_hash = table.Column<string>(type: "text", nullable: true),
                     recovery_salt = table.Column<byte[]>(type: "bytea", nullable: true),
                     recovery_kek_blob = table.Column<byte[]>(type: "bytea", nullable: true),
                     recovery_kek_iv = table.Column<byte[]>(type: "bytea", nullable: true),
                     recovery_kek_tag = table.Column<byte[]>(type: "bytea", nullable: true),
-                    tpm_version = table.Column<int>(type: "integer", nullable: false, defaultValue: 1),
-                    initialized_at = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false, defaultValueSql: "now()"),
+                    kek_version = table.Column<int>(type: "integer", nullable: false, defaultValue: 1),
+                    created_at = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false, defaultValueSql: "now()"),
                     updated_at = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: true)
                 },
                 constraints: table =>
@@ -203,7 +203,7 @@ namespace Garbebex.Infrastructure.Persistence.Migrations
                     table.CheckConstraint("ck_vault_config_recovery_all_or_none", "(recovery_passphrase_hash IS NULL AND recovery_salt IS NULL AND recovery_kek_blob IS NULL AND recovery_kek_iv IS NULL AND recovery_kek_tag IS NULL) OR (recovery_passphrase_hash IS NOT NULL AND recovery_salt IS NOT NULL AND recovery_kek_blob IS NOT NULL AND recovery_kek_iv IS NOT NULL AND recovery_kek_tag IS NOT NULL)");
                 });
 
-            // The log is insert-only through a trigger further down, and hash/previous_hash chain
+            // The log is insert-only through a trigger further down, and hash_propio/hash_anterior chain
             // its rows like sol_events. perfil_id has no foreign key, so any uuid or null is
             // accepted.
             migrationBuilder.CreateTable(
@@ -215,12 +215,12 @@ namespace Garbebex.Infrastructure.Persistence.Migrations
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     perfil_id = table.Column<Guid>(type: "uuid", nullable: true),
                     empresa_id = table.Column<Guid>(type: "uuid", nullable: true),
-                    action = table.Column<string>(type: "text", nullable: false),
-                    resource_type = table.Column<string>(type: "jsonb", nullable: false),
-                    ip_address = table.Column<IPAddress>(type: "inet", nullable: true),
+                    accion = table.Column<string>(type: "text", nullable: false),
+                    detalle = table.Column<string>(type: "jsonb", nullable: false),
+                    ip_origen = table.Column<IPAddress>(type: "inet", nullable: true),
                     ocurrido_en = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false, defaultValueSql: "now()"),
-                    hash = table.Column<string>(type: "text", nullable: false),
-                    previous_hash = table.Column<string>(type: "text", nullable: false)
+                    hash_propio = table.Column<string>(type: "text", nullable: false),
+                    hash_anterior = table.Column<string>(type: "text", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -17,24 +17,24 @@ namespace Garbebex.Infrastructure.Persistence.Migrations
         protected override void Up(global::Microsoft.EntityFrameworkCore.Migrations.MigrationBuilder migrationBuilder)
         {
             // Money columns are numeric(15,2): up to 13 integer digits and 2 decimals, for example
-            // 9999999999999.99. porcentaje_aplicado is numeric(8,4), at most 9999.9999, and may be
+            // 9999999999999.99. coeficiente_renta is numeric(8,4), at most 9999.9999, and may be
             // null.
             migrationBuilder.CreateTable(name: "preliquidaciones", schema: "garbebex_core", columns: table => new
             {
                 id = table.Column<global::System.Guid>(type: "uuid", nullable: false, defaultValueSql: "gen_random_uuid()"),
                 empresa_id = table.Column<global::System.Guid>(type: "uuid", nullable: false),
                 periodo = table.Column<global::System.DateOnly>(type: "date", nullable: false),
-                ingresos_total = table.Column<decimal>(type: "numeric(15,2)", nullable: false),
-                gastos_aceptados = table.Column<decimal>(type: "numeric(15,2)", nullable: false),
-                rli_determinada = table.Column<decimal>(type: "numeric(15,2)", nullable: false),
-                impuesto_renta_estimado = table.Column<decimal>(type: "numeric(15,2)", nullable: false),
-                porcentaje_aplicado = table.Column<decimal>(type: "numeric(8,4)", nullable: true),
+                igv_compras = table.Column<decimal>(type: "numeric(15,2)", nullable: false),
+                igv_ventas = table.Column<decimal>(type: "numeric(15,2)", nullable: false),
+                credito_fiscal = table.Column<decimal>(type: "numeric(15,2)", nullable: false),
+                renta_pago_a_cuenta = table.Column<decimal>(type: "numeric(15,2)", nullable: false),
+                coeficiente_renta = table.Column<decimal>(type: "numeric(8,4)", nullable: true),
                 regimen_renta = table.Column<string>(type: "text", nullable: false),
-                numero_preliquidacion = table.Column<string>(type: "text", nullable: false, defaultValue: "SIRE"),
-                fecha_generacion = table.Column<string>(type: "text", nullable: true),
-                justificaciones_gastos_ingresos = table.Column<string>(type: "jsonb", nullable: false, defaultValueSql: "'[]'::jsonb"),
-                created_at = table.Column<global::System.DateTimeOffset>(type: "timestamp with time zone", nullable: false, defaultValueSql: "now()"),
-                deleted_at = table.Column<global::System.Guid>(type: "uuid", nullable: true)
+                fuente = table.Column<string>(type: "text", nullable: false, defaultValue: "SIRE"),
+                rules_version_used = table.Column<string>(type: "text", nullable: true),
+                observaciones = table.Column<string>(type: "jsonb", nullable: false, defaultValueSql: "'[]'::jsonb"),
+                calculada_at = table.Column<global::System.DateTimeOffset>(type: "timestamp with time zone", nullable: false, defaultValueSql: "now()"),
+                calculada_by = table.Column<global::System.Guid>(type: "uuid", nullable: true)
             },
             constraints: table =>
             {
@@ -63,11 +63,11 @@ namespace Garbebex.Infrastructure.Persistence.Migrations
                 empresa_id = table.Column<global::System.Guid>(type: "uuid", nullable: false),
                 preliquidacion_id = table.Column<global::System.Guid>(type: "uuid", nullable: true),
                 event_type = table.Column<string>(type: "text", nullable: false),
-                payload = table.Column<string>(type: "jsonb", nullable: false),
+                metadata = table.Column<string>(type: "jsonb", nullable: false),
                 prev_hash = table.Column<byte[]>(type: "bytea", nullable: false),
                 curr_hash = table.Column<byte[]>(type: "bytea", nullable: false),
                 created_at = table.Column<global::System.DateTimeOffset>(type: "timestamp with time zone", nullable: false, defaultValueSql: "now()"),
-                actor_user_id = table.Column<global::System.Guid>(type: "uuid", nullable: true)
+                created_by = table.Column<global::System.Guid>(type: "uuid", nullable: true)
             },
             constraints: table =>
             {
