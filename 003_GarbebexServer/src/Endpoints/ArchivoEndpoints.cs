@@ -92,7 +92,7 @@ public static class ArchivoEndpoints
             MontoMax: montoMax,
             Moneda: moneda,
             SignatureStatus: signatureStatus.Count > 0 ? signatureStatus : null,
-            Q: q);
+            FullText: q);
 
         // Validation runs before any database access, so invalid filters never reach BuildQuery.
         var validationErrors = ArchivoQueryValidator.Validate(query_);
@@ -847,7 +847,7 @@ public static class ArchivoEndpoints
             MontoMax: montoMax,
             Moneda: moneda,
             SignatureStatus: ArchivoQuery.SignatureStatusDefault,
-            Q: null);
+            FullText: null);
 
         var validationErrors = ArchivoQueryValidator.Validate(query_);
         if (validationErrors.Count > 0)

@@ -158,14 +158,14 @@ public static class HealthEndpoint
             var authHealth = authHealthCheck.Build();
 
             var registryHealth = new RegistryHealth(
-                Registered: registryStatus,
+                Status: registryStatus,
                 LastHeartbeatAt: registryState.LastHeartbeatAt,
                 SecondsSinceLastHeartbeat: secondsSinceLastHeartbeat);
 
             // Story 2.3: licensing sub-block
             var licStatus = licensingState.Current;
             var licensingHealth = new LicensingHealth(
-                State: licStatus.State,
+                Status: licStatus.State,
                 Plan: licStatus.Plan,
                 ExpiresAt: licStatus.ExpiresAt,
                 DaysUntilExpiry: licStatus.DaysUntilExpiry,
@@ -192,8 +192,7 @@ public static class HealthEndpoint
                 DevicesRegistered: devicesRegistered,
                 PendingChallenges: pendingChallenges);
 
-            // Although the property is named Events24h, this is the total count from
-            // CountTotalAsync, and it is 0 on failure.
+            // This is the total count from CountTotalAsync, and it is 0 on failure.
             var auditTotal = 0L;
             try
             {
@@ -206,8 +205,8 @@ public static class HealthEndpoint
 
             var auditHealth = new AuditHealth(
                 Status: "operational",
-                Events24h: auditTotal,
-                Chain: "not_verified");
+                TotalEvents: auditTotal,
+                ChainValid: "not_verified");
 
             // Story 3.4 Adjust 3: sol_audit_log sub-block
             var solAuditTotal = 0L;
@@ -236,7 +235,7 @@ public static class HealthEndpoint
                     // the verification throws, the catch below reports "not_verified" and the 24h
                     // cache stays unchanged, so the next request tries again.
                     var verification = await ((IHashChainAuditLog<Domain.Entities.SolEvent>)solAuditLog)
-                        .VerifyChainAsync(ct: ct).ConfigureAwait(false);
+                        .VerifyChainAsync(maxEvents: null, cancellationToken: ct).ConfigureAwait(false);
                     // The timestamp is written only after verification finishes. Two requests
                     // arriving together can therefore both verify; the lock keeps the valid flag
                     // and its timestamp consistent with each other but does not prevent duplicate
@@ -314,9 +313,9 @@ public static class HealthEndpoint
             {
                 // The summary covers the last 24 hours, with at most 10 recent entries.
                 var summary = await errorStore.GetSummaryAsync(
-                    n: 10, window: TimeSpan.FromHours(24), ct: ct).ConfigureAwait(false);
+                    last: 10, window: TimeSpan.FromHours(24), cancellationToken: ct).ConfigureAwait(false);
                 errorsHealth = new ErrorsHealth(
-                    Total: summary.TotalRecent,
+                    TotalLast24h: summary.TotalRecent,
                     Last: [.. summary.Last.Select(e => new ErrorsHealthItem(
                         e.OccurredAt, e.Level, e.Source, e.MessageRedacted, e.Count))]);
             }
@@ -345,7 +344,7 @@ public static class HealthEndpoint
                 Registry: registryHealth,
                 Licensing: licensingHealth,
                 Vault: vaultHealth,
-                Audit: new TopLevelAuditHealth(SolAudit: solAuditHealth),
+                Audit: new TopLevelAuditHealth(Sol: solAuditHealth),
                 Rules: rulesHealth,
                 Errors: errorsHealth,
                 Sources: sourcesHealth);
@@ -386,7 +385,7 @@ public static class HealthEndpoint
         {
             status = "updating";
         }
-        else if (rulesHealthMonitor.LastOutcome == RulesHealthOutcome.Rollback)
+        else if (rulesHealthMonitor.LastOutcome == RulesHealthOutcome.RolledBack)
         {
             status = "rollback";
         }

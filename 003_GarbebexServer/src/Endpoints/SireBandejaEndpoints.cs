@@ -3,19 +3,18 @@ using System.Globalization;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Channels;
 using Garbebex.Auth;
 using Garbebex.Auth.Endpoints;
 using Garbebex.Domain.Entities;
 using Garbebex.Infrastructure.Export;
 using Garbebex.Infrastructure.Persistence;
 using Garbebex.Infrastructure.Sire;
+using Garbebex.Server.Endpoints.Archivo;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using StackExchange.Redis;
 
 namespace Garbebex.Server.Endpoints;
 
@@ -614,59 +613,8 @@ public static class SireBandejaEndpoints
             return;
         }
 
-        IConnectionMultiplexer? redis = services.GetService<IConnectionMultiplexer>();
-        if (redis is null)
-        {
-            await Results
-                .Json(new { error = "sse_no_disponible", message = "Redis no está configurado" },
-                      statusCode: StatusCodes.Status503ServiceUnavailable)
-                .ExecuteAsync(httpCtx).ConfigureAwait(false);
-            return;
-        }
-
-        // These headers must be set before the first body write, because that write sends them.
-        httpCtx.Response.Headers.ContentType = "text/event-stream";
-        httpCtx.Response.Headers.CacheControl = "no-cache";
-        // nginx: no holdear el stream SSE en buffer.
-        httpCtx.Response.Headers["X-Accel-Buffering"] = "no";
-
-        ISubscriber sub = redis.GetSubscriber();
-        var channel = RedisChannel.Literal(RedisKeys.PubChannel(id));
-        // Subscribe before the preamble is written, so a message published after the client sees
-        // ": connected" already lands in the queue.
-        ChannelMessageQueue queue = await sub.SubscribeAsync(channel).ConfigureAwait(false);
-
-        try
-        {
-            // Preámbulo inmediato: confirma la conexión al cliente.
-            await httpCtx.Response.WriteAsync(": connected\n\n", ct).ConfigureAwait(false);
-            await httpCtx.Response.Body.FlushAsync(ct).ConfigureAwait(false);
-
-            // The request token is cancelled when the client disconnects, which ends the loop.
-            while (!ct.IsCancellationRequested)
-            {
-                ChannelMessage msg;
-                try
-                {
-                    // Cancellation or a closed queue ends the stream quietly. The finally block
-                    // still unsubscribes.
-                    msg = await queue.ReadAsync(ct).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException) { return; }
-                catch (ChannelClosedException) { return; }
-
-                // Each Redis message is sent as one SSE data event. The flush pushes it out
-                // immediately instead of waiting for the buffer to fill.
-                await httpCtx.Response.WriteAsync($"data: {msg.Message}\n\n", ct).ConfigureAwait(false);
-                await httpCtx.Response.Body.FlushAsync(ct).ConfigureAwait(false);
-            }
-        }
-        finally
-        {
-            // Unsubscribing in finally runs on every exit path, including a write failure after
-            // the client has left.
-            await sub.UnsubscribeAsync(channel).ConfigureAwait(false);
-        }
+        var logger = services.GetRequiredService<ILoggerFactory>().CreateLogger("SireBandejaEndpoints.SseEvents");
+        await ArchivoSseHandler.StreamAsync(httpCtx, RedisKeys.PubChannel(id), null, logger, ct).ConfigureAwait(false);
     }
 
     // ------------------------------------------------------------------

@@ -68,10 +68,10 @@ public static class SourceDiagnosticEndpoints
         switch (raw?.ToLowerInvariant())
         {
             case "sire":
-                fuente = Fuente.Sire;
+                fuente = Fuente.SunatSire;
                 return true;
             case "cce":
-                fuente = Fuente.Cce;
+                fuente = Fuente.SunatCce;
                 return true;
             default:
                 fuente = default;

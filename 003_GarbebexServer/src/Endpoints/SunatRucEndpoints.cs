@@ -60,8 +60,8 @@ public static class SunatRucEndpoints
             SunatRucLookupError.InvalidRuc => Results.Json(new { error = "invalid_ruc" }, statusCode: StatusCodes.Status400BadRequest),
             SunatRucLookupError.NotFound => Results.Json(new { error = "ruc_not_found", message = "El RUC no existe en el padrón de SUNAT." }, statusCode: StatusCodes.Status404NotFound),
             SunatRucLookupError.CaptchaRequired => Results.Json(new { error = "captcha_required", manualEntryAllowed = true, message = "SUNAT solicitó captcha. Ingresá razón social manualmente." }, statusCode: StatusCodes.Status503ServiceUnavailable),
-            SunatRucLookupError.LayoutChanged => Results.Json(new { error = "portal_changed", message = "El layout de SUNAT cambió. Reportá al equipo de Garbebex." }, statusCode: StatusCodes.Status502BadGateway),
-            SunatRucLookupError.Timeout or SunatRucLookupError.NavigationFailed => Results.Json(new { error = "sunat_unavailable", message = "SUNAT no respondió a tiempo. Reintentá en unos segundos." }, statusCode: StatusCodes.Status504GatewayTimeout),
+            SunatRucLookupError.PortalChanged => Results.Json(new { error = "portal_changed", message = "El layout de SUNAT cambió. Reportá al equipo de Garbebex." }, statusCode: StatusCodes.Status502BadGateway),
+            SunatRucLookupError.Timeout or SunatRucLookupError.SunatUnavailable => Results.Json(new { error = "sunat_unavailable", message = "SUNAT no respondió a tiempo. Reintentá en unos segundos." }, statusCode: StatusCodes.Status504GatewayTimeout),
             _ => Results.Json(new { error = "sunat_unavailable", message = "SUNAT no respondió a tiempo. Reintentá en unos segundos." }, statusCode: StatusCodes.Status504GatewayTimeout),
         };
     }

@@ -4,7 +4,7 @@ using Garbebex.Domain.Registry;
 using Garbebex.Auth;
 using Garbebex.Auth.Rules.Exceptions;
 using Garbebex.Domain.Services;
-using Garbebex.Infrastructure.DependencyInjection;
+using static Garbebex.Infrastructure.DependencyInjection;
 using Garbebex.Infrastructure.Registry;
 using Microsoft.Extensions.Options;
 
@@ -134,3 +134,14 @@ public sealed record RulesStatusResponse(
     bool AllValid);
 
 public sealed record RulesReloadRequest(string? RulesDirectory);
+
+public sealed record RegistryStatusResponse(
+    DateTimeOffset? RegisteredAt,
+    DateTimeOffset? LastHeartbeatAt,
+    string? LastHeartbeatStatus,
+    string BaseUrl);
+
+public sealed record StudyInfoResponse(string? Nombre, string? RucPrincipal, bool OwnerExists);
+
+/// <summary>The reload was refused; CurrentVersion is the set still in force.</summary>
+public sealed record RulesReloadErrorResponse(string Error, string Message, string? CurrentVersion);

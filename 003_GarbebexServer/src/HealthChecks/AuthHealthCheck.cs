@@ -48,19 +48,19 @@ public sealed class AuthHealthCheck
 
         var jwtSnapshot = _jwtOptions.CurrentValue;
         // The failure reason is discarded, so any probe failure reports "degraded" and
-        // JwtKeyAvailable false alike.
+        // JwtKeyLoaded false alike.
         var (jwtOk, _) = ProbeJwt();
 
         var oauthSnapshot = _oauthOptions.CurrentValue;
         var oauthHealth = new OAuthHealth(oauthSnapshot.IsConfigured ? "configured" : "not_configured");
 
         return new AuthHealth(
-            JwtChecks: jwtOk ? "operational" : "degraded",
-            HashAlgo: "argon2id",
+            Status: jwtOk ? "operational" : "degraded",
+            PasswordHasher: "argon2id",
             Argon2: argon2Health,
-            Jwt: "HS256",
+            JwtAlgorithm: "HS256",
             JwtIssuer: jwtSnapshot.Issuer,
-            JwtKeyAvailable: jwtOk,
+            JwtKeyLoaded: jwtOk,
             OAuth: oauthHealth,
             TwoFactor: null,
             Audit: null);
@@ -88,7 +88,7 @@ public sealed class AuthHealthCheck
             {
                 Email = "healthprobe@garbebex.local",
                 Nombre = "probe",
-                Role = Domain.UserRole.DEVELOPER,
+                Role = Domain.UserRole.AUXILIARY,
                 IsActive = true,
                 PasswordHash = null
             };

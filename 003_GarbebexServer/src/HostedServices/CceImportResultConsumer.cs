@@ -123,12 +123,12 @@ public sealed class CceImportResultConsumer : BackgroundService
         var breakers = scope.ServiceProvider.GetRequiredService<SourceBreakerRegistry>();
         if (ok)
         {
-            breakers.RecordSuccess(Fuente.CceAutomated);
+            breakers.RecordSuccess(Fuente.SunatCce);
         }
         else if (EsFalloDisponibilidad(msg.Status))
         {
             // Availability failure of the CCE source — counts against the breaker.
-            breakers.RecordFailure(Fuente.CceAutomated);
+            breakers.RecordFailure(Fuente.SunatCce);
         }
 
         // Parse failures throw and the message is dropped by the loop.

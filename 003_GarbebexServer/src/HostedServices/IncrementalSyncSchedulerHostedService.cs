@@ -22,7 +22,7 @@ namespace Garbebex.Server.HostedServices;
 /// completado.
 ///
 /// <para>Sólo se encola cuando la credencial SOL está validada
-/// (<see cref="ClaveVerificationResult.CredentialsOk"/>); en cualquier otro caso se deja
+/// (<see cref="ClaveVerificationResult.Valida"/>); en cualquier otro caso se deja
 /// constancia en el log y no se encola.</para>
 /// </summary>
 public sealed class IncrementalSyncSchedulerHostedService : BackgroundService
@@ -152,13 +152,13 @@ public sealed class IncrementalSyncSchedulerHostedService : BackgroundService
             catch (OperationCanceledException) { break; }
 
             // Breaker SUNAT: si está abierto no se verifica la credencial.
-            var breakerAllows = breakers.AllowsAttempt(Fuente.SunatClaveSol)
-                                && breakers.AllowsAttempt(Fuente.SunatClaveSolCce);
+            var breakerAllows = breakers.AllowsAttempt(Fuente.SunatSire)
+                                && breakers.AllowsAttempt(Fuente.SunatCce);
             // When the breaker is open, the verifier is not called and the result is treated as
             // SUNAT degraded.
             var cred = breakerAllows
                 ? await verifier.VerifyClaveAsync(empresaId, ct).ConfigureAwait(false)
-                : ClaveVerificationResult.SunatDegraded;
+                : ClaveVerificationResult.SunatNoDisponible;
 
             var accion = DecidirAccion(breakerAllows, cred);
             if (accion != AccionSync.Encolar)
@@ -291,13 +291,13 @@ public sealed class IncrementalSyncSchedulerHostedService : BackgroundService
             return AccionSync.DiferirPorBreaker;
         }
 
-        // Any result other than the three listed, including SunatDegraded, defers as SUNAT
+        // Any result other than the three listed, including SunatNoDisponible, defers as SUNAT
         // unavailable.
         return cred switch
         {
-            ClaveVerificationResult.CredentialsOk => AccionSync.Encolar,
-            ClaveVerificationResult.CredentialsInvalid => AccionSync.AvisarCredInvalida,
-            ClaveVerificationResult.NoCredential => AccionSync.SkipSinCredencial,
+            ClaveVerificationResult.Valida => AccionSync.Encolar,
+            ClaveVerificationResult.ClaveInvalida => AccionSync.AvisarCredInvalida,
+            ClaveVerificationResult.SinCredencial => AccionSync.SkipSinCredencial,
             _ => AccionSync.DiferirSunatNoDisponible,
         };
     }

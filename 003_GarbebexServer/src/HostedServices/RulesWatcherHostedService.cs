@@ -10,7 +10,7 @@ using Garbebex.Auth.Audit;
 using Garbebex.Auth.Rules.Exceptions;
 using Garbebex.Domain.Entities;
 using Garbebex.Domain.Services;
-using Garbebex.Infrastructure.DependencyInjection;
+using static Garbebex.Infrastructure.DependencyInjection;
 using Garbebex.Infrastructure.Rules;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
