@@ -41,6 +41,9 @@ export GARBEBEX_RELEASES_BASE_URL="${GARBEBEX_RELEASES_BASE_URL:-$STANDINS/relea
 export GARBEBEX_OAUTH_BROKER_URL="${GARBEBEX_OAUTH_BROKER_URL:-$STANDINS/oauth-broker}"
 export GARBEBEX_RELAY_CONNECT_URL="${GARBEBEX_RELAY_CONNECT_URL:-${STANDINS/http/ws}/relay/connect}"
 export Fcm__BaseUrl="${Fcm__BaseUrl:-$STANDINS/fcm}"
+export GARBEBEX_SUNAT_OAUTH2_URL="${GARBEBEX_SUNAT_OAUTH2_URL:-$STANDINS/sunat}"
+export GARBEBEX_SCRAPER_BINARY="${GARBEBEX_SCRAPER_BINARY:-$ROOT/stubs/Scraper/bin/Debug/net10.0/garbebex-scraper}"
+export GARBEBEX_ARCHIVO_TRUSTSTORE="${GARBEBEX_ARCHIVO_TRUSTSTORE:-$ROOT/stubs/sunat-data/ca/ca.pem}"
 # WMI stand-in: loaded by ASP.NET Core's hosting startup; its deps file lets the host resolve it.
 export ASPNETCORE_HOSTINGSTARTUPASSEMBLIES="Garbebex.Stubs.MachineIdentity"
 export DOTNET_ADDITIONAL_DEPS="$STUB_OUT/Garbebex.Stubs.MachineIdentity.deps.json"
