@@ -44,9 +44,9 @@ export Fcm__BaseUrl="${Fcm__BaseUrl:-$STANDINS/fcm}"
 export GARBEBEX_SUNAT_OAUTH2_URL="${GARBEBEX_SUNAT_OAUTH2_URL:-$STANDINS/sunat}"
 export GARBEBEX_SCRAPER_BINARY="${GARBEBEX_SCRAPER_BINARY:-$ROOT/stubs/Scraper/bin/Debug/net10.0/garbebex-scraper}"
 export GARBEBEX_ARCHIVO_TRUSTSTORE="${GARBEBEX_ARCHIVO_TRUSTSTORE:-$ROOT/stubs/sunat-data/ca/ca.pem}"
-# WMI stand-in: loaded by ASP.NET Core's hosting startup; its deps file lets the host resolve it.
+# WMI stand-in: loaded by ASP.NET Core's hosting startup; its deps file (given to this process only, so the
+# programs the server spawns don't inherit it) lets the host resolve it.
 export ASPNETCORE_HOSTINGSTARTUPASSEMBLIES="Garbebex.Stubs.MachineIdentity"
-export DOTNET_ADDITIONAL_DEPS="$STUB_OUT/Garbebex.Stubs.MachineIdentity.deps.json"
 
 cd "$OUT"
-exec dotnet Garbebex.Server.dll "$@"
+exec dotnet exec --additional-deps "$STUB_OUT/Garbebex.Stubs.MachineIdentity.deps.json" Garbebex.Server.dll "$@"

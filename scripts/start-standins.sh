@@ -15,5 +15,5 @@ export GARBEBEX_REDIS_CONNECTION="${GARBEBEX_REDIS_CONNECTION:-127.0.0.1:6379}"
 trap 'kill 0' EXIT
 dotnet "$ROOT/stubs/Standins/bin/Debug/net10.0/Garbebex.Stubs.Standins.dll" --urls "$STANDINS" \
   --Standins:RulesDir="${GARBEBEX_STANDINS_RULES_DIR:-$ROOT/rules}" --Standins:SunatDataDir="${GARBEBEX_SUNAT_DATA_DIR:-$ROOT/stubs/sunat-data}" &
-"$ROOT/stubs/Scraper/bin/Debug/net10.0/garbebex-scraper" serve &
+"${GARBEBEX_SCRAPER_BINARY:-$ROOT/stubs/Scraper/bin/Debug/net10.0/garbebex-scraper}" serve &
 wait
