@@ -420,6 +420,7 @@ public sealed class XmlIngestor : IXmlIngestor
                 DocumentoReceptor = meta.DocumentoReceptor,
                 Moneda = meta.Moneda,
                 MontoTotal = meta.MontoTotal,
+                PayloadText = _textExtractor?.Extract(xmlBytes),
                 SignatureStatus = "VALID",
                 CertSerial = sigResult.CertSerial,
                 CertIssuer = sigResult.CertIssuer,

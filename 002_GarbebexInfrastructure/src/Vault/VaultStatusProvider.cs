@@ -87,7 +87,7 @@ public sealed class VaultStatusProvider : IVaultStatusProvider
 
     /// <summary>
     /// Lee el último <c>sol_event</c> VAULT_UNLOCKED o VAULT_TPM_UNSEAL_OK. Un VAULT_TPM_UNSEAL_OK
-    /// se reporta como <c>via='tpm_auto'</c>; para VAULT_UNLOCKED se lee la propiedad <c>via</c>
+    /// se reporta como <c>via='tpm_auto'</c>; para VAULT_UNLOCKED se lee la propiedad <c>method</c>
     /// del payload.
     ///
     /// Tolerante a fallos de DB: si SolEvent está vacío o falla la lectura, retorna null
@@ -116,10 +116,10 @@ public sealed class VaultStatusProvider : IVaultStatusProvider
                 return "tpm_auto";
             }
 
-            // Para eventos legacy VAULT_UNLOCKED el payload puede no llevar `via` — degradar a null.
+            // Para eventos legacy VAULT_UNLOCKED el payload puede no llevar `method` — degradar a null.
             using var doc = System.Text.Json.JsonDocument.Parse(lastUnlock.PayloadJson);
-            // A via that is missing or not a string gives null instead of an invented value.
-            if (doc.RootElement.TryGetProperty("via", out var viaEl) &&
+            // A method that is missing or not a string gives null instead of an invented value.
+            if (doc.RootElement.TryGetProperty("method", out var viaEl) &&
                 viaEl.ValueKind == System.Text.Json.JsonValueKind.String)
             {
                 return viaEl.GetString();

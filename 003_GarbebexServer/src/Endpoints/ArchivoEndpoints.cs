@@ -913,6 +913,8 @@ public static class ArchivoEndpoints
         httpCtx.Response.Headers.ContentDisposition = $"attachment; filename=\"{zipName}\"";
 
         var root = ResolveArchivoRoot(cfg);
+        // ZipArchive escribe en forma síncrona (descriptores de entrada, directorio central) sobre el body.
+        httpCtx.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
         await BulkExportZipWriter.WriteAsync(httpCtx.Response.Body, root, docs, ct).ConfigureAwait(false);
     }
 

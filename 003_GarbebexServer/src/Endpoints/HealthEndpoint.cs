@@ -95,13 +95,13 @@ public static class HealthEndpoint
             }
 
             string registryStatus;
-            // The order of the branches matters: disabled wins over everything, and a failed or
-            // degraded heartbeat wins over the registration and age checks.
+            // The order of the branches matters: disabled wins over everything, and a failed
+            // heartbeat ("error") wins over the registration and age checks.
             if (registryOptions.Value.Disabled)
             {
                 registryStatus = "disabled";
             }
-            else if (registryState.LastHeartbeatStatus is "failed" or "degraded")
+            else if (registryState.LastHeartbeatStatus is "error")
             {
                 // A heartbeat run that could not reach success in the most recent
                 // cycle is "degraded" on the health endpoint even if

@@ -65,6 +65,7 @@ public static class PortalInternalEndpoints
         IConfiguration cfg,
         ISolVault vault,
         ISolCredentialRepository solRepo,
+        GarbebexDbContext db,
         ILoggerFactory loggerFactory,
         CancellationToken ct)
     {
@@ -88,6 +89,7 @@ public static class PortalInternalEndpoints
 
         try
         {
+            await EmpresaScopeMiddleware.WithSystemScopeAsync(db, ct).ConfigureAwait(false);
             // A missing active credential is thrown rather than returned, so it maps to the 412
             // handler below.
             var cred = await solRepo.GetActiveByEmpresaIdAsync(empresa, ct).ConfigureAwait(false)
@@ -181,10 +183,10 @@ public static class PortalInternalEndpoints
                 // The {n} placeholders are sent as database parameters, not spliced into the text.
                 // Null optionals are passed as DBNull.Value so the column gets SQL NULL.
                 var ids = await db.Database.SqlQueryRaw<Guid>(sql,
-                        newId, body.EmpresaId, item.NumeroNotif, item.FechaEmision,
+                        newId, body.EmpresaId, item.NumeroNotif, item.FechaEmision.ToUniversalTime(),
                         item.Tipo, item.Asunto, (object?)item.Descripcion ?? DBNull.Value,
                         (object?)item.PdfUrl ?? DBNull.Value, sha,
-                        (object?)item.DeadlineAt ?? DBNull.Value, DateTimeOffset.UtcNow)
+                        (object?)item.DeadlineAt?.ToUniversalTime() ?? DBNull.Value, DateTimeOffset.UtcNow)
                     .ToListAsync(ct).ConfigureAwait(false);
                 if (ids.Count > 0)
                 {
@@ -263,7 +265,7 @@ public static class PortalInternalEndpoints
                         newId, body.EmpresaId, item.TipoRegistro,
                         (object?)item.PerTributario ?? DBNull.Value,
                         item.Estado,
-                        (object?)item.UltimaActualizacion ?? DBNull.Value,
+                        (object?)item.UltimaActualizacion?.ToUniversalTime() ?? DBNull.Value,
                         sha, DateTimeOffset.UtcNow)
                     .ToListAsync(ct).ConfigureAwait(false);
                 // Postgres sets xmax to 0 only on a freshly inserted row version, so true means

@@ -70,6 +70,9 @@ CREATE INDEX ix_error_events_occurred_at ON garbebex_core.error_events (occurred
 -- Upsert de PortalInternalEndpoints: ON CONFLICT (empresa_id, tipo_registro, COALESCE(per_tributario,'')).
 CREATE UNIQUE INDEX uq_sunafil_registros_tipo_periodo
     ON garbebex_core.sunafil_registros (empresa_id, tipo_registro, COALESCE(per_tributario, ''));
+
+-- Reset de la cadena SOL (PostgresSolAuditLog.ResetChainAsync): sin política DELETE la RLS no deja borrar ninguna fila.
+CREATE POLICY sol_events_delete ON garbebex_core.sol_events FOR DELETE USING (garbebex_core.is_owner());
 ");
 
             // Tail de cada hash-chain (NULL si está vacía). SECURITY DEFINER: el tail es el de toda la
@@ -99,6 +102,7 @@ $$ LANGUAGE sql STABLE SECURITY DEFINER;
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.Sql(@"
+DROP POLICY sol_events_delete ON garbebex_core.sol_events;
 DROP FUNCTION garbebex_core.get_active_sol_credential_for_use(UUID);
 DROP FUNCTION garbebex_core.rules_chain_tail_hash();
 DROP FUNCTION garbebex_core.sol_chain_tail_hash();
