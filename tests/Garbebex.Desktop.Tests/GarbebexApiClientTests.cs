@@ -7,13 +7,6 @@ namespace Garbebex.Desktop.Tests;
 
 public class GarbebexApiClientTests
 {
-    private sealed class MemorySession(string? jwt) : ISessionStore
-    {
-        public void SaveJwt(string value) => jwt = value;
-        public string? LoadJwt() => jwt;
-        public void Clear() => jwt = null;
-    }
-
     private sealed class FakeHandler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
     {
         public HttpRequestMessage? Last { get; private set; }
