@@ -195,7 +195,7 @@ public class SunatJobsTests(ServerFixture server)
     }
 
     /// <summary>The empresa of the sample account, with the vault open and its SOL key stored and provisioned.</summary>
-    private async Task<(HttpClient Owner, Guid Id)> AndesAsync()
+    public async Task<(HttpClient Owner, Guid Id)> AndesAsync()
     {
         var owner = await server.OwnerAsync();
         await VaultSteps.EnsureUnlockedAsync(owner);

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Garbebex.Desktop.Models.Api;
@@ -565,10 +566,9 @@ namespace Garbebex.Desktop.ViewModels
                     // The token is checked between events so a switch of empresa stops handling
                     // even if the stream yields another item before observing cancellation.
                     if (ct.IsCancellationRequested) break;
-                    // HandleSseEventAsync runs on a thread-pool thread here (ConfigureAwait(false)
-                    // and Task.Run), so the property setters it calls are raised off the UI
-                    // thread.
-                    await HandleSseEventAsync(empresaId, evt, ct).ConfigureAwait(false);
+                    // The loop runs on the thread pool; the handler sets bound properties, so it
+                    // runs on the UI thread.
+                    await Dispatcher.UIThread.InvokeAsync(() => HandleSseEventAsync(empresaId, evt, ct)).ConfigureAwait(false);
                 }
             }
             catch (OperationCanceledException)

@@ -19,6 +19,7 @@ public partial class MainWindowViewModel : ObservableObject
     private ConnectionStatus _connectionStatus;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowMachineId))]
     private string _machineId = "";
 
     [ObservableProperty]
@@ -57,8 +58,7 @@ public partial class MainWindowViewModel : ObservableObject
     public bool ShowDiagnostics => ConnectionStatus == ConnectionStatus.Down;
 
     /// <summary>
-    /// Sets the status first, so ShowMachineId is raised before MachineId changes; MachineId raises
-    /// nothing itself, so the flag is not re-raised after the id arrives.
+    /// ShowMachineId is raised again when MachineId changes, so the id shows on the first healthy poll.
     /// </summary>
     public void ApplyHealthy(HealthSnapshot snapshot)
     {

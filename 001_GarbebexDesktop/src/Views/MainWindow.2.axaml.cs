@@ -80,7 +80,7 @@ public partial class MainWindow : Window
             Height = 740,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = Avalonia.Media.Brushes.Black,
-            Content = new PreliquidacionView { DataContext = vm },
+            Content = new Panel { Children = { new PreliquidacionView { DataContext = vm }, new ToastHostView { DataContext = toast } } },
         };
         // Disposal is tied to Closed because the dialog's clients keep using this HttpClient until
         // the window goes away.
@@ -123,7 +123,11 @@ public partial class MainWindow : Window
             Background = Avalonia.Media.Brushes.Black,
             Content = new Step5BindMobileView { DataContext = vm },
         };
-        win.Closed += (_, _) => http.Dispose();
+        win.Closed += (_, _) =>
+        {
+            vm.Dispose();
+            http.Dispose();
+        };
         await win.ShowDialog(this);
     }
 
@@ -259,7 +263,7 @@ public partial class MainWindow : Window
             Height = 800,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = Avalonia.Media.Brushes.Black,
-            Content = new ArchivoDigitalView { DataContext = vm },
+            Content = new Panel { Children = { new ArchivoDigitalView { DataContext = vm }, new ToastHostView { DataContext = toast } } },
         };
         // Same order as the inbox dialog: the view model first, then both HttpClients.
         win.Closed += (_, _) =>

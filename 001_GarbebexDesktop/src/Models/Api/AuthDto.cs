@@ -12,7 +12,7 @@ public sealed record SignupOwnerRequestDto(
 
 public sealed record SignupOwnerResponseDto
 {
-    public string? UserId { get; init; }
+    [JsonPropertyName("user_id")] public string? UserId { get; init; }
     public string? Role { get; init; }
     public string? Message { get; init; }
 }
@@ -33,9 +33,9 @@ public sealed record LoginRequestDto(
 public sealed record LoginResponseDto
 {
     public string? Jwt { get; init; }
-    public string? SessionId { get; init; }
-    public DateTimeOffset? ExpiresAt { get; init; }
-    public bool Requires2Fa { get; init; }
+    [JsonPropertyName("session_id")] public string? SessionId { get; init; }
+    [JsonPropertyName("expires_at")] public DateTimeOffset? ExpiresAt { get; init; }
+    [JsonPropertyName("requires_2fa")] public bool Requires2Fa { get; init; }
 }
 
 public sealed record EmpresaCreateRequestDto(

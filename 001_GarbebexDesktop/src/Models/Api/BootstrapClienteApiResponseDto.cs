@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json.Serialization;
 
 namespace Garbebex.Desktop.Models.Api;
 
@@ -15,5 +16,5 @@ public sealed record BootstrapClienteApiResponseDto
 
     public string? AppName { get; init; }
 
-    public DateTimeOffset? GeneradoEn { get; init; }
+    [JsonPropertyName("provisionedAt")] public DateTimeOffset? GeneradoEn { get; init; }
 }

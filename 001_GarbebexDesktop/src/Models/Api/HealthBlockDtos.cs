@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Garbebex.Desktop.Models.Api;
 
 /// <summary>
-/// Bloque <c>vault</c> de /health: "uninitialized", "sealed", "open" o "unknown".
+/// Bloque <c>vault</c> de /health: "uninitialized", "locked", "ok" o "unknown".
 /// </summary>
 public sealed record VaultHealthDto
 {

@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json.Serialization;
 
 namespace Garbebex.Desktop.Models.Api;
 
@@ -7,17 +8,17 @@ namespace Garbebex.Desktop.Models.Api;
 /// </summary>
 public sealed record LicensingStatusDto
 {
-    public string? Status { get; init; }
+    [JsonPropertyName("state")] public string? Status { get; init; }
 
     public string? Plan { get; init; }
 
-    public DateTimeOffset? ExpiresAt { get; init; }
+    [JsonPropertyName("expires_at")] public DateTimeOffset? ExpiresAt { get; init; }
 
-    public int? DaysUntilExpiry { get; init; }
+    [JsonPropertyName("days_until_expiry")] public int? DaysUntilExpiry { get; init; }
 
-    public int? GraceDaysRemaining { get; init; }
+    [JsonPropertyName("grace_days_remaining")] public int? GraceDaysRemaining { get; init; }
 
-    public string? LastError { get; init; }
+    [JsonPropertyName("last_error")] public string? LastError { get; init; }
 
     public string? Warning { get; init; }
 }

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Garbebex.Desktop.Models.Api;
 
 /// <summary>
@@ -5,7 +7,7 @@ namespace Garbebex.Desktop.Models.Api;
 /// </summary>
 public sealed record MobileBindQrDto
 {
-    public string ServerUrl { get; init; } = string.Empty;
+    [JsonPropertyName("relayUrl")] public string ServerUrl { get; init; } = string.Empty;
 
-    public string Token { get; init; } = string.Empty;
+    [JsonPropertyName("sessionToken")] public string Token { get; init; } = string.Empty;
 }

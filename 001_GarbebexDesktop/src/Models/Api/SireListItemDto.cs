@@ -11,25 +11,25 @@ public sealed record SireListItemDto
     [JsonPropertyName("id")]
     public Guid? Id { get; init; }
 
-    [JsonPropertyName("numero_comprobante")]
+    [JsonPropertyName("numeroComprobante")]
     public string? NumeroComprobante { get; init; }
 
-    [JsonPropertyName("fecha_emision")]
+    [JsonPropertyName("fechaEmision")]
     public string? FechaEmision { get; init; }
 
-    [JsonPropertyName("ruc_emisor")]
+    [JsonPropertyName("rucEmisor")]
     public string? RucEmisor { get; init; }
 
-    [JsonPropertyName("razon_social_emisor")]
+    [JsonPropertyName("razonSocialEmisor")]
     public string? RazonSocialEmisor { get; init; }
 
-    [JsonPropertyName("ruc_cliente")]
+    [JsonPropertyName("rucCliente")]
     public string? RucCliente { get; init; }
 
-    [JsonPropertyName("razon_social_cliente")]
+    [JsonPropertyName("razonSocialCliente")]
     public string? RazonSocialCliente { get; init; }
 
-    [JsonPropertyName("tipo_comprobante")]
+    [JsonPropertyName("tipoComprobante")]
     public string? TipoComprobante { get; init; }
 
     [JsonPropertyName("moneda")]
@@ -44,7 +44,7 @@ public sealed record SireListItemDto
     /// <summary>
     /// Not nullable, so a missing field reads as false.
     /// </summary>
-    [JsonPropertyName("excluido_credito")]
+    [JsonPropertyName("excluidoCredito")]
     public bool ExcluidoCredito { get; init; }
 
     /// <summary>

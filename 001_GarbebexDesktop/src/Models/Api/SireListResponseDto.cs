@@ -10,12 +10,12 @@ public sealed record SireListResponseDto
     [JsonPropertyName("page")]
     public int? Page { get; init; }
 
-    [JsonPropertyName("page_size")]
+    [JsonPropertyName("pageSize")]
     public int? PageSize { get; init; }
 
     /// <summary>
-    /// No initializer, so if "items" is absent this stays null despite the non-nullable type.
+    /// No initializer, so if "records" is absent this stays null despite the non-nullable type.
     /// </summary>
-    [JsonPropertyName("items")]
+    [JsonPropertyName("records")]
     public SireListItemDto[] Items { get; init; }
 }

@@ -8,7 +8,7 @@ namespace Garbebex.Desktop.Models.Archivo;
 public sealed record ArchivoListResponse(
     [property: JsonPropertyName("items")] List<XmlDocumentDto> Items,
     [property: JsonPropertyName("page")] int Page,
-    [property: JsonPropertyName("pageSize")] int PageSize,
+    [property: JsonPropertyName("page_size")] int PageSize,
     [property: JsonPropertyName("total")] int Total,
-    [property: JsonPropertyName("totalPages")] int TotalPages
+    [property: JsonPropertyName("total_pages")] int TotalPages
 );

@@ -6,6 +6,6 @@ namespace Garbebex.Desktop.Models.Archivo;
 /// Holds only the job id and its state text; the job's progress is not carried here.
 /// </summary>
 public sealed record ArchivoSyncResponse(
-    [property: JsonPropertyName("job_id")] Guid JobId,
+    [property: JsonPropertyName("jobId")] Guid JobId,
     [property: JsonPropertyName("estado")] string Estado
 );

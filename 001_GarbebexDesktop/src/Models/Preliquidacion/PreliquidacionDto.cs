@@ -47,7 +47,7 @@ namespace Garbebex.Desktop.Models.Preliquidacion
         [JsonPropertyName("fuente")]
         public string Fuente { get; init; } = "SIRE";
 
-        [JsonPropertyName("rules_version")]
+        [JsonPropertyName("rules_version_used")]
         public string? RulesVersion { get; init; }
 
         [JsonPropertyName("observaciones")]

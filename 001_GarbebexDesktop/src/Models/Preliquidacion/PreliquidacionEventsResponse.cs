@@ -31,7 +31,7 @@ public sealed record PreliquidacionEventDto
     /// <summary>
     /// TipoLabel maps only three known values and shows any other type as it came.
     /// </summary>
-    [JsonPropertyName("event_type")]
+    [JsonPropertyName("eventType")]
     public string EventType { get; init; } = string.Empty;
 
     [JsonPropertyName("prev_hash")]
@@ -44,13 +44,13 @@ public sealed record PreliquidacionEventDto
     [JsonPropertyName("curr_hash")]
     public string CurrHash { get; init; } = string.Empty;
 
-    [JsonPropertyName("created_at")]
+    [JsonPropertyName("createdAt")]
     public DateTimeOffset CreatedAt { get; init; }
 
     /// <summary>
     /// Nullable because an event may have no author; the id is still always present.
     /// </summary>
-    [JsonPropertyName("created_by")]
+    [JsonPropertyName("createdBy")]
     public Guid? CreatedBy { get; init; }
 
     /// <summary>Primeros 12 caracteres de curr_hash + "…" para display.</summary>

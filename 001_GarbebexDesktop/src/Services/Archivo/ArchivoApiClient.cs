@@ -44,8 +44,8 @@ public sealed class ArchivoApiClient : IArchivoApiClient
         // sin ambigüedad cultural.
         var body = new
         {
-            periodo_inicio = periodoInicio.ToString("yyyy-MM-dd"),
-            periodo_fin = periodoFin.ToString("yyyy-MM-dd")
+            periodoInicio = periodoInicio.ToString("yyyy-MM-dd"),
+            periodoFin = periodoFin.ToString("yyyy-MM-dd")
         };
         using var req = new HttpRequestMessage(
             HttpMethod.Post,
@@ -83,8 +83,8 @@ public sealed class ArchivoApiClient : IArchivoApiClient
                 ErrorCode = resp.ErrorCode,
                 ErrorMessage = resp.ErrorMessage
             };
-        // Unwraps the backend envelope, which has the form {"jobs": [...]}, into the bare list.
-        return GarbebexApiResult.Ok(resp.Value.Jobs);
+        // Unwraps the backend envelope, which has the form {"items": [...]}, into the bare list.
+        return GarbebexApiResult.Ok(resp.Value.Items);
     }
 
     /// <inheritdoc />
@@ -107,6 +107,16 @@ public sealed class ArchivoApiClient : IArchivoApiClient
             HttpMethod.Get,
             $"/empresas/{empresaId}/archivo/{xmlDocumentId}/download");
         return await DownloadBinaryAsync(req, targetPath, ct).ConfigureAwait(false);
+    }
+
+    /// <inheritdoc />
+    public async Task<GarbebexApiResult<ArchivoUploadResponse>> UploadXmlAsync(
+        Guid empresaId, string sourcePath, CancellationToken ct)
+    {
+        await using var fs = File.OpenRead(sourcePath);
+        using var form = new MultipartFormDataContent { { new StreamContent(fs), "file", Path.GetFileName(sourcePath) } };
+        using var req = new HttpRequestMessage(HttpMethod.Post, $"/empresas/{empresaId}/archivo/upload") { Content = form };
+        return await SendAsync<ArchivoUploadResponse>(req, ct).ConfigureAwait(false);
     }
 
     /// <inheritdoc />
@@ -289,7 +299,7 @@ public sealed class ArchivoApiClient : IArchivoApiClient
     }
 
     /// <summary>
-    /// The record exists only to match that envelope. The snake_case policy maps "jobs" to Jobs.
+    /// The record exists only to match that envelope. The snake_case policy maps "items" to Items.
     /// </summary>
-    private sealed record JobsListResponse(List<CceJobProgress> Jobs);
+    private sealed record JobsListResponse(List<CceJobProgress> Items);
 }

@@ -15,16 +15,16 @@ public sealed record ArchivoSseMessage
     [JsonPropertyName("kind")] public string? Kind { get; init; }
 
     /// <summary>Solo en type=new_document — UUID del XmlDocument insertado.</summary>
-    [JsonPropertyName("xml_document_id")] public Guid? XmlDocumentId { get; init; }
+    [JsonPropertyName("xmlDocumentId")] public Guid? XmlDocumentId { get; init; }
 
     /// <summary>Solo en type=new_document — UUID del SyncJob que lo procesó.</summary>
-    [JsonPropertyName("job_id")] public Guid? JobId { get; init; }
+    [JsonPropertyName("jobId")] public Guid? JobId { get; init; }
 
     /// <summary>Solo en type=new_document — estado del SyncJob en ese momento.</summary>
     [JsonPropertyName("estado")] public string? Estado { get; init; }
 
     /// <summary>Timestamp UTC del evento.</summary>
-    [JsonPropertyName("at")] public DateTimeOffset At { get; init; }
+    [JsonPropertyName("timestamp")] public DateTimeOffset At { get; init; }
 
     /// <summary>
     /// JSON crudo de la línea "data: ..." del SSE. Lo exponemos por si el

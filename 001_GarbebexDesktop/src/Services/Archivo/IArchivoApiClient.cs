@@ -57,6 +57,12 @@ public interface IArchivoApiClient
         string targetPath,
         CancellationToken ct);
 
+    /// <summary>Sube un XML manual (multipart) y devuelve el resumen de ingesta.</summary>
+    Task<GarbebexApiResult<ArchivoUploadResponse>> UploadXmlAsync(
+        Guid empresaId,
+        string sourcePath,
+        CancellationToken ct);
+
     /// <summary>Búsqueda de texto sobre XMLs.</summary>
     Task<GarbebexApiResult<ArchivoListResponse>> SearchAsync(
         Guid empresaId,

@@ -35,7 +35,8 @@ public sealed partial class ToastService : ObservableObject, IToastService
 
     private async Task ScheduleRemovalAsync(Toast toast, TimeSpan ttl)
     {
-        await Task.Delay(ttl).ConfigureAwait(false);
+        // Back on the caller's context (the UI thread), since the view binds Items.
+        await Task.Delay(ttl).ConfigureAwait(true);
         // The toast is removed by reference. If it was already dismissed, Remove finds nothing and
         // returns false.
         Items.Remove(toast);

@@ -50,10 +50,10 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
         _sse = sse;
         _postToUi = postToUi ?? throw new ArgumentNullException(nameof(postToUi));
         // Filter edits within 250 ms collapse into one RefrescarAsync, so typing in Q or RucEmisor
-        // does not send a request per keystroke.
+        // does not send a request per keystroke. The refresh starts on the UI thread.
         _filterDebouncer = new FilterDebouncer(
             TimeSpan.FromMilliseconds(250),
-            async () => await RefrescarAsync());
+            () => _postToUi(() => _ = RefrescarAsync()));
 
         // Default: mes actual completo.
         var now = DateTime.Now;
@@ -158,18 +158,24 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
     private int _total;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(PaginaAnteriorCommand))]
+    [NotifyCanExecuteChangedFor(nameof(PaginaSiguienteCommand))]
     private int _page = 1;
 
     [ObservableProperty]
     private int _pageSize = 200;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(PaginaSiguienteCommand))]
     private int _totalPages;
 
     [ObservableProperty]
     private bool _isLoading;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(RefrescarCommand))]
+    [NotifyCanExecuteChangedFor(nameof(SincronizarCommand))]
+    [NotifyCanExecuteChangedFor(nameof(ExportarCommand))]
     private bool _isImporting;
 
     [ObservableProperty]
@@ -185,12 +191,36 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
 
     partial void OnEmpresaSeleccionadaChanged(EmpresaCreateResponseDto? value)
     {
+        RestartSse(value);
         if (value is not null)
         {
             // Fire-and-forget: the property setter cannot await. RefrescarAsync handles API error
             // results itself, but an exception thrown by the client goes unobserved.
             _ = RefrescarAsync();
         }
+    }
+
+    /// <summary>
+    /// Cada documento nuevo de la empresa (INGEST_OK en el SSE) refresca la lista con el mismo
+    /// debounce que los filtros; cambiar de empresa corta el stream anterior.
+    /// </summary>
+    private void RestartSse(EmpresaCreateResponseDto? empresa)
+    {
+        _sseCts?.Cancel();
+        _sseCts?.Dispose();
+        _sseCts = null;
+        if (empresa is null || _sse is null) return;
+        _sseCts = new CancellationTokenSource();
+        var token = _sseCts.Token;
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await foreach (var _ in _sse.SubscribeXmlEventsAsync(empresa.Id, "INGEST_OK", token).ConfigureAwait(false))
+                    _filterDebouncer.Trigger();
+            }
+            catch (OperationCanceledException) { }
+        }, token);
     }
 
     // Cada vez que cambia un filter, dispara Refrescar después del debounce.
@@ -271,8 +301,8 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
     [RelayCommand(CanExecute = nameof(CanExecutePagina))]
     private async Task PaginaAnteriorAsync()
     {
-        // These guards repeat the CanExecute checks, because CanExecutePagina depends on Page and
-        // IsLoading, and no change notification is wired for them.
+        // These guards repeat the CanExecute checks, because CanExecutePagina also depends on
+        // IsLoading, and no change notification is wired for it.
         if (Page <= 1) return;
         Page--;
         await RefrescarAsync();
@@ -405,15 +435,23 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
         StatusMessage = $"Subiendo {Path.GetFileName(sourcePath)}...";
         try
         {
-            // Comando stub: la vista invoca con File pickeado.
-            StatusMessage = "Upload manual via vista pendiente — usar drop folder o POST /archivo/upload.";
-            _toast?.Show(ToastSeverity.Info, "Copiá el XML a %PROGRAMDATA%\\Garbebex\\inbox\\{empresa}\\pending\\");
+            // La vista invoca con el File pickeado; la lista se refresca por el SSE (INGEST_OK).
+            var result = await _archivoApi.UploadXmlAsync(EmpresaSeleccionada.Id, sourcePath, CancellationToken.None);
+            if (result.Outcome == GarbebexApiOutcome.Ok && result.Value is { } r)
+            {
+                StatusMessage = $"{Path.GetFileName(sourcePath)}: {r.Ingested} ingresado(s), {r.Duplicates} duplicado(s), {r.Rejected} rechazado(s), {r.Errors} error(es).";
+                _toast?.Show(r.Ingested > 0 ? ToastSeverity.Success : ToastSeverity.Warning, StatusMessage);
+            }
+            else
+            {
+                StatusMessage = HumanizeArchivoError.Map(result);
+                _toast?.Show(ToastSeverity.Error, StatusMessage);
+            }
         }
         finally
         {
             IsLoading = false;
         }
-        await Task.CompletedTask;
     }
 
     [RelayCommand]
@@ -530,12 +568,9 @@ public sealed partial class ArchivoDigitalViewModel : ObservableObject, IDisposa
 
                         if (terminal)
                         {
-                            // Runs on the polling thread, not the UI thread, because of
-                            // ConfigureAwait(false); RefrescarAsync then sets bound properties
-                            // from there. Leave the terminal refresh after the _postToUi call so
-                            // the final status and IsImporting are set before the list is
-                            // reloaded.
-                            await RefrescarAsync().ConfigureAwait(false);
+                            // Leave the terminal refresh after the _postToUi call so the final
+                            // status and IsImporting are set before the list is reloaded.
+                            await _postToUi(() => _ = RefrescarAsync()).ConfigureAwait(false);
                             break;
                         }
                     }

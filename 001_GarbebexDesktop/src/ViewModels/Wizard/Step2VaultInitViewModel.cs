@@ -107,6 +107,7 @@ public sealed partial class Step2VaultInitViewModel : ObservableObject
     private static string MapUnlockError(GarbebexApiResult<Unit> r) => r.Outcome switch
     {
         GarbebexApiOutcome.BadRequest => "La passphrase no es válida. Reintentá.",
+        GarbebexApiOutcome.Unauthorized when r.ErrorCode == "incorrect_passphrase" => "La passphrase no es válida. Reintentá.",
         GarbebexApiOutcome.Unauthorized => "Tu sesión expiró.",
         GarbebexApiOutcome.NetworkError => "Conexión perdida al desbloquear.",
         _ => r.ErrorMessage ?? "Error inesperado al desbloquear el vault.",

@@ -49,10 +49,9 @@ public sealed partial class WizardHostViewModel : ObservableObject
         OnWizardFinished = onWizardFinished;
 
         // If initialStep equals the enum's default value, the generated setter sees no change and
-        // skips OnCurrentStepChanged. The explicit build on the next line covers that case.
-        // Otherwise the step viewmodel is built twice and the first instance is discarded.
+        // skips OnCurrentStepChanged; only then is the step viewmodel built here.
         CurrentStep = initialStep;
-        BuildStepViewModel();
+        if (CurrentStepViewModel is null) BuildStepViewModel();
     }
 
     /// <summary>Helpers para activar la pestaña del stepper sin enumerar el enum en la view.</summary>
