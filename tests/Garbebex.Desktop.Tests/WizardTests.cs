@@ -18,6 +18,21 @@ public class WizardTests(DesktopServerFixture server)
     private static MemorySession Session(HttpClient owner) => new(owner.DefaultRequestHeaders.Authorization!.Parameter);
 
     [Fact]
+    public async Task Resolver_opens_the_first_step_the_server_state_still_needs()
+    {
+        var owner = await server.OwnerAsync();
+        foreach (var none in new[] { new MemorySession(), new MemorySession("no-es-un-jwt") })
+            Assert.Equal(WizardStep.SignupOwner, await new WizardStepResolver(server.Api(none), none).ResolveAsync());
+
+        var session = Session(owner);
+        var resolver = new WizardStepResolver(server.Api(session), session);
+        await VaultSteps.LockAsync(owner);
+        Assert.Equal(WizardStep.InitVault, await resolver.ResolveAsync());
+        await VaultSteps.EnsureUnlockedAsync(owner);
+        Assert.NotEqual(WizardStep.InitVault, await resolver.ResolveAsync());
+    }
+
+    [Fact]
     public async Task Step1_with_the_owner_already_signed_up_logs_in_and_keeps_the_session()
     {
         await server.OwnerAsync();
