@@ -10,6 +10,8 @@ public class HealthAndAuthTests(ServerFixture server)
     [Fact]
     public async Task Health_reports_every_block_with_the_names_the_desktop_reads()
     {
+        // The sign-up and a company's creation leave auth and SOL audit events for the counts.
+        await PreliquidacionTests.NewEmpresaAsync(await server.OwnerAsync());
         var h = await server.Client.GetFromJsonAsync<JsonElement>("/health");
 
         foreach (var block in new[] { "database", "cache", "auth", "vault", "rules", "registry", "licensing", "audit", "errors" })
@@ -22,6 +24,8 @@ public class HealthAndAuthTests(ServerFixture server)
         Assert.Equal(JsonValueKind.Number, h.GetProperty("auth").GetProperty("twoFactor").GetProperty("devicesRegistered").ValueKind);
         Assert.False(string.IsNullOrEmpty(h.GetProperty("rules").GetProperty("version").GetString()));
         Assert.Equal(JsonValueKind.Number, h.GetProperty("errors").GetProperty("totalLast24h").ValueKind);
+        Assert.True(h.GetProperty("auth").GetProperty("audit").GetProperty("totalEvents").GetInt64() > 0);
+        Assert.True(h.GetProperty("audit").GetProperty("sol").GetProperty("totalEvents").GetInt64() > 0);
     }
 
     [Fact]

@@ -77,9 +77,18 @@ public class SunatJobsTests(ServerFixture server)
     {
         var (owner, id) = await AndesAsync();
         using var sse = await OpenSseAsync(owner, $"/empresas/{id}/archivo/events");
-        var sync = await owner.PostAsJsonAsync($"/empresas/{id}/archivo/sync", new { periodoInicio = "2026-11-01", periodoFin = "2026-11-20" });
+        Task<HttpResponseMessage> Sync() => owner.PostAsJsonAsync($"/empresas/{id}/archivo/sync", new { periodoInicio = "2026-11-01", periodoFin = "2026-11-20" });
+        var sync = await Sync();
         Assert.Equal(HttpStatusCode.Accepted, sync.StatusCode);
         var jobId = (await Body(sync)).GetProperty("jobId").GetString();
+
+        // From the 202 on the job is on record and has a channel; a second sync of the range waits for it.
+        using var jobSse = await OpenSseAsync(owner, $"/empresas/{id}/archivo/jobs/{jobId}/events");
+        Assert.Equal("QUEUED", (await Body(await owner.GetAsync($"/empresas/{id}/archivo/jobs/{jobId}"))).GetProperty("estado").GetString());
+        var again = await Sync();
+        Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
+        Assert.Equal(jobId, (await Body(again)).GetProperty("jobId").GetString());
+        Assert.Contains("\"estado\":\"COMPLETED\"", await NextEventAsync(jobSse, "\"type\":\"terminal\"", 90));
 
         Assert.Contains("\"type\":\"INGEST_", await NextEventAsync(sse, "INGEST_", 90));
         var job = await Body(await owner.GetAsync($"/empresas/{id}/archivo/jobs/{jobId}"));

@@ -16,6 +16,7 @@ using Garbebex.Infrastructure.Observability;
 using Garbebex.Infrastructure.Registry;
 using Garbebex.Server.HealthChecks;
 using Garbebex.Server.HostedServices;
+using Garbebex.Server.Middleware;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -64,8 +65,7 @@ public static class HealthEndpoint
             LicensingState licensingState,
             IMobileDeviceRepository deviceRepo,
             IAuthChallengeRepository challengeRepo,
-            IAuthAuditLog auditLog,
-            ISolAuditLog solAuditLog,
+            IServiceScopeFactory scopeFactory,
             IVaultStatusProvider vaultStatusProvider,
             IRulesEngine rulesEngine,
             RulesWatcherStatusHolder rulesWatcherStatus,
@@ -192,10 +192,18 @@ public static class HealthEndpoint
                 DevicesRegistered: devicesRegistered,
                 PendingChallenges: pendingChallenges);
 
+            // The audit tables' row-level security shows a request without a user no rows, so the
+            // audit figures are read on their own DbContext in the system scope.
+            await using var auditScope = scopeFactory.CreateAsyncScope();
+            var auditLog = auditScope.ServiceProvider.GetRequiredService<IAuthAuditLog>();
+            var solAuditLog = auditScope.ServiceProvider.GetRequiredService<ISolAuditLog>();
+
             // This is the total count from CountTotalAsync, and it is 0 on failure.
             var auditTotal = 0L;
             try
             {
+                await EmpresaScopeMiddleware.WithSystemScopeAsync(
+                    auditScope.ServiceProvider.GetRequiredService<GarbebexDbContext>(), ct).ConfigureAwait(false);
                 auditTotal = await auditLog.CountTotalAsync(ct).ConfigureAwait(false);
             }
             catch (Exception)

@@ -1,6 +1,9 @@
 using System.Text.Json;
+using Garbebex.Domain.DataSource;
 using Garbebex.Domain.Services;
+using Garbebex.Infrastructure.ArchivoDigital;
 using Garbebex.Infrastructure.Cce;
+using Garbebex.Infrastructure.DataSource;
 using Garbebex.Infrastructure.Persistence;
 using Garbebex.Server.Middleware;
 using Microsoft.EntityFrameworkCore;
@@ -20,6 +23,8 @@ namespace Garbebex.Server.HostedServices;
 ///   3. Resolve ICceSyncService from DI and call SyncAsync.
 ///   4. Persist CceJob row: ESTADO, COMPLETED/FAILED/FAILED_CAPTCHA/FAILED_DATA_UPDATE_REQUIRED, timestamps.
 ///   5. Use EmpresaScopeMiddleware.WithSystemScopeAsync during DB ops (no HTTP request).
+///   6. Publish the start and the end state on the job's channel (ICceJobEventPublisher) and record
+///      the outcome in the cce source breaker, as CceImportResultConsumer does.
 ///
 /// Error handling:
 ///   - Redis unavailable (IConnectionMultiplexer resolves null) → log info, exit loop.
@@ -140,6 +145,8 @@ public sealed class CceSyncWorker : BackgroundService
             return;
         }
 
+        await PublishAsync(jobId, "QUEUED", new { periodos = periodosCsv, tipos }, ct).ConfigureAwait(false);
+
         // Resolved from the root provider, not from a scope created for this job.
         var sync = _services.GetRequiredService<ICceSyncService>();
         Garbebex.Domain.Services.CceSyncResult result;
@@ -197,6 +204,12 @@ public sealed class CceSyncWorker : BackgroundService
         string? failReason,
         CancellationToken ct)
     {
+        var breakers = _services.GetRequiredService<SourceBreakerRegistry>();
+        if (estado == "COMPLETED")
+            breakers.RecordSuccess(Fuente.SunatCce);
+        else if (CceImportResultConsumer.EsFalloDisponibilidad(estado))
+            breakers.RecordFailure(Fuente.SunatCce);
+
         // A fresh scope per write gives each outcome its own DbContext, disposed when this method
         // returns.
         await using var scope = _services.CreateAsyncScope();
@@ -276,6 +289,16 @@ public sealed class CceSyncWorker : BackgroundService
             // commit rolls it back.
             await tx.DisposeAsync();
         }
+
+        // Published only after commit, so listeners never see an end state that was rolled back.
+        await PublishAsync(jobId, estado, new { comprobantes_descargados = descargados, error = failReason }, ct).ConfigureAwait(false);
+    }
+
+    private async Task PublishAsync(Guid jobId, string estado, object detail, CancellationToken ct)
+    {
+        var publisher = _services.GetService<ICceJobEventPublisher>();
+        if (publisher is not null)
+            await publisher.PublishProgressAsync(jobId, estado, JsonSerializer.Serialize(detail), ct).ConfigureAwait(false);
     }
 
     // ---------------------------------------------------------------

@@ -3,6 +3,7 @@ using Garbebex.Auth.Audit.HashChain;
 using Garbebex.Domain;
 using Garbebex.Domain.Entities;
 using Garbebex.Infrastructure.Audit;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
 
@@ -35,6 +36,10 @@ public class AuditChainTests
         };
         foreach (var c in chains)
             Assert.True((await c.Verify()).Valid, c.Table);
+
+        // rules_events is append-only like the other chains: the app role can neither update nor delete a row.
+        await Assert.ThrowsAsync<PostgresException>(() => db.Database.ExecuteSqlAsync($"UPDATE garbebex_core.rules_events SET hash = hash WHERE id = {rulesId}"));
+        await Assert.ThrowsAsync<PostgresException>(() => db.Database.ExecuteSqlAsync($"DELETE FROM garbebex_core.rules_events WHERE id = {rulesId}"));
 
         // The insert-only triggers refuse updates: the owner of the tables switches them off for the tampering.
         foreach (var c in chains)
