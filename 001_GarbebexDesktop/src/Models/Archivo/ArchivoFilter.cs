@@ -48,10 +48,10 @@ public sealed record ArchivoFilter
             parts.Add("serie=" + System.Uri.EscapeDataString(Serie));
 
         if (MontoMin.HasValue)
-            parts.Add($"montoMin={MontoMin.Value}");
+            parts.Add("montoMin=" + System.Uri.EscapeDataString(MontoMin.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
         if (MontoMax.HasValue)
-            parts.Add($"montoMax={MontoMax.Value}");
+            parts.Add("montoMax=" + System.Uri.EscapeDataString(MontoMax.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
         if (!string.IsNullOrEmpty(Moneda))
             parts.Add("moneda=" + System.Uri.EscapeDataString(Moneda));
