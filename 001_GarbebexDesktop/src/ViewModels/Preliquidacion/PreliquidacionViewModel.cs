@@ -83,6 +83,9 @@ public sealed partial class PreliquidacionViewModel : ObservableObject
         RubroSeleccionado = string.IsNullOrWhiteSpace(value?.Rubro) ? SinEspecificar : value!.Rubro;
         RegionSeleccionada = string.IsNullOrWhiteSpace(value?.RegionTributaria)
             ? "GENERAL" : value!.RegionTributaria!;
+        PeriodoCerrado = false;
+        Compras = new ObservableCollection<CompraExclusionRow>();
+        ComprasVisible = false;
     }
 
     [ObservableProperty]
@@ -286,7 +289,7 @@ public sealed partial class PreliquidacionViewModel : ObservableObject
             }
             else if (EsPeriodoCerrado(result))
             {
-                // Período CERRADO: se deshabilita Calcular hasta cambiar de período.
+                // Período CERRADO: se deshabilita Calcular hasta cambiar de período o de empresa.
                 PeriodoCerrado = true;
                 StatusMessage = "Período cerrado — no se puede recalcular.";
             }
