@@ -167,6 +167,13 @@ public sealed class DropFolderWorker
                 "DropFolderWorker: ZIP {Zip} procesado: total={Total} ingest={Ing} dup={Dup} reject={Rej}",
                 job.SourcePath, total, ingested, duplicates, rejected);
 
+            if (total > 0 && rejected == total)
+            {
+                MoveToRejected(job, "ingest_rejected",
+                    $"Todos los XML del ZIP fallaron o fueron rechazados: total={total}");
+                return;
+            }
+
             MoveToProcessed(job);
         }
         finally
