@@ -405,8 +405,16 @@ public sealed class PostgresSolAuditLog : ISolAuditLog, IHashChainAuditLog<SolEv
             placeholderRows = (long)(await countCmd.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false))!;
         }
 
-        // Reset proceeds only when every row has the genesis prev_hash. A single row that links to
-        // a real hash rejects the whole reset and rolls back.
+        // A lone genesis-linked row whose hash verifies is a genuine first event, not a placeholder.
+        if (rowsBefore == 1 && placeholderRows == 1)
+        {
+            var first = await _db.SolEvents.AsNoTracking().SingleAsync(cancellationToken).ConfigureAwait(false);
+            if (first.Hash == ComputeSha256Hex(GenesisPrevHash + Canonicalize(first))) placeholderRows = 0;
+        }
+
+        // Reset proceeds only when every row is a placeholder with the genesis prev_hash. A single
+        // row that links to a real hash, or a lone genuine first event, rejects the whole reset
+        // and rolls back.
         if (rowsBefore > 0 && placeholderRows != rowsBefore)
         {
             // Hay al menos un evento con hash real → la chain es válida.

@@ -57,4 +57,30 @@ public class AuditChainTests
             Assert.Equal((false, c.Id), (v.Valid, v.BrokenAt));
         }
     }
+
+    [Fact]
+    public async Task Sol_chain_reset_keeps_a_lone_genuine_event_and_clears_rows_that_never_linked()
+    {
+        var owner = await DbFixture.NewUserAsync(UserRole.OWNER);
+        await using var db = await DbFixture.AppAsync(owner);
+        var sol = new PostgresSolAuditLog(db, TimeProvider.System, NullLogger<PostgresSolAuditLog>.Instance);
+        await DbFixture.ExecAsMigratorAsync("""
+            BEGIN;
+            ALTER TABLE garbebex_core.sol_events DISABLE TRIGGER USER;
+            DELETE FROM garbebex_core.sol_events;
+            ALTER TABLE garbebex_core.sol_events ENABLE TRIGGER USER;
+            COMMIT;
+            """);
+
+        await sol.AppendAsync(new SolEvent { EventType = SolEventType.VAULT_INITIALIZED, UserId = owner }, default);
+        Assert.False((await sol.ResetChainAsync(default)).Reset);
+
+        // A second row on the genesis prev_hash leaves a chain that never linked: the reset clears it.
+        await DbFixture.ExecAsMigratorAsync("""
+            INSERT INTO garbebex_core.sol_events (event_type, user_id, payload, created_at, prev_hash, hash)
+            SELECT event_type, user_id, payload, created_at, prev_hash, hash FROM garbebex_core.sol_events
+            """);
+        var reset = await sol.ResetChainAsync(default);
+        Assert.Equal((true, 2L), (reset.Reset, reset.RowsDeleted));
+    }
 }
