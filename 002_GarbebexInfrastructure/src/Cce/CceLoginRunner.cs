@@ -50,6 +50,7 @@ public sealed class CceLoginRunner : ICceLoginRunner
             FileName = _binaryPath,
             Arguments = "cce-login",
             RedirectStandardInput = true,
+            StandardInputEncoding = CceStdinEncoding.Utf8NoBom,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
