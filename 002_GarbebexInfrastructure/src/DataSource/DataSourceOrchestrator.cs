@@ -75,11 +75,11 @@ public sealed class DataSourceOrchestrator
             SourceHealth health;
             try
             {
-                // The exception catch also swallows OperationCanceledException, so cancellation
-                // degrades to the next source instead of propagating.
+                // Cancellation requested through ct propagates; any other probe failure
+                // degrades to the next source.
                 health = await src.ProbeHealthAsync(ct).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _logger.LogWarning(ex, "DataSource {Fuente}: probe de salud falló — se omite.", src.Fuente);
                 huboFuenteSuperiorNoDisponible = true;
@@ -101,7 +101,7 @@ public sealed class DataSourceOrchestrator
                 var comprobantes = await src.FetchAsync(empresaId, periodo, ct).ConfigureAwait(false);
                 return new DataSourceResult(src.Fuente, comprobantes, huboFuenteSuperiorNoDisponible);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _logger.LogWarning(ex,
                     "DataSource {Fuente}: fetch falló pese a estar sana — degradando a la siguiente.", src.Fuente);
