@@ -1,5 +1,8 @@
 using Garbebex.Auth.Enrollment;
 using Garbebex.Auth.Licensing;
+using System.Runtime.Versioning;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -63,10 +66,29 @@ public sealed class SoftwareDeviceKeyProvider : IDeviceKeyProvider
         // The private key is written unencrypted, and an existing file is overwritten only when it
         // was absent at the check above; two concurrent first calls can each write a different
         // key.
-        File.WriteAllBytes(_keyFilePath, fresh);
+        if (OperatingSystem.IsWindows())
+        {
+            WriteRestrictedToCurrentUser(_keyFilePath, fresh);
+        }
+        else
+        {
+            File.WriteAllBytes(_keyFilePath, fresh);
+            File.SetUnixFileMode(_keyFilePath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        }
 
         _logger.LogInformation("device_key_created path={Path}", _keyFilePath);
         return Task.FromResult<IDeviceKey>(new SoftwareDeviceKey(rsa));
+    }
+
+    [SupportedOSPlatform("windows")]
+    private static void WriteRestrictedToCurrentUser(string path, byte[] bytes)
+    {
+        using var identity = WindowsIdentity.GetCurrent();
+        var security = new FileSecurity();
+        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+        security.AddAccessRule(new FileSystemAccessRule(identity.User!, FileSystemRights.FullControl, AccessControlType.Allow));
+        using var stream = new FileInfo(path).Create(FileMode.Create, FileSystemRights.FullControl, FileShare.None, 4096, FileOptions.None, security);
+        stream.Write(bytes, 0, bytes.Length);
     }
 
     /// <summary>Adaptador <see cref="IDeviceKey"/> sobre <see cref="System.Security.Cryptography.RSA"/>.</summary>
