@@ -127,13 +127,15 @@ ON CONFLICT (fingerprint) DO UPDATE SET
         // last is used as the list capacity, so a negative value throws here.
         var items = new List<ErrorSummaryItem>(last);
         await using var cmd = (DbCommand)conn.CreateCommand();
-        // This list is not limited to the window, unlike the total; the in-memory path filters
+        // This list is limited to the window, like the total; the in-memory path filters
         // both by since.
         cmd.CommandText = @"
 SELECT occurred_at, level, source, message_redacted, count
   FROM garbebex_core.error_events
+ WHERE occurred_at >= @since
  ORDER BY occurred_at DESC
  LIMIT @last";
+        cmd.Parameters.Add(new NpgsqlParameter("@since", since));
         cmd.Parameters.Add(new NpgsqlParameter("@last", last));
 
         await using var reader = await cmd.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
