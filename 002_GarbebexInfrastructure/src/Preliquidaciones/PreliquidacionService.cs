@@ -1,3 +1,4 @@
+using System.Data;
 using System.Globalization;
 using System.Text.Json;
 using Garbebex.Domain.Entities;
@@ -66,8 +67,10 @@ public sealed class PreliquidacionService : IPreliquidacionService
 
         // 2) Persistencia atómica: upsert + evento en UNA transacción. Si algo falla antes
         //    del CommitAsync, la tx se descarta al cerrarse — ni foto ni evento.
+        //    Serializable: two concurrent runs for the same company cannot both append onto
+        //    the same last hash; one of them fails instead of forking the chain.
         await using IDbContextTransaction tx =
-            await _db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
+            await _db.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct).ConfigureAwait(false);
 
         // Tracked query so the property changes below are saved as an update on a recalculation;
         // at most one snapshot per (empresa, período), otherwise SingleOrDefault throws.
