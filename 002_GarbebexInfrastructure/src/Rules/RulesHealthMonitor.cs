@@ -262,6 +262,7 @@ public sealed class RulesHealthMonitor : IDisposable
                 apply.PreviousVersion,
                 source,
                 apply.CurrentPath);
+            throw;
         }
     }
 
