@@ -56,7 +56,12 @@ public sealed class RulesUpdateApplier : IRulesUpdateApplier
         var previousVersion = _rulesEngine.CurrentVersion;
 
         // Limpiar un backup huérfano de un apply anterior interrumpido (defensivo).
-        if (Directory.Exists(backupPath))
+        if (Directory.Exists(backupPath) && !Directory.Exists(currentPath))
+        {
+            // El backup es la única copia válida: se restaura como current antes de respaldar.
+            Directory.Move(backupPath, currentPath);
+        }
+        else if (Directory.Exists(backupPath))
         {
             _logger.LogWarning(
                 "rules_apply_stale_backup_removed — '{Backup}' existía antes del apply; se borra previa al respaldo.",
