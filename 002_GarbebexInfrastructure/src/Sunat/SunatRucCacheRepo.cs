@@ -9,8 +9,11 @@ public sealed class SunatRucCacheRepo : ISunatRucCacheRepo
 
     public SunatRucCacheRepo(GarbebexDbContext db) => _db = db;
 
-    public Task<SunatRucCacheEntity?> GetAsync(string ruc, CancellationToken ct) =>
-        _db.SunatRucCache.FirstOrDefaultAsync(x => x.Ruc == ruc, ct);
+    public Task<SunatRucCacheEntity?> GetAsync(string ruc, CancellationToken ct)
+    {
+        var now = DateTime.UtcNow;
+        return _db.SunatRucCache.FirstOrDefaultAsync(x => x.Ruc == ruc && x.ExpiresAt > now, ct);
+    }
 
     /// <summary>
     /// Read-then-write: two concurrent upserts for a new RUC can both take the Add branch, and the
