@@ -259,10 +259,9 @@ public static class HealthEndpoint
                 {
                     bool cachedValid;
                     lock (SolChainCacheLock) { cachedValid = _solChainValid; }
-                    // A cached invalid result is reported as "not_verified_since_<time>" rather
-                    // than false, which keeps the ChainValid value either true or a string on this
-                    // path. cachedAt is non-null here because needsVerify was false.
-                    solValid = cachedValid ? true : $"not_verified_since_{cachedAt!.Value.UtcDateTime:yyyy-MM-ddTHH:mm:ssZ}";
+                    // A cached result is reported as the boolean from the last verification, so a
+                    // chain found invalid stays false until the next re-verification.
+                    solValid = cachedValid;
                 }
             }
             catch (Exception)
