@@ -134,5 +134,20 @@ public class PreliquidacionTests(ServerFixture server)
         var (aux, auxEmpresa) = await AuxAsync();
         var readOnly = await aux.PostAsync($"/empresas/{auxEmpresa}/preliquidacion/2026-11", null);
         Assert.Equal("rol_insuficiente", (await readOnly.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+
+        // October left a balance in favour of 100: November pays 540 − 288 − 100.
+        await using (var db = new NpgsqlConnection(server.MigratorConnection))
+        {
+            await db.OpenAsync();
+            var cmd = new NpgsqlCommand("""
+                INSERT INTO garbebex_core.preliquidaciones (empresa_id, periodo, igv_compras, igv_ventas, credito_fiscal, renta_pago_a_cuenta, regimen_renta)
+                VALUES (@empresa, '2026-10-01', 100, 0, 100, 0, 'PORCENTAJE_FIJO')
+                """, db);
+            cmd.Parameters.AddWithValue("empresa", id);
+            await cmd.ExecuteNonQueryAsync();
+        }
+        var carried = await (await owner.PostAsync($"/empresas/{id}/preliquidacion/2026-11", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal((0m, 152m), (carried.GetProperty("credito_fiscal").GetDecimal(), carried.GetProperty("igv_a_pagar").GetDecimal()));
+        Assert.Equal(152m, (await owner.GetFromJsonAsync<JsonElement>($"/empresas/{id}/preliquidacion/2026-11")).GetProperty("igv_a_pagar").GetDecimal());
     }
 }

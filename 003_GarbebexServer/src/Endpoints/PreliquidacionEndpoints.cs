@@ -75,8 +75,9 @@ public static class PreliquidacionEndpoints
 		var calc = await svc.CalcularAsync(id, per, empresaId, force: body?.Force ?? false, ct).ConfigureAwait(false);
 		// Read after the calculation, so the comparison reflects the snapshot just computed.
 		var comparacion = await svc.ObtenerComparacionAsync(id, per, ct).ConfigureAwait(false);
+		var anterior = await svc.ObtenerAsync(id, per.AddMonths(-1), ct).ConfigureAwait(false);
 		// Only the POST response carries event_id and event_type; the GET shapes leave them null.
-		return Results.Ok(Shape(id, calc.Snapshot, comparacion, calc.EventId, calc.EventType));
+		return Results.Ok(Shape(id, calc.Snapshot, comparacion, anterior?.CreditoFiscal ?? 0m, calc.EventId, calc.EventType));
 	}
 
 	private static async Task<IResult> GetSnapshotAsync(
@@ -107,7 +108,8 @@ public static class PreliquidacionEndpoints
 		}
 
 		var comparacion = await svc.ObtenerComparacionAsync(id, per, ct).ConfigureAwait(false);
-		return Results.Ok(Shape(id, snapshot, comparacion));
+		var anterior = await svc.ObtenerAsync(id, per.AddMonths(-1), ct).ConfigureAwait(false);
+		return Results.Ok(Shape(id, snapshot, comparacion, anterior?.CreditoFiscal ?? 0m));
 	}
 
 	private static async Task<IResult> GetEventsAsync(
@@ -149,13 +151,15 @@ public static class PreliquidacionEndpoints
 	}
 
 	/// <summary>
-	/// igv_a_pagar is clamped at zero and does not subtract credito_fiscal: ventas 100, compras 150
-	/// gives 0, not -50. comparacion_sunat is null when the comparison has no data.
+	/// igv_a_pagar subtracts igv_compras and the previous period's credito_fiscal (the balance
+	/// carried over) and is clamped at zero: ventas 100, compras 150 gives 0, not -50.
+	/// comparacion_sunat is null when the comparison has no data.
 	/// </summary>
 	private static object Shape(
 		Guid empresaId,
 		Garbebex.Domain.Entities.Preliquidacion s,
 		ComparacionSunat comparacion,
+		decimal saldoAnterior,
 		Guid? eventId = null,
 		string? eventType = null) => new
 		{
@@ -164,7 +168,7 @@ public static class PreliquidacionEndpoints
 			igv_compras = s.IgvCompras,
 			igv_ventas = s.IgvVentas,
 			credito_fiscal = s.CreditoFiscal,
-			igv_a_pagar = Math.Max(s.IgvVentas - s.IgvCompras, 0m),
+			igv_a_pagar = Math.Max(s.IgvVentas - s.IgvCompras - saldoAnterior, 0m),
 			renta_pago_a_cuenta = s.RentaPagoACuenta,
 			coeficiente_renta = s.CoeficienteRenta,
 			regimen_renta = s.RegimenRenta,
