@@ -133,8 +133,7 @@ public sealed class CceSyncWorker : BackgroundService
                     ?? Environment.GetEnvironmentVariable("GARBEBEX_CCE_TIPOS_DEFAULT")
                     ?? "10,11,12,13,14,15,16";
 
-        // Both dates must parse as yyyy-MM-dd here, which also guarantees the ParseExact calls in
-        // UpsertJobAsync will not throw for this job.
+        // Both dates must parse as yyyy-MM-dd here; otherwise the job is recorded as FAILED.
         var periodosCsv = BuildPeriodosCsv(job.PeriodoInicio, job.PeriodoFin);
         if (periodosCsv is null)
         {
@@ -219,10 +218,9 @@ public sealed class CceSyncWorker : BackgroundService
         await EmpresaScopeMiddleware.WithSystemScopeAsync(db, ct).ConfigureAwait(false);
 
         var now = DateTimeOffset.UtcNow;
-        // These parses can throw on bad input; callers reach here only after BuildPeriodosCsv
-        // accepted the same strings.
-        var periodoInicio = DateOnly.ParseExact(job.PeriodoInicio, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-        var periodoFin    = DateOnly.ParseExact(job.PeriodoFin,    "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        // An unparsable date is stored as the default DateOnly so the outcome row is still written.
+        DateOnly.TryParseExact(job.PeriodoInicio, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var periodoInicio);
+        DateOnly.TryParseExact(job.PeriodoFin,    "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var periodoFin);
 
         // Upsert by (EmpresaId, PeriodoInicio, PeriodoFin) to avoid duplicates on retry.
         var tx = await db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
