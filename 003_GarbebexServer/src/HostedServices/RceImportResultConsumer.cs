@@ -10,6 +10,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
+using Npgsql;
 using StackExchange.Redis;
 
 namespace Garbebex.Server.HostedServices;
@@ -62,8 +63,8 @@ public sealed class RceImportResultConsumer : BackgroundService
             RedisValue raw;
             try
             {
-                // RPOP removes the message at once, so any later failure in processing loses it;
-                // nothing here puts it back.
+                // RPOP removes the message at once; ProcessAsync puts it back if its transaction
+                // does not commit.
                 raw = await db.ListRightPopAsync("garbebex:sire:results").ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -87,8 +88,9 @@ public sealed class RceImportResultConsumer : BackgroundService
             }
             catch (Exception ex)
             {
-                // El mensaje NO se re-encola.
+                // Solo se re-encola si la transacción no llegó a COMMIT.
                 _logger.LogError(ex, "Falló el procesamiento de un resultado de import RCE.");
+                await DelayQuietly(stoppingToken).ConfigureAwait(false);
             }
         }
     }
@@ -124,34 +126,46 @@ public sealed class RceImportResultConsumer : BackgroundService
 
         // Un resultado "OK" con cero comprobantes no aborta.
         var now = DateTimeOffset.UtcNow;
-        // Every write below shares this transaction. If anything throws before CommitAsync,
-        // disposing the transaction rolls it back, so no records, log, casillas or audit row are
-        // kept and the lock is not released.
-        await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
-
-        // Fila del import: su FK a sire_jobs obliga a crearla antes que
-        // rce/rvie_import_log y antes que el snapshot de casillas.
-        db.Set<SireJob>().Add(BuildSireJob(msg, jobId, empresaId, now));
-
         var ok = string.Equals(msg.Status, "OK", StringComparison.Ordinal);
         var isRvie = string.Equals(msg.Libro, "140000", StringComparison.Ordinal);
         var parsedOk = 0;
-        if (ok)
+        try
         {
-            parsedOk = isRvie
-                ? await PersistComprobantesVentaAsync(db, msg, jobId, empresaId, now, ct).ConfigureAwait(false)
-                : await PersistComprobantesAsync(db, msg, jobId, empresaId, now, ct).ConfigureAwait(false);
+            // Every write below shares this transaction. If anything throws before CommitAsync,
+            // disposing the transaction rolls it back, so no records, log, casillas or audit row are
+            // kept and the message goes back on the queue for another attempt.
+            await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
 
-            // Snapshot de casillas preliquidadas; visible solo tras COMMIT.
-            if (msg.Casillas is not null)
-                await PersistCasillasAsync(db, msg, empresaId, now, ct).ConfigureAwait(false);
+            // Fila del import: su FK a sire_jobs obliga a crearla antes que
+            // rce/rvie_import_log y antes que el snapshot de casillas.
+            db.Set<SireJob>().Add(BuildSireJob(msg, jobId, empresaId, now));
+
+            if (ok)
+            {
+                parsedOk = isRvie
+                    ? await PersistComprobantesVentaAsync(db, msg, jobId, empresaId, now, ct).ConfigureAwait(false)
+                    : await PersistComprobantesAsync(db, msg, jobId, empresaId, now, ct).ConfigureAwait(false);
+
+                // Snapshot de casillas preliquidadas; visible solo tras COMMIT.
+                if (msg.Casillas is not null)
+                    await PersistCasillasAsync(db, msg, empresaId, now, ct).ConfigureAwait(false);
+            }
+
+            // This flushes the tracked SireJob, records, import log and casillas before the raw audit
+            // INSERT. That INSERT bypasses the change tracker and runs inside the same transaction.
+            await db.SaveChangesAsync(ct).ConfigureAwait(false);
+            await InsertImportAuditAsync(db, msg, empresaId, parsedOk, ok, isRvie, now, ct).ConfigureAwait(false);
+            await tx.CommitAsync(ct).ConfigureAwait(false);
         }
-
-        // This flushes the tracked SireJob, records, import log and casillas before the raw audit
-        // INSERT. That INSERT bypasses the change tracker and runs inside the same transaction.
-        await db.SaveChangesAsync(ct).ConfigureAwait(false);
-        await InsertImportAuditAsync(db, msg, empresaId, parsedOk, ok, isRvie, now, ct).ConfigureAwait(false);
-        await tx.CommitAsync(ct).ConfigureAwait(false);
+        catch (Exception ex) when (ex.GetBaseException() is not PostgresException { IsTransient: false })
+        {
+            // Nada quedó persistido: el mensaje vuelve a la cola para reintentarse. Un rechazo
+            // permanente de Postgres (p. ej. una constraint) fallaría igual, así que no vuelve.
+            var mux = _services.GetService<IConnectionMultiplexer>();
+            if (mux is not null)
+                await mux.GetDatabase().ListLeftPushAsync("garbebex:sire:results", json).ConfigureAwait(false);
+            throw;
+        }
 
         var gaveUp = string.Equals(msg.Status, "GIVE_UP", StringComparison.Ordinal);
         // This must match the CodEstadoProceso mapping in BuildSireJob, so the published state
