@@ -122,6 +122,10 @@ public sealed class XmlIngestWorker : BackgroundService
             // Returning before SaveChanges leaves the pending flag set, so the same job is picked
             // up again on a later poll.
             _logger.LogError(ex, "XmlIngestor falló para job {JobId} — no se marca xml_ingest_pending=false", jobId);
+            // Moving UpdatedAt puts this job behind the other pending jobs on the next poll.
+            await db.CceJobs.Where(j => j.Id == jobId)
+                .ExecuteUpdateAsync(s => s.SetProperty(j => j.UpdatedAt, DateTimeOffset.UtcNow), ct)
+                .ConfigureAwait(false);
             return;
         }
 
@@ -152,6 +156,8 @@ public sealed class XmlIngestWorker : BackgroundService
         {
             _logger.LogWarning("Job {JobId} tiene {Rej} rejects + {Err} errors — staging NO se limpia, xml_ingest_pending sigue true (manual retry)",
                 jobId, summary.Rejected, summary.Errors);
+            // Moving UpdatedAt puts this job behind the other pending jobs on the next poll.
+            job.UpdatedAt = DateTimeOffset.UtcNow;
         }
 
         // A single save covers the flag and timestamp. The raw event insert above is not part of
