@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using Garbebex.Domain.Entities;
@@ -92,7 +93,7 @@ public static class CanonicalPayloadFormatter
     {
         // ISO-8601 UTC with seven fractional digits.
         return value.UtcDateTime.ToString(
-            "yyyy-MM-ddTHH:mm:ss.fffffffZ");
+            "yyyy-MM-ddTHH:mm:ss.fffffffZ", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
