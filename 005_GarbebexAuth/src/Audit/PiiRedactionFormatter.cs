@@ -252,6 +252,8 @@ public static class PiiRedactionFormatter
         // masked.
         return key is not null
             && (key.Equals("diagnostic_ip", StringComparison.OrdinalIgnoreCase)
+                || key.Equals("ip", StringComparison.OrdinalIgnoreCase)
+                || key.Equals("ip_address", StringComparison.OrdinalIgnoreCase)
                 || key.EndsWith("_ip", StringComparison.OrdinalIgnoreCase));
     }
 }
