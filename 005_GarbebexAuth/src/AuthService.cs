@@ -487,10 +487,10 @@ public sealed class AuthService : IAuthService
             return null;
         }
 
-        // This can still return null if the user row no longer exists; IsActive is not checked
-        // here.
+        // This also returns null if the user row no longer exists or the account is no longer
+        // active.
         var user = await _users.FindByIdAsync(session.UserId, cancellationToken).ConfigureAwait(false);
-        return user;
+        return user is { IsActive: true } ? user : null;
     }
 
     public Task<MobileDevice> RegisterDeviceAsync(DeviceRegisterRequest request, CancellationToken cancellationToken)
