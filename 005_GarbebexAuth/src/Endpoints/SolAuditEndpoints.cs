@@ -47,6 +47,7 @@ public static class SolAuditEndpoints
         var clampedLimit = Math.Clamp(limit ?? 50, 1, 500);
 
         IReadOnlyList<SolEvent> events;
+        DateTimeOffset? scanCursor = null;
         if (empresaId.HasValue)
         {
             // Filtro por empresa + ordena desc + clamp + (opcional) eventType.
@@ -58,6 +59,8 @@ public static class SolAuditEndpoints
             events = string.IsNullOrWhiteSpace(eventType)
                 ? bucket
                 : bucket.Where(e => string.Equals(e.EventType, eventType, StringComparison.OrdinalIgnoreCase)).Take(clampedLimit).ToList();
+            if (!string.IsNullOrWhiteSpace(eventType) && events.Count < clampedLimit && bucket.Count == fetchCount)
+                scanCursor = bucket[^1].CreatedAt;
         }
         else
         {
@@ -65,7 +68,7 @@ public static class SolAuditEndpoints
         }
 
         var nextCursor = events.Count == clampedLimit ?
-            (DateTimeOffset?)events[^1].CreatedAt : (DateTimeOffset?)null;
+            (DateTimeOffset?)events[^1].CreatedAt : scanCursor;
 
         return Results.Json(new
         {
