@@ -301,6 +301,10 @@ public sealed class JwtService : IJwtService
         // written key file; the Guid suffix keeps concurrent processes from sharing a temp file.
         var tempPath = path + ".tmp-" + Guid.NewGuid().ToString("N");
         File.WriteAllBytes(tempPath, raw);
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(tempPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        }
         try
         {
             // File.Move without overwrite throws if another process created the key first; the
@@ -317,7 +321,7 @@ public sealed class JwtService : IJwtService
         }
 
         // The ACL is applied after the move, so the file briefly carries inherited permissions; on
-        // non-Windows no permission change is made here.
+        // non-Windows the owner-only mode was already set on the temp file before the move.
         if (OperatingSystem.IsWindows())
         {
             ApplyRestrictiveAcl(path);
