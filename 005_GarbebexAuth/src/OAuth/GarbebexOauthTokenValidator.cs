@@ -66,6 +66,18 @@ public sealed class GarbebexOauthTokenValidator
         {
             return GarbebexOauthValidation.Invalid("expired");
         }
+        catch (SecurityTokenNotYetValidException)
+        {
+            return GarbebexOauthValidation.Invalid("not_yet_valid");
+        }
+        catch (SecurityTokenNoExpirationException)
+        {
+            return GarbebexOauthValidation.Invalid("invalid_lifetime");
+        }
+        catch (SecurityTokenInvalidLifetimeException)
+        {
+            return GarbebexOauthValidation.Invalid("invalid_lifetime");
+        }
         catch (SecurityTokenInvalidIssuerException)
         {
             return GarbebexOauthValidation.Invalid("wrong_issuer");
