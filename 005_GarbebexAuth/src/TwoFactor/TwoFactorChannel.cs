@@ -21,6 +21,7 @@ public sealed class TwoFactorChannel : ITwoFactorChannel
     // Estado in-memory: user_id -> device_id -> conexión. Threadsafe vía ConcurrentDictionary + bloqueo
     // del SemaphoreSlim antes de Send por connection (los WebSocket en .NET no son threadsafe para Send concurrente).
     private readonly ConcurrentDictionary<Guid, ConcurrentDictionary<Guid, Conn>> _byUser = new();
+    private readonly object _gate = new();
 
     /// <summary>
     /// This is a snapshot over concurrent bags and may be out of date while connections change.
@@ -32,8 +33,11 @@ public sealed class TwoFactorChannel : ITwoFactorChannel
         ArgumentNullException.ThrowIfNull(socket);
         var connId = Guid.NewGuid();
         // Each registration gets a new id, so the same socket registered twice yields two entries.
-        var bag = _byUser.GetOrAdd(userId, _ => new ConcurrentDictionary<Guid, Conn>());
-        bag[connId] = new Conn { Socket = socket };
+        lock (_gate)
+        {
+            var bag = _byUser.GetOrAdd(userId, _ => new ConcurrentDictionary<Guid, Conn>());
+            bag[connId] = new Conn { Socket = socket };
+        }
         return new Registration(this, userId, connId);
     }
 
@@ -73,11 +77,14 @@ public sealed class TwoFactorChannel : ITwoFactorChannel
 
     private void Remove(Guid userId, Guid connId)
     {
-        if (!_byUser.TryGetValue(userId, out var bag)) return;
-        bag.TryRemove(connId, out _);
-        // The empty-bag removal can race a new Register on the same bag, dropping that new
-        // connection from _byUser.
-        if (bag.IsEmpty) _byUser.TryRemove(userId, out _);
+        lock (_gate)
+        {
+            if (!_byUser.TryGetValue(userId, out var bag)) return;
+            bag.TryRemove(connId, out _);
+            // The empty-bag removal runs under the same lock as Register, so a new connection
+            // is never dropped from _byUser.
+            if (bag.IsEmpty) _byUser.TryRemove(userId, out _);
+        }
     }
 
     private sealed class Registration : IDisposable
