@@ -53,6 +53,7 @@ public sealed class CceSyncRunner : ICceSyncRunner
             FileName = _binaryPath,
             Arguments = "cce-sync",
             RedirectStandardInput = true,
+            StandardInputEncoding = CceStdinEncoding.Utf8NoBom,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,

@@ -41,6 +41,7 @@ public sealed class ClienteApiBootstrapperGoSpawn : IClienteApiBootstrapper
             FileName = binary,
             Arguments = "bootstrap-cliente-api",
             RedirectStandardInput = true,
+            StandardInputEncoding = CceStdinEncoding.Utf8NoBom,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
