@@ -46,8 +46,8 @@ public sealed class RedisCceImportEnqueuer : ICceImportEnqueuer
         {
             JobId = jobId.ToString(),
             EmpresaId = empresaId.ToString(),
-            PeriodoInicio = periodoInicio.ToString("yyyy-MM-dd"),
-            PeriodoFin = periodoFin.ToString("yyyy-MM-dd"),
+            PeriodoInicio = periodoInicio.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+            PeriodoFin = periodoFin.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
         };
 
         var payload = JsonSerializer.Serialize(job);
