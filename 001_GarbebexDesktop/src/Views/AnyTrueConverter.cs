@@ -19,7 +19,7 @@ public sealed class AnyTrueConverter : IMultiValueConverter
     {
         foreach (object? value in values)
         {
-            if (value is bool && (bool)value)
+            if (value is true)
             {
                 return true;
             }
