@@ -6,7 +6,7 @@
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 RUN="${GARBEBEX_RUN_DIR:-$ROOT/.run}"
-PROJ="$ROOT/001_GarbebexDesktop"
+PROJ="$ROOT/Garbebex.Desktop"
 EXE="$PROJ/bin/Release/net10.0/win-x64/publish/Garbebex.Desktop.exe"
 
 if [ ! -f "$EXE" ] || [ -n "$(find "$PROJ/src" "$PROJ/Garbebex.Desktop.csproj" -newer "$EXE" -print -quit)" ]; then

@@ -7,10 +7,10 @@ set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 RUN="${GARBEBEX_RUN_DIR:-$ROOT/.run}"
 STANDINS="${GARBEBEX_STANDINS_URL:-http://127.0.0.1:5100}"
-OUT="$ROOT/003_GarbebexServer/bin/Debug/net10.0"
+OUT="$ROOT/Garbebex.Server/bin/Debug/net10.0"
 STUB_OUT="$ROOT/stubs/MachineIdentity/bin/Debug/net10.0"
 
-dotnet build "$ROOT/003_GarbebexServer/Garbebex.Server.csproj" -nologo -v q -clp:ErrorsOnly
+dotnet build "$ROOT/Garbebex.Server/Garbebex.Server.csproj" -nologo -v q -clp:ErrorsOnly
 dotnet build "$ROOT/stubs/MachineIdentity/Garbebex.Stubs.MachineIdentity.csproj" -nologo -v q -clp:ErrorsOnly
 cp "$STUB_OUT/Garbebex.Stubs.MachineIdentity.dll" "$OUT/"
 
