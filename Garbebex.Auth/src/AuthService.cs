@@ -16,9 +16,9 @@ namespace Garbebex.Auth;
 
 /// <summary>
 /// Implementación de <see cref="IAuthService"/>. El flujo
-/// cubierto por STORY-0019 son <see cref="LoginAsync"/>, <see cref="LogoutAsync"/>,
+/// cubierto son <see cref="LoginAsync"/>, <see cref="LogoutAsync"/>,
 /// <see cref="GetCurrentUserAsync"/>. <see cref="RegisterDeviceAsync"/> y
-/// <see cref="Verify2FAAsync"/> quedan reservados para el Device Flow 2FA de STORY-0018.
+/// <see cref="Verify2FAAsync"/> quedan reservados para el Device Flow 2FA.
 /// </summary>
 public sealed class AuthService : IAuthService
 {
@@ -169,7 +169,7 @@ public sealed class AuthService : IAuthService
             })),
         }, cancellationToken).ConfigureAwait(false);
 
-        // STORY-0022 AC-3: si el hash usa params legacy, rehashear en background
+        // Si el hash usa params legacy, rehashear en background
         // (tras emitir el login) con los params actuales.
         if (_hasher.NeedsRehash(user.PasswordHash))
         {
@@ -545,7 +545,7 @@ public sealed class AuthService : IAuthService
     }
 
     /// <summary>
-    /// STORY-0022 AC-3: rehashea la contraseña en background usando los params
+    /// Rehashea la contraseña en background usando los params
     /// actuales del <see cref="IPasswordHasher"/>. Nunca bloquea el login response.
     /// </summary>
     private async Task RehashInBackground(User user, string password)

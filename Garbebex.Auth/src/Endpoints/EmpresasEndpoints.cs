@@ -16,7 +16,7 @@ using Microsoft.Extensions.Logging;
 namespace Garbebex.Auth.Endpoints;
 
 /// <summary>
-/// Endpoints REST de empresas (STORY-0004).
+/// Endpoints REST de empresas.
 /// </summary>
 public static class EmpresasEndpoints
 {

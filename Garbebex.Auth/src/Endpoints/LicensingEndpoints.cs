@@ -13,7 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Garbebex.Auth.Endpoints;
 
 /// <summary>
-/// Endpoints publicos de licenciamiento (STORY-0005). Mounts bajo <c>/licensing/*</c>.
+/// Endpoints publicos de licenciamiento. Mounts bajo <c>/licensing/*</c>.
 /// Resolucion del rol via <c>IUserRepository</c> resuelto desde el service provider.
 /// </summary>
 public static class LicensingEndpoints

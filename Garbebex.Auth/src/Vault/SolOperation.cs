@@ -1,7 +1,7 @@
 namespace Garbebex.Auth.Vault;
 
 /// <summary>
-/// STORY-0023 — Operaciones canónicas que requieren una password SOL del vault.
+/// Operaciones canónicas que requieren una password SOL del vault.
 /// Allowlist explícita: <see cref="IsValid"/> valida contra <see cref="All"/>.
 /// </summary>
 public static class SolOperation

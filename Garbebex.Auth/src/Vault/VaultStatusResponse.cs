@@ -1,7 +1,7 @@
 namespace Garbebex.Auth.Vault;
 
 /// <summary>
-/// STORY-0023 — Estado del vault del estudio para el caller autenticado,
+/// Estado del vault del estudio para el caller autenticado,
 /// con la fecha de sellado, la información TPM y la vía de desbloqueo.
 /// </summary>
 public sealed record VaultStatusResponse(

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         KeyDown += OnGlobalKeyDown;
     }
 
-    // STORY-0068 + STORY-0073 + STORY-0076: hotkeys globales por modal.
+    // Hotkeys globales por modal.
     private void OnGlobalKeyDown(object? sender, KeyEventArgs e)
     {
         // Ctrl+D abre Archivo digital (XML).
@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // STORY-0083: abre la modal de pre-liquidación IGV/Renta del Desktop.
+    // Abre la modal de pre-liquidación IGV/Renta del Desktop.
     private async void OnPreliquidacionClicked(object? sender, RoutedEventArgs e)
     {
         // The variable is read on every click, so a changed GARBEBEX_SERVER_URL takes effect the next
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
         await win.ShowDialog(this);
     }
 
-    // STORY-0076: abre la modal de vinculación de celular (Step5BindMobileView).
+    // Abre la modal de vinculación de celular (Step5BindMobileView).
     private async void OnVincularClicked(object? sender, RoutedEventArgs e)
     {
         var serverUrl = Environment.GetEnvironmentVariable("GARBEBEX_SERVER_URL")
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
         await win.ShowDialog(this);
     }
 
-    // STORY-0061: abre EmpresaAddView como modal del MainWindow usando HttpClient
+    // Abre EmpresaAddView como modal del MainWindow usando HttpClient
     // apuntando a Garbebex.Server (GARBEBEX_SERVER_URL o http://localhost:5000).
     private void OnAddEmpresaClicked(object? sender, RoutedEventArgs e)
     {
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
         win.ShowDialog(this);
     }
 
-    // STORY-0063: abre BandejaSireView como modal del MainWindow con dos
+    // Abre BandejaSireView como modal del MainWindow con dos
     // HttpClient (envelope CRUD + SSE keep-alive infinito) y un SireEventStreamClient
     // sobre el SessionStore Windows DPAPI (Decision 8).
     private async void OnBandejaClicked(object? sender, RoutedEventArgs e)
@@ -223,10 +223,9 @@ public partial class MainWindow : Window
         await win.ShowDialog(this);
     }
 
-    // STORY-0073 + STORY-0070: abre ArchivoDigitalView como modal con dos
+    // Abre ArchivoDigitalView como modal con dos
     // HttpClient (envelope CRUD + SSE keep-alive infinito) y un
-    // ArchivoSseClient sobre el SessionStore Windows DPAPI
-    // (Decision 8 STORY-0073).
+    // ArchivoSseClient sobre el SessionStore Windows DPAPI.
     private async void OnArchivoClicked(object? sender, RoutedEventArgs e)
     {
         var serverUrl = Environment.GetEnvironmentVariable("GARBEBEX_SERVER_URL")

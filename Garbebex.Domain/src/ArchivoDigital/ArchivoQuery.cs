@@ -4,8 +4,8 @@ namespace Garbebex.Domain.ArchivoDigital;
 /// Filtros estructurados para consulta de archivo local XML.
 /// Todos los campos opcionales — query vacía = todos los archivos activos del cliente (paginados).
 ///
-/// AC-057.0117: <see cref="SignatureStatus"/> default = ["VALID"] cuando query no lo especifica (DEC-0008 v1.2).
-/// Full-text sobre <c>q</c> llega en STORY-0071; en STORY-0117 parser reconoce <c>q</c> para forward-compat
+/// <see cref="SignatureStatus"/> default = ["VALID"] cuando query no lo especifica.
+/// Full-text sobre <c>q</c> aún no llega; el parser reconoce <c>q</c> para forward-compat
 /// pero el validator devuelve warning <c>feature_pending_story_0071</c> (query pasa, q ignorado de momento).
 /// </summary>
 public sealed record ArchivoQuery(
@@ -33,14 +33,14 @@ public sealed record ArchivoQuery(
     /// </summary>
     public static readonly IReadOnlyList<string> TiposValidos = new[] { "01", "03", "07", "08" };
 
-    /// <summary>Valores válidos para <see cref="SignatureStatus"/>; replica ENUM SQL <c>firma_status</c> (AC-057 v1.4).</summary>
+    /// <summary>Valores válidos para <see cref="SignatureStatus"/>; replica ENUM SQL <c>firma_status</c>.</summary>
     public static readonly IReadOnlyList<string> SignatureStatusValidos = new[] { "VALID", "INVALID", "UNVERIFIED" };
 
     /// <summary>Monedas válidas para <see cref="Moneda"/>: PEN, USD.</summary>
     public static readonly IReadOnlyList<string> MonedasValidas = new[] { "PEN", "USD" };
 
     /// <summary>
-    /// AC-057.0117: Default aplicado cuando el cliente no provee <c>SignatureStatus</c>.
+    /// Default aplicado cuando el cliente no provee <c>SignatureStatus</c>.
     /// Sólo archivos firmas VALIDAS — protege reportes oficiales de XMLs con firma inválida.
     /// </summary>
     public static readonly IReadOnlyList<string> SignatureStatusDefault = new[] { "VALID" };

@@ -56,7 +56,7 @@ public static class ArchivoQueryValidator
             }
         }
 
-        // SignatureStatus (AC-057 v1.4): cada item debe estar en set válido {VALID, INVALID, UNVERIFIED}
+        // SignatureStatus: cada item debe estar en set válido {VALID, INVALID, UNVERIFIED}
         if (query.SignatureStatus is not null && query.SignatureStatus.Count > 0)
         {
             // Only the values the client sent are checked. The VALID default from
@@ -85,7 +85,7 @@ public static class ArchivoQueryValidator
             errors.Add(new ArchivoQueryValidationError("montoMin", "rango_invertido", "montoMin debe ser <= montoMax"));
         }
 
-        // q (full-text) sin soporte STORY-0117 — sólo warning forward-compat (STORY-0071 lo cablea)
+        // q (full-text) sin soporte — sólo warning forward-compat
         if (!string.IsNullOrEmpty(query.FullText))
         {
             // This entry does not block the query. Callers must treat this code as a warning and

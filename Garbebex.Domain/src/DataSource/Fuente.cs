@@ -1,7 +1,7 @@
 namespace Garbebex.Domain.DataSource;
 
 /// <summary>
-/// Fuentes de datos confluentes para dedup (STORY-0023 feeds STORY-0025).
+/// Fuentes de datos confluentes para dedup.
 /// Prioridad: SunatSire (mayor) > SunatCce > XmlCache (menor).
 /// </summary>
 public enum Fuente

@@ -4,7 +4,7 @@ namespace Garbebex.Domain.DataSource;
 /// Contrato para adaptadores de datos externos (SIRE, CCE, XML).
 /// Cada adaptador expone su Fuente, su prioridad para dedup, capabilities
 /// declaradas, y dos operaciones: obtener comprobantes (fetch) y probar salud (sonda).
-/// Replica el read-only-first contract: no hay write path. Mandate de STORY-0020.
+/// Replica el read-only-first contract: no hay write path.
 /// </summary>
 public interface IDataSource
 {

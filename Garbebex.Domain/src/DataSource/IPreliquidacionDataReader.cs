@@ -2,10 +2,10 @@ namespace Garbebex.Domain.DataSource;
 
 /// <summary>
 /// Lectura cross-source de comprobantes electrónicos para preliquidación.
-/// STORY-0026: el cálculo IGV necesita acceso directo a data sin pasar por el API REST.
+/// El cálculo IGV necesita acceso directo a data sin pasar por el API REST.
 /// Este contrato expone únicamente el resultado normalizado y deduplicado.
 ///
-/// Desacopla STORY-0025 (data fusion) de STORY-0026/0030 (preliquidaciones/Renta)
+/// Desacopla la fusión de datos de las preliquidaciones/Renta
 /// para permitir compilación independiente y testing con stubs.
 /// </summary>
 public interface IPreliquidacionDataReader

@@ -5,7 +5,7 @@ namespace Garbebex.Domain.Entities;
 /// <c>sha256(prev_hash || event_type || canonical_json(payload) || created_at)</c>
 /// y referencia al evento anterior mediante <c>PrevHash</c>. La verificación recorre la
 /// cadena y reporta el ID del primer evento cuyo hash regenerado no coincide,
-/// delimitando la zona de tampering. Implementa RF-AUT-18. Cierra M1.5.3 (D13 + Q5).
+/// delimitando la zona de tampering.
 /// </summary>
 public sealed record AuthEvent
 {

@@ -2,10 +2,10 @@ namespace Garbebex.Domain.Preliquidaciones;
 
 /// <summary>
 /// Calculador IGV primitivo. Computa IGV Ventas, IGV Compras, saldo a pagar/favor y base imponible
-/// por mes fiscal desde comprobantes deduplicados (<see cref="DataSource.IPreliquidacionDataReader"/> STORY-0025).
+/// por mes fiscal desde comprobantes deduplicados (<see cref="DataSource.IPreliquidacionDataReader"/>).
 /// Read-only — no persiste, no publica eventos. Consumido por <see cref="IPreliquidacionService"/>.
 ///
-/// Mandate de STORY-0026 AC-1: calcula desde facturas deduplicadas (STORY-0025 feeds).
+/// Calcula desde facturas deduplicadas.
 /// </summary>
 public interface IIgvCalculator
 {

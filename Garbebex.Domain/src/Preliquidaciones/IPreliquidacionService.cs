@@ -1,10 +1,10 @@
 namespace Garbebex.Domain.Preliquidaciones;
 
 /// <summary>
-/// Servicio preliquidación — orquesta calculo IGV sobre data deduplicada (<see cref="IIgvCalculator"/> STORY-0026)
+/// Servicio preliquidación — orquesta calculo IGV sobre data deduplicada (<see cref="IIgvCalculator"/>)
 /// y persiste evento append-only en log con hash-chain (<see cref="Garbebex.Domain.Entities.PreliquidacionEvent"/>).
 ///
-/// Mandate de STORY-0030 AC-3: POST /{rucEmisor}/calcular persiste evento + snapshot; GET /comparar compara vs SUNAT.
+/// POST /{rucEmisor}/calcular persiste evento + snapshot; GET /comparar compara vs SUNAT.
 /// </summary>
 public interface IPreliquidacionService
 {
@@ -29,6 +29,6 @@ public interface IPreliquidacionService
     Task<IReadOnlyList<Entities.PreliquidacionEvent>> ObtenerEventosAsync(
         Guid empresaId, DateOnly? periodo, CancellationToken ct);
 
-    /// <summary>Verifica cadena hash global del log por empresa (STORY-0029).</summary>
+    /// <summary>Verifica cadena hash global del log por empresa.</summary>
     Task<CadenaVerificacion> VerificarCadenaAsync(Guid empresaId, CancellationToken ct);
 }

@@ -2,10 +2,10 @@ namespace Garbebex.Domain.Preliquidaciones;
 
 /// <summary>
 /// Calculador Renta anual estimada por régimen. Computa cuota estimada anual según régimen seleccionado
-/// (GENERAL, RMT, RER, NRUS) — STORY-0027. Read-only — no persiste, no publica eventos. Consumido por
-/// orchestrador STORY-0030 (publica <c>PreliquidacionCalculadaEvent</c> con tipo RENTA al calcular).
+/// (GENERAL, RMT, RER, NRUS). Read-only — no persiste, no publica eventos. Consumido por
+/// orchestrador (publica <c>PreliquidacionCalculadaEvent</c> con tipo RENTA al calcular).
 ///
-/// Mandate de STORY-0027 AC-1: TasaDefinition via IRulesEngine (operador edita JSON sin recompilar).
+/// TasaDefinition via IRulesEngine (operador edita JSON sin recompilar).
 /// </summary>
 public interface IRentaCalculator
 {

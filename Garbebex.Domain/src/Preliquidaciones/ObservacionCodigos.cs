@@ -7,7 +7,7 @@ public static class ObservacionCodigos
 {
     /// <summary>
     /// SIRE no respondió con data — preliquidación basada exclusivamente en XML/CCE cache.
-    /// Severidad: Warning. Mandate STORY-0033 — antes era silencioso error.
+    /// Severidad: Warning.
     /// </summary>
     public const string SinDatosSire = "SIN_DATOS_SIRE";
 
@@ -28,22 +28,22 @@ public static class ObservacionCodigos
     public const string IgvVentasMayor = "IGV_VENTAS_MAYOR";
 
     /// <summary>
-    /// RER/RMT/NRUS: cero ventas u otros ingresos en el mes (AC-1.4).
+    /// RER/RMT/NRUS: cero ventas u otros ingresos en el mes.
     /// </summary>
     public const string SinIngresosMes = "SIN_INGRESOS_MES";
 
     /// <summary>
-    /// Ingresos brutos anuales superan el tope anual del régimen RER o RUS (AC-1.5).
+    /// Ingresos brutos anuales superan el tope anual del régimen RER o RUS.
     /// </summary>
     public const string RegimenExcedeTope = "REGIMEN_EXCEDE_TOPE";
 
     /// <summary>
-    /// RMT: ingresos proyectados anuales superan 300 UIT (AC-1.6).
+    /// RMT: ingresos proyectados anuales superan 300 UIT.
     /// </summary>
     public const string RmtSobreLimite = "RMT_SOBRE_LIMITE_300UIT";
 
     /// <summary>
-    /// NRUS: el contribuyente paga cuota fija sin IGV — no debe calcularse IGV (AC-2.6).
+    /// NRUS: el contribuyente paga cuota fija sin IGV — no debe calcularse IGV.
     /// </summary>
     public const string IgvNoAplicaNrus = "IGV_NO_APLICA_NRUS";
 
@@ -63,7 +63,7 @@ public static class ObservacionCodigos
     /// SUNAT ya calculó — y discrepó con — la propuesta: su borrador (<c>ProponerDDJJ</c>, persistido
     /// en GARBEBEX al importar SIRE) difiere del impuesto que declaró GARBEBEX. Esto ES la materialización de
     /// la discrepancia GARBEBEX↔SUNAT: el cálculo de GARBEBEX no coincidió con el del propio SUNAT.
-    /// Mandate STORY-0196 (comparación de la propuesta SUNAT vs el cálculo de GARBEBEX). Severidad: Warning.
+    /// Comparación de la propuesta SUNAT vs el cálculo de GARBEBEX. Severidad: Warning.
     /// </summary>
     public const string PropuestaDifiereDdjj = "PROPUESTA_DIFIERE_DDJJ";
 
@@ -75,7 +75,7 @@ public static class ObservacionCodigos
     /// <summary>
     /// Empresa con operaciones mixtas (gravadas + exportación/exonerada) —
     /// crédito fiscal IGV prorrateado por coeficiente Art. 23. Virtual de
-    /// STORY-0193 cuando empresa.operaciones_mixtas = true. Severidad: INFO.
+    /// Cuando empresa.operaciones_mixtas = true. Severidad: INFO.
     /// </summary>
     public const string CreditoFiscalProrrateado = "CREDITO_FISCAL_PRORRATEADO";
 
@@ -114,7 +114,7 @@ public static class ObservacionCodigos
 
     /// <summary>
     /// Compras leídas de caché local (<c>compras_snapshot.json</c>) porque SUNAT caído
-    /// o timeout. STORY-0196 SDD AI 6: feed defense — la propuesta DDJJ puede estar degraded
+    /// o timeout. Feed defense: la propuesta DDJJ puede estar degraded
     /// respecto a la data fresca. Severidad: INFO.
     /// </summary>
     public const string FuenteFallbackCache = "FUENTE_FALLBACK_CACHE";

@@ -5,9 +5,9 @@ namespace Garbebex.Domain.Services;
 /// <summary>
 /// Contrato canónico del motor de reglas (AI-4). El motor carga todas las reglas
 /// de <c>docs/reglas/vigentes/*.json</c> en memoria al iniciar, expone
-/// <c>GetRule</c> <b>sin</b> I/O (AC-5) y preserva la última
-/// versión válida si una recarga falla (AC-3). El recompute de preliquidaciones al
-/// cambiar la versión del SHA256SUMS es del slice STORY-0030.
+/// <c>GetRule</c> <b>sin</b> I/O y preserva la última
+/// versión válida si una recarga falla. El recompute de preliquidaciones al
+/// cambiar la versión del SHA256SUMS no se hace aquí.
 /// </summary>
 public interface IRulesEngine
 {
@@ -26,6 +26,6 @@ public interface IRulesEngine
     /// <summary>Solo valida el directorio sin activar nada (usado por el workflow de verificación y la API).</summary>
     Task ValidateAsync(string rulesDirectory, CancellationToken ct);
 
-    /// <summary>Ejecuta el health check de integridad (AC-3): SHA256SUMS completo + JSON parseable.</summary>
+    /// <summary>Ejecuta el health check de integridad: SHA256SUMS completo + JSON parseable.</summary>
     RulesHealthSample RunHealthCheck();
 }

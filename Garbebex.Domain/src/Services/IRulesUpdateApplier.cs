@@ -2,9 +2,9 @@ namespace Garbebex.Domain.Services;
 
 /// <summary>
 /// Valida (Ed25519 Y SHA256 de cada regla contra su hash declarado) y aplica un
-/// paquete staged respaldando la versión vigente al estilo AC-5 backup: el
+/// paquete staged respaldando la versión vigente: el
 /// backup es un <b>directorio</b> <c>vigentes-backup-{ts}</c> con todas las reglas de la versión anterior.
-/// Invariante estricto (alineado con STORY-0028): ningún artefacto inválido se
+/// Invariante estricto: ningún artefacto inválido se
 /// aplica — ante cualquier fallo el backup se restaura. La atomicidad de la
 /// activación entre múltiples reglas en curso del proceso se materializa porque
 /// <see cref="IRulesEngine.ReloadAsync"/> reemplaza el store completo por swap de referencia.

@@ -3,7 +3,7 @@ using Garbebex.Domain.Entities;
 namespace Garbebex.Domain.Services;
 
 /// <summary>
-/// Cache de token SIRE per-empresa backed por SOL credentials STORY-0068 (RUC + usuario + clave CIFRADA).
+/// Cache de token SIRE per-empresa backed por SOL credentials (RUC + usuario + clave CIFRADA).
 /// Token cacheado en SQLite y refrescado proactivamente antes de expirar.
 /// </summary>
 public interface ISireTokenService

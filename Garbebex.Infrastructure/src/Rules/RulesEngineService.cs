@@ -9,8 +9,7 @@ namespace Garbebex.Infrastructure.Rules;
 
 /// <summary>
 /// Implementación de <see cref="IRulesEngine"/> — motor de reglas en memoria de Garbebex-PE
-/// (CORR-02 / F5-003, ADR-016 §2). Expuesta en código por F5-007 (CORR-13) y consumida por
-/// F5-008 (CORR-10) y F5-009:
+/// (ADR-016 §2). Consumida por:
 ///
 /// <list type="bullet">
 ///   <item><b>Snapshot inmutable + swap atómico</b>: <c>GetRule</c> lee la referencia
@@ -30,7 +29,7 @@ namespace Garbebex.Infrastructure.Rules;
 ///   (<c>{"tipos_validos": [...]}</c>). <c>renta.json</c>, <c>percepciones.json</c>,
 ///   <c>detracciones.json</c> y <c>vencimientos.json</c> tienen el mismo shape plano y se
 ///   leen con las mismas reglas de volcado si existen (ADR-016 §4 define la regla-envoltorio
-///   de F5-004 PLAN/APPLY). <c>tipos_cambio.json</c>/<c>uit.json</c>/<c>ipc.json</c> no usan
+///   PLAN/APPLY). <c>tipos_cambio.json</c>/<c>uit.json</c>/<c>ipc.json</c> no usan
 ///   el shape plano (viajan por su propia cadena de acceso, ADR-015/016) y no se cargan aquí.</item>
 ///   <item><b>Validación estricta del núcleo</b> (mensajes en español, igual que
 ///   <c>RulesReloadService.ParseAndValidate</c>): el JSON de versiones debe leerse (obligatorio
@@ -56,13 +55,13 @@ public sealed class RulesEngineService : IRulesEngine, IDisposable
 
     private const string ManifestFileName = "manifest.json";
 
-    /// <summary>Clave del IGV general en el <see cref="RuleSet"/> (ADR-016 §3; J-010).</summary>
+    /// <summary>Clave del IGV general en el <see cref="RuleSet"/> (ADR-016 §3).</summary>
     public const string IgvGeneralRateKey = "igv.tasa_general";
 
-    /// <summary>Prefijo de las claves de retenciones/detracciones (J-010; ADR-016 §3).</summary>
+    /// <summary>Prefijo de las claves de retenciones/detracciones (ADR-016 §3).</summary>
     public const string RetentionKeyPrefix = "retenciones.";
 
-    /// <summary>Clave de los tipos de comprobante válidos en el <see cref="RuleSet"/> (ADR-016 §3; J-020).</summary>
+    /// <summary>Clave de los tipos de comprobante válidos en el <see cref="RuleSet"/> (ADR-016 §3).</summary>
     public const string DocumentTypesKey = "comprobantes.tipos_validos";
 
     /// <summary>Prefijo de las claves de tasa de renta (<c>renta.json</c>, ADR-016 §4).</summary>
@@ -190,7 +189,7 @@ public sealed class RulesEngineService : IRulesEngine, IDisposable
         // ADR-016 §5 — sin drift v0/v1: el motor arranca sin BD y su versión es
         // knowable siempre. Si Rules/data/ falta o está sin manifest (despliegue parcial),
         // arrancar igual es preferible a no arrancar — el motor queda sin versión cargada y
-        // GetRule lo notará. No se siembra aquí (eso es trabajo de F5-009 con OTA-01).
+        // GetRule lo notará. No se siembra aquí.
         if (!Directory.Exists(rulesDirectory) ||
             !File.Exists(Path.Combine(rulesDirectory, ManifestFileName)))
         {
@@ -206,7 +205,7 @@ public sealed class RulesEngineService : IRulesEngine, IDisposable
     /// <summary>
     /// Carga el conjunto de reglas core desde <paramref name="rulesDirectory"/> y valida
     /// estrictamente: versión legible, <c>schema_version</c> soportado, archivos obligatorios
-    /// presentes y rango de las reglas usadas por F5-004 (ADR-016 §3). Un JSON corrupto o un
+    /// presentes y rango de las reglas usadas por el cálculo (ADR-016 §3). Un JSON corrupto o un
     /// valor fuera de rango se rechaza completo — nunca se recorta en silencio.
     /// </summary>
     private static async Task<RuleSet> LoadAndValidateAsync(string rulesDirectory, CancellationToken ct)
@@ -242,7 +241,7 @@ public sealed class RulesEngineService : IRulesEngine, IDisposable
         // retenciones.json — alias = porcentaje (never-hardcoded + centinela 100 %).
         await ParseRetencionesFileAsync(rulesDirectory, rules, ct).ConfigureAwait(false);
 
-        // comprobantes.json — tipos_validos = lista ampliable (only2_0, J-020).
+        // comprobantes.json — tipos_validos = lista ampliable.
         await ParseComprobantesFileAsync(rulesDirectory, rules, ct).ConfigureAwait(false);
 
         // renta.json — tasas planas decimales (ADR-016 §4) si existen.
@@ -334,7 +333,7 @@ public sealed class RulesEngineService : IRulesEngine, IDisposable
 
     /// <summary>
     /// <c>comprobantes.json</c> — <c>tipos_validos</c> (array de strings), la lista
-    /// ampliable sin código (only2_0, J-020).
+    /// ampliable sin código.
     /// </summary>
     private static async Task ParseComprobantesFileAsync(
         string rulesDirectory,

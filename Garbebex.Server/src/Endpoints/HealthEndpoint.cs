@@ -84,7 +84,7 @@ public static class HealthEndpoint
 
             var machineId = await machineIdProvider.GetOrGenerateAsync(ct).ConfigureAwait(false);
 
-            // Story 2.2: registry-state sub-block.
+            // Registry-state sub-block.
             var registryState = await registryStateStore.GetAsync(ct).ConfigureAwait(false);
             long? secondsSinceLastHeartbeat = null;
             if (registryState.LastHeartbeatAt is { } lastHb)
@@ -162,7 +162,7 @@ public static class HealthEndpoint
                 LastHeartbeatAt: registryState.LastHeartbeatAt,
                 SecondsSinceLastHeartbeat: secondsSinceLastHeartbeat);
 
-            // Story 2.3: licensing sub-block
+            // Licensing sub-block
             var licStatus = licensingState.Current;
             var licensingHealth = new LicensingHealth(
                 Status: licStatus.State,
@@ -172,7 +172,7 @@ public static class HealthEndpoint
                 GraceDaysRemaining: licStatus.GraceDaysRemaining,
                 Jti: licStatus.Jti);
 
-            // Story 3.4: security metrics
+            // Security metrics
             var devicesRegistered = 0;
             var pendingChallenges = 0;
             // A failure leaves both counts at 0, so 0 cannot be told apart from an unavailable
@@ -216,7 +216,7 @@ public static class HealthEndpoint
                 TotalEvents: auditTotal,
                 ChainValid: "not_verified");
 
-            // Story 3.4 Adjust 3: sol_audit_log sub-block
+            // sol_audit_log sub-block
             var solAuditTotal = 0L;
             object solValid = "not_verified";
             try
@@ -274,7 +274,7 @@ public static class HealthEndpoint
                 TotalEvents: solAuditTotal,
                 ChainValid: solValid);
 
-            // Story 3.6 AC#4: vault sub-block (SealedAt / TPM availability / UnlockVia)
+            // Vault sub-block (SealedAt / TPM availability / UnlockVia)
             VaultHealth? vaultHealth;
             // Any exception produces an "unknown" block rather than failing the whole response, so
             // the endpoint still answers early in boot.
@@ -305,7 +305,7 @@ public static class HealthEndpoint
                     UnlockVia: null);
             }
 
-            // Build final AuthHealth with 2FA + audit nested (Adjust 1 + Adjust 2)
+            // Build final AuthHealth with 2FA + audit nested
             var authHealthWithNested = authHealth with
             {
                 TwoFactor = twoFactorHealth,
@@ -314,7 +314,7 @@ public static class HealthEndpoint
 
             var rulesHealth = BuildRulesHealth(rulesEngine, rulesWatcherStatus, rulesHealthMonitor, timeProvider);
 
-            // Story 9.7 (AC#6): errors sub-block — totals + last-10 summaries.
+            // Errors sub-block — totals + last-10 summaries.
             ErrorsHealth errorsHealth;
             try
             {
@@ -332,7 +332,7 @@ public static class HealthEndpoint
                 errorsHealth = new ErrorsHealth(0, Array.Empty<ErrorsHealthItem>());
             }
 
-            // Story 9.8 (AC#4): sources sub-block — Sire / Cce / SOL credential.
+            // Sources sub-block — Sire / Cce / SOL credential.
             var sourcesSnapshot = sourceBreakers.HealthSnapshot();
             var sourcesHealth = new SourcesHealth(
                 Sire: sourcesSnapshot["sire"],
@@ -364,7 +364,7 @@ public static class HealthEndpoint
     }
 
     /// <summary>
-    /// Story 9.6 (AC#6): builds the `rules` health block.
+    /// Builds the `rules` health block.
     /// A missing rules version reports a null Version and "no_rules" Status.
     /// </summary>
     private static RulesHealth BuildRulesHealth(

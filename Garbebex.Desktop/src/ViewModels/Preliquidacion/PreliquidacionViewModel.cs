@@ -11,7 +11,7 @@ using Garbebex.Desktop.Services.Preliquidacion;
 namespace Garbebex.Desktop.ViewModels.Preliquidacion;
 
 /// <summary>
-/// ViewModel de la pre-liquidación mensual (F-PRELIQ-1; feature multi-tenant 2026-06-30 §9.7).
+/// ViewModel de la pre-liquidación mensual (multi-tenant).
 /// Lee el PreliquidacionSnapshot del empresas-api y muestra el IGV + observaciones
 /// (nunca recalcula localmente — regla "el servidor es la fuente"). La empresa activa
 /// se inyecta/elige; el back-office del contador opera tenant a tenant con la misma UI.

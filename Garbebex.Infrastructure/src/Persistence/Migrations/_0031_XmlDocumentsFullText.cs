@@ -8,7 +8,7 @@ using Garbebex.Infrastructure.Persistence;
 namespace Garbebex.Infrastructure.Persistence.Migrations;
 
 /// <summary>
-/// 0031 — Story 5.17 visor de XMLs.
+/// 0031 — visor de XMLs.
 /// Agrega columna calculada <c>payload_tsv</c> en xml_documents con config custom
 /// garbebex_core.spanish_unaccent (tsvector + unaccent) para búsqueda insensible a acentos.
 /// Activa extension <c>unaccent</c> y crea GIN index sobre payload_tsv.
