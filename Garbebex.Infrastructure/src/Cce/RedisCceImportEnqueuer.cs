@@ -54,7 +54,7 @@ public sealed class RedisCceImportEnqueuer : ICceImportEnqueuer
         var db = mux.GetDatabase();
         // Jobs are pushed on the left; a consumer popping from the right gets them in FIFO order.
         await db.ListLeftPushAsync(
-            "garbebex:cce:jobs",
+            CceRedisKeys.Jobs,
             (RedisValue)payload,
             flags: CommandFlags.None).ConfigureAwait(false);
 

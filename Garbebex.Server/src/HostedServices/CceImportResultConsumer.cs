@@ -41,7 +41,7 @@ public sealed class CceImportResultConsumer : BackgroundService
         }
 
         var db = mux.GetDatabase();
-        _logger.LogInformation("CceImportResultConsumer iniciado — consumiendo {Key}", "garbebex:cce:results");
+        _logger.LogInformation("CceImportResultConsumer iniciado — consumiendo {Key}", CceRedisKeys.Results);
 
         while (!stoppingToken.IsCancellationRequested)
         {
@@ -50,12 +50,12 @@ public sealed class CceImportResultConsumer : BackgroundService
             {
                 // Right pop takes one message at a time; a crash after this line loses that
                 // message.
-                raw = await db.ListRightPopAsync("garbebex:cce:results").ConfigureAwait(false);
+                raw = await db.ListRightPopAsync(CceRedisKeys.Results).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
                 // Redis briefly down — back off and retry instead of spinning.
-                _logger.LogError(ex, "RPOP de {Key} falló — reintento tras delay", "garbebex:cce:results");
+                _logger.LogError(ex, "RPOP de {Key} falló — reintento tras delay", CceRedisKeys.Results);
                 await DelayQuietly(stoppingToken).ConfigureAwait(false);
                 continue;
             }
@@ -90,11 +90,11 @@ public sealed class CceImportResultConsumer : BackgroundService
             return;
         }
 
-        if (msg.Version != 1)
+        if (msg.Version != CceRedisKeys.ContractVersion)
         {
             _logger.LogWarning(
                 "Versión de contrato CCE {V} no soportada (esperaba {E}) — descartado.",
-                msg.Version, 1);
+                msg.Version, CceRedisKeys.ContractVersion);
             return;
         }
 

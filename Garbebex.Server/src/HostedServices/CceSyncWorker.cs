@@ -62,9 +62,8 @@ public sealed class CceSyncWorker : BackgroundService
             return;
         }
 
-        const string JobsKey = "garbebex:cce:jobs";
         var db = redis.GetDatabase();
-        _logger.LogInformation("CceSyncWorker iniciado — consumiendo {Key}", JobsKey);
+        _logger.LogInformation("CceSyncWorker iniciado — consumiendo {Key}", CceRedisKeys.Jobs);
 
         while (!stoppingToken.IsCancellationRequested)
         {
@@ -74,11 +73,11 @@ public sealed class CceSyncWorker : BackgroundService
             {
                 // RPOP removes the job before it runs, so a job that throws or is interrupted
                 // later in processing is not put back on the list.
-                raw = await db.ListRightPopAsync((RedisKey)JobsKey).ConfigureAwait(false);
+                raw = await db.ListRightPopAsync(CceRedisKeys.Jobs).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "RPOP de {Key} falló — reintento tras delay", JobsKey);
+                _logger.LogError(ex, "RPOP de {Key} falló — reintento tras delay", CceRedisKeys.Jobs);
                 await DelayQuietly(stoppingToken).ConfigureAwait(false);
                 continue;
             }

@@ -56,7 +56,7 @@ public sealed class RceImportResultConsumer : BackgroundService
         }
 
         var db = multiplexer.GetDatabase();
-        _logger.LogInformation("RceImportResultConsumer iniciado — consumiendo {Key}", "garbebex:sire:results");
+        _logger.LogInformation("RceImportResultConsumer iniciado — consumiendo {Key}", RedisKeys.Results);
 
         while (!stoppingToken.IsCancellationRequested)
         {
@@ -65,11 +65,11 @@ public sealed class RceImportResultConsumer : BackgroundService
             {
                 // RPOP removes the message at once; ProcessAsync puts it back if its transaction
                 // does not commit.
-                raw = await db.ListRightPopAsync("garbebex:sire:results").ConfigureAwait(false);
+                raw = await db.ListRightPopAsync(RedisKeys.Results).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "RPOP de {Key} falló — reintento tras delay", "garbebex:sire:results");
+                _logger.LogError(ex, "RPOP de {Key} falló — reintento tras delay", RedisKeys.Results);
                 await DelayQuietly(stoppingToken).ConfigureAwait(false);
                 continue;
             }
@@ -106,9 +106,9 @@ public sealed class RceImportResultConsumer : BackgroundService
             _logger.LogWarning("Resultado de import RCE no deserializable — descartado.");
             return;
         }
-        if (msg.Version != 1)
+        if (msg.Version != RedisKeys.ContractVersion)
         {
-            _logger.LogWarning("Versión de contrato {Version} no soportada (esperaba {Expected}) — descartado.", msg.Version, 1);
+            _logger.LogWarning("Versión de contrato {Version} no soportada (esperaba {Expected}) — descartado.", msg.Version, RedisKeys.ContractVersion);
             return;
         }
         // Both ids must parse as Guids before any scope or transaction is opened. Otherwise the
@@ -163,7 +163,7 @@ public sealed class RceImportResultConsumer : BackgroundService
             // permanente de Postgres (p. ej. una constraint) fallaría igual, así que no vuelve.
             var mux = _services.GetService<IConnectionMultiplexer>();
             if (mux is not null)
-                await mux.GetDatabase().ListLeftPushAsync("garbebex:sire:results", json).ConfigureAwait(false);
+                await mux.GetDatabase().ListLeftPushAsync(RedisKeys.Results, json).ConfigureAwait(false);
             throw;
         }
 
