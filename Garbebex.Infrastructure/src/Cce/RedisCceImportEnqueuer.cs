@@ -55,7 +55,7 @@ public sealed class RedisCceImportEnqueuer : ICceImportEnqueuer
         // Jobs are pushed on the left; a consumer popping from the right gets them in FIFO order.
         await db.ListLeftPushAsync(
             CceRedisKeys.Jobs,
-            (RedisValue)payload,
+            payload,
             flags: CommandFlags.None).ConfigureAwait(false);
 
         _logger.LogInformation(
