@@ -131,9 +131,9 @@ public sealed class IgvCalculator : IIgvCalculator
         // IGV of purchases destined to non-taxed operations (IgvDng) gives no
         // credit; the IgvDgng share of mixed purchases is prorated by the ratio
         // of taxed sales to total sales (art. 23 Ley IGV).
-        var igvCompradoTotal = comprasImputables.Sum(r => r.IgvDgng ?? 0m);
-        // Despite the name, this is the IgvDng total, which is IGV that gives no credit at all.
-        var tipoOp = comprasImputables.Sum(r => r.IgvDng ?? 0m);
+        var igvDgng = comprasImputables.Sum(r => r.IgvDgng ?? 0m);
+        // The IgvDng total is IGV that gives no credit at all.
+        var igvDng = comprasImputables.Sum(r => r.IgvDng ?? 0m);
         var baseGravadaVentas = ventas.Sum(r => r.BaseGravada ?? 0m);
         var baseNoGravadaVentas = ventas.Sum(r => r.BaseNoGravada ?? 0m);
         var baseTotalVentas = baseGravadaVentas + baseNoGravadaVentas;
@@ -144,11 +144,11 @@ public sealed class IgvCalculator : IIgvCalculator
         // Only the share of mixed-purchase IGV tied to non-taxed sales is cut. Example: IgvDgng
         // 100 with a coefficient of 0.8 cuts 20. The full IgvDgng stays inside totalIgvCompras and
         // is reduced only by this amount.
-        var credProporcionado = igvCompradoTotal * (1m - coefIgv);
+        var credProporcionado = igvDgng * (1m - coefIgv);
 
         // Fiscal credit = IGV of imputable purchases − IGV destined to non-taxed
         // operations − the prorated cut of mixed purchases, floored at zero.
-        var credDeducible = Math.Max(totalIgvCompras - tipoOp - credProporcionado, 0m);
+        var credDeducible = Math.Max(totalIgvCompras - igvDng - credProporcionado, 0m);
 
         var periodoAnterior = periodo.AddMonths(-1);
         // A missing prior row counts as no carry-over (SingleOrDefault gives 0). SingleOrDefault
@@ -181,11 +181,11 @@ public sealed class IgvCalculator : IIgvCalculator
                 $"contador como no computables (gasto personal / no del negocio).",
                 "INFO"));
         }
-        if (tipoOp >= 0.01m)
+        if (igvDng >= 0.01m)
         {
             observaciones.Add(new Observacion(
                 "CREDITO_FISCAL_EXCLUIDO_DNG",
-                $"Se excluyó S/ {tipoOp:N2} de IGV de compras destinadas a operaciones NO gravadas (no dan crédito fiscal).",
+                $"Se excluyó S/ {igvDng:N2} de IGV de compras destinadas a operaciones NO gravadas (no dan crédito fiscal).",
                 "INFO"));
         }
         if (credProporcionado >= 0.01m)
