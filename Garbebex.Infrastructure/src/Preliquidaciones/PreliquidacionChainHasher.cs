@@ -47,8 +47,8 @@ public static class PreliquidacionChainHasher
     /// <summary>
     /// Canonical metadata string: "k=v" pairs sorted ordinally by key, joined
     /// by '&'. Deterministic regardless of dictionary or JSON-parse order, so
-    /// the same logical metadata always produces the same hash input. Values
-    /// are appended raw (no URL encoding).
+    /// the same logical metadata always produces the same hash input. '%', '&amp;'
+    /// and '=' in keys and values are percent-encoded (see Escape).
     /// </summary>
     public static string CanonicalMetadata(IReadOnlyDictionary<string, string> metadata)
     {
@@ -60,9 +60,7 @@ public static class PreliquidacionChainHasher
             // ordinal comparison.
             sorted[kv.Key] = kv.Value;
         }
-        // Keys or values containing '=' or '&' are not escaped, so two different dictionaries can
-        // render to the same string.
-        return string.Join("&", sorted.Select(kv => kv.Key + "=" + kv.Value));
+        return string.Join("&", sorted.Select(kv => Escape(kv.Key) + "=" + Escape(kv.Value)));
     }
 
     /// <summary>
@@ -89,8 +87,15 @@ public static class PreliquidacionChainHasher
         }
         // Same "k=v" joined by '&' shape as CanonicalMetadata, so a row's stored JSON
         // re-canonicalizes to the string hashed at write time when its values are strings.
-        return string.Join("&", dict.Select(kv => kv.Key + "=" + kv.Value));
+        return string.Join("&", dict.Select(kv => Escape(kv.Key) + "=" + Escape(kv.Value)));
     }
+
+    /// <summary>
+    /// Percent-encodes the separators, so two different dictionaries never render to the same
+    /// string; text without '%', '&amp;' or '=' is unchanged, so chains written before hash alike.
+    /// </summary>
+    private static string Escape(string text)
+        => text.Replace("%", "%25").Replace("&", "%26").Replace("=", "%3D");
 
     /// <summary>
     /// Compute this event's hash:

@@ -1,8 +1,10 @@
+using System.Text.Json;
 using Garbebex.Auth.Audit;
 using Garbebex.Auth.Audit.HashChain;
 using Garbebex.Domain;
 using Garbebex.Domain.Entities;
 using Garbebex.Infrastructure.Audit;
+using Garbebex.Infrastructure.Preliquidaciones;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
@@ -82,5 +84,15 @@ public class AuditChainTests
             """);
         var reset = await sol.ResetChainAsync(default);
         Assert.Equal((true, 2L), (reset.Reset, reset.RowsDeleted));
+    }
+
+    [Fact]
+    public void Preliquidacion_metadata_with_separators_in_a_value_hashes_apart_from_the_split_keys()
+    {
+        var merged = new Dictionary<string, string> { ["regimen_renta"] = "PORCENTAJE_FIJO&rules_version=2026.1" };
+        var split = new Dictionary<string, string> { ["regimen_renta"] = "PORCENTAJE_FIJO", ["rules_version"] = "2026.1" };
+
+        Assert.NotEqual(PreliquidacionChainHasher.CanonicalMetadata(merged), PreliquidacionChainHasher.CanonicalMetadata(split));
+        Assert.Equal(PreliquidacionChainHasher.CanonicalMetadata(merged), PreliquidacionChainHasher.CanonicalFromStoredJson(JsonSerializer.Serialize(merged)));
     }
 }
