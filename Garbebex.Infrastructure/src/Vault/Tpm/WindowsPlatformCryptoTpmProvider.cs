@@ -302,7 +302,7 @@ public sealed class WindowsPlatformCryptoTpmProvider : ITpmSealProvider
         Dictionary<int, byte[]> actual;
         try
         {
-            actual = ReadPcrValues(expected.Keys.OrderBy(k => k).ToArray());
+            actual = ReadPcrValues(SealedPcrIndices);
         }
         catch (Exception ex)
         {
@@ -316,11 +316,13 @@ public sealed class WindowsPlatformCryptoTpmProvider : ITpmSealProvider
 
         var actualHex = actual.ToDictionary(kv => kv.Key, kv => Convert.ToHexString(kv.Value));
 
-        // Compare digest by digest.
+        // Compare digest by digest over the fixed PCR set, not the set the blob lists: a blob whose
+        // PCR section was emptied or edited must not skip a PCR.
         var mismatched = false;
-        foreach (var (index, expectedValue) in expected)
+        foreach (var index in SealedPcrIndices)
         {
-            if (!actual.TryGetValue(index, out var observedValue) ||
+            if (!expected.TryGetValue(index, out var expectedValue) ||
+                !actual.TryGetValue(index, out var observedValue) ||
                 !CryptographicOperations.FixedTimeEquals(expectedValue, observedValue))
             {
                 mismatched = true;
