@@ -265,8 +265,10 @@ public sealed class XmlIngestor : IXmlIngestor
             {
                 // The file was written before the insert; if the insert fails it is deleted so no
                 // file is left without a row. A failed delete is ignored and the error still
-                // counts.
+                // counts. The unsaved rows are dropped so the next save on this context does
+                // not retry them.
                 try { File.Delete(fullDir); } catch { /* best effort */ }
+                _db.ChangeTracker.Clear();
                 summary.Errors++;
                 _logger.LogError(ex,
                     "IngestSingleXmlAsync: INSERT falló, rollback fs OK. sha256={Sha}", shaShort);
@@ -446,8 +448,10 @@ public sealed class XmlIngestor : IXmlIngestor
         }
         catch (Exception ex)
         {
-            // El filesystem ya escribió — rollback mínimo best-effort
+            // El filesystem ya escribió — rollback mínimo best-effort; las filas sin guardar se
+            // descartan para que el próximo ZIP del lote no las reintente.
             try { File.Delete(fullDir); } catch { /* best effort */ }
+            _db.ChangeTracker.Clear();
             summary.Errors++;
             _logger.LogError(ex,
                 "Falló INSERT de xml_document — filesystem rollback OK. sha256={Sha}", shaShort);
@@ -471,10 +475,11 @@ public sealed class XmlIngestor : IXmlIngestor
         foreach (var entry in archive.Entries)
         {
             var name = entry.Name.ToLowerInvariant();
-            // Any entry ending in .xml whose name does not contain "cdr" is taken; if there are
-            // several, the last one listed wins. Names are lowercased first, so the checks are
-            // case-insensitive.
-            if (name.EndsWith(".xml", StringComparison.Ordinal) && !name.Contains("cdr", StringComparison.Ordinal))
+            // Any entry ending in .xml whose name neither contains "cdr" nor starts with the "r-"
+            // of a SUNAT response is taken; if there are several, the last one listed wins. Names
+            // are lowercased first, so the checks are case-insensitive.
+            if (name.EndsWith(".xml", StringComparison.Ordinal) && !name.Contains("cdr", StringComparison.Ordinal)
+                && !name.StartsWith("r-", StringComparison.Ordinal))
             {
                 xmlEntry = entry;
             }

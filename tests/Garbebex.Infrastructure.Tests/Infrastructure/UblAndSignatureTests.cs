@@ -14,7 +14,7 @@ public class UblAndSignatureTests
     private const string ClienteRuc = """<cbc:ID schemeID="6">20600000001</cbc:ID>""";
     private const string Monto = """<cbc:PayableAmount currencyID="PEN">1,180.00</cbc:PayableAmount>""";
 
-    private static string Ubl(string root = "Invoice", string id = "B001-123", string tipo = Boleta, string cliente = ClienteRuc, string monto = Monto) => $"""
+    internal static string Ubl(string root = "Invoice", string id = "B001-123", string tipo = Boleta, string cliente = ClienteRuc, string monto = Monto) => $"""
         <?xml version="1.0" encoding="UTF-8"?>
         <{root} xmlns="urn:oasis:names:specification:ubl:schema:xsd:{root}-2" xmlns:cbc="urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2" xmlns:cac="urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2">
         <cbc:ID>{id}</cbc:ID><cbc:IssueDate>2026-03-15</cbc:IssueDate>{tipo}
@@ -47,23 +47,21 @@ public class UblAndSignatureTests
         Assert.Equal("PayableAmount", Field(Ubl(monto: """<cbc:PayableAmount currencyID="PEN">mil</cbc:PayableAmount>""")));
     }
 
-    private sealed class Truststore(params X509Certificate2[] certs) : ITruststoreLoader
+    internal sealed class Truststore(params X509Certificate2[] certs) : ITruststoreLoader
     {
         public X509Certificate2Collection Load() => [.. certs];
         public string BundlePath => "";
     }
 
-    private static X509Certificate2 SelfSigned(string cn, RSA key) =>
+    internal static X509Certificate2 SelfSigned(string cn, RSA key) =>
         new CertificateRequest($"CN={cn}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
 
-    [Fact]
-    public void Signature_status_is_valid_untrusted_invalid_when_tampered_and_malformed_when_unsigned()
+    /// <summary>Enveloped XMLDSig over the whole document, the certificate in KeyInfo.</summary>
+    internal static string Sign(string xml, RSA key, X509Certificate2 cert)
     {
-        using var key = RSA.Create(2048);
-        using var cert = SelfSigned("Emisor Prueba", key);
         var doc = new XmlDocument { PreserveWhitespace = true };
-        doc.LoadXml(Ubl());
+        doc.LoadXml(xml);
         var signer = new SignedXml(doc) { SigningKey = key, KeyInfo = new KeyInfo() };
         var reference = new Reference("");
         reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
@@ -71,7 +69,15 @@ public class UblAndSignatureTests
         signer.KeyInfo.AddClause(new KeyInfoX509Data(cert));
         signer.ComputeSignature();
         doc.DocumentElement!.AppendChild(doc.ImportNode(signer.GetXml(), true));
-        var signedXml = doc.OuterXml;
+        return doc.OuterXml;
+    }
+
+    [Fact]
+    public void Signature_status_is_valid_untrusted_invalid_when_tampered_and_malformed_when_unsigned()
+    {
+        using var key = RSA.Create(2048);
+        using var cert = SelfSigned("Emisor Prueba", key);
+        var signedXml = Sign(Ubl(), key, cert);
 
         SignatureVerification Verify(string xml, params X509Certificate2[] trusted) =>
             new XmlSignatureVerifier(new Truststore(trusted), NullLogger<XmlSignatureVerifier>.Instance).Verify(Encoding.UTF8.GetBytes(xml));
