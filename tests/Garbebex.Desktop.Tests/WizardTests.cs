@@ -128,6 +128,11 @@ public class WizardTests(DesktopServerFixture server)
         await vm.VerifyRucCommand.ExecuteAsync(null);
         Assert.Equal(("COMERCIAL PACIFICO DEMO E.I.R.L.", true), (vm.RazonSocial, vm.RucVerified));
         (vm.UsuarioSol, vm.ClaveSol) = ("PACIF001", "Pacifico26");
+        // An edited RUC must be verified again before Save.
+        vm.Ruc = "20609876508";
+        Assert.False(vm.SaveCommand.CanExecute(null));
+        vm.Ruc = "20609876507";
+        await vm.VerifyRucCommand.ExecuteAsync(null);
         await vm.SaveCommand.ExecuteAsync(null);
 
         Assert.True(vm.IsDone, vm.SaveError);

@@ -24,6 +24,7 @@ public sealed partial class EmpresaAddViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(VerifyRucCommand))]
+    [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
     private string _ruc = string.Empty;
 
     [ObservableProperty]
@@ -59,6 +60,9 @@ public sealed partial class EmpresaAddViewModel : ObservableObject
         _api = api;
         _onEmpresaCreated = onEmpresaCreated;
     }
+
+    /// <summary>An edited RUC is no longer the verified one.</summary>
+    partial void OnRucChanged(string value) => RucVerified = false;
 
     [RelayCommand(CanExecute = nameof(CanVerifyRuc))]
     public async Task VerifyRucAsync(CancellationToken ct)
