@@ -46,6 +46,20 @@ public class BandejaSireTests(DesktopServerFixture server)
         Assert.Equal("Ya hay un import en curso para este periodo. Esperá unos segundos…", vm.StatusMessage);
     }
 
+    [AvaloniaFact]
+    public async Task Clearing_the_company_while_an_import_is_polled_drops_the_import()
+    {
+        var s = await AndesScreenAsync(server);
+        var vm = new BandejaSireViewModel(s.Api) { EmpresaSeleccionada = s.Andes, Periodo = "202607" };
+        var descargar = vm.DescargarCommand.ExecuteAsync(null);
+        await Until(() => vm.StatusMessage.StartsWith("Consultando a SUNAT"), 30);
+
+        vm.EmpresaSeleccionada = null;
+        await descargar;
+
+        Assert.Equal(("Selección cambiada — elegí Descargar para cargar el período.", 0), (vm.StatusMessage, vm.Comprobantes.Count));
+    }
+
     /// <summary>The owner's API client on the sample empresa (vault open, SOL key provisioned).</summary>
     public static async Task<(HttpClient Owner, MemorySession Session, GarbebexApiClient Api, EmpresaCreateResponseDto Andes)> AndesScreenAsync(DesktopServerFixture server)
     {

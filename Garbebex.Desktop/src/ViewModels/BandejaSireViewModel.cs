@@ -158,14 +158,17 @@ namespace Garbebex.Desktop.ViewModels
 
         /// <summary>
         /// Blows away the loaded comprobantes when the operator changes scope. If
-        /// there was nothing loaded, nothing is changed and no status message
-        /// is emitted.
+        /// there was nothing loaded and no import in flight, nothing is changed and
+        /// no status message is emitted.
         /// </summary>
         private void LimpiarGrillaPorCambioDeScope()
         {
-            // Skipping when empty avoids replacing the collection and avoids a status message on
-            // the initial scope assignments.
-            if (Comprobantes.Count == 0) return;
+            // Skipping when empty and no import is in flight avoids replacing the collection and
+            // avoids a status message on the initial scope assignments.
+            if (Comprobantes.Count == 0 && _currentJobId is null) return;
+            // The import in flight belonged to the old scope: dropping its id stops the poll and
+            // makes its SSE events ignored, so its result never lands under the new scope.
+            _currentJobId = null;
             // A new collection is assigned rather than Clear(), because only assignment raises
             // OnComprobantesChanged and refreshes the totals and button label.
             Comprobantes = new ObservableCollection<SireListItemDto>();
@@ -341,10 +344,11 @@ namespace Garbebex.Desktop.ViewModels
                         firstJobId.Value,
                         ct).ConfigureAwait(true);
 
-                    if (job is null)
+                    if (job is null || _currentJobId is null)
                     {
                         // Deadline elapsed or the session is not authorised. If the SSE
-                        // handler already handled the job, it has set the status itself.
+                        // handler already handled the job, or the scope changed, the status
+                        // is already set.
                         if (_currentJobId is not null)
                         {
                             StatusMessage = "SUNAT sigue respondiendo. Volvé a apretar Descargar en unos segundos.";
